@@ -197,7 +197,7 @@ namespace ObroLin
         /// <summary>
         /// Mode byte sent as the single-byte payload of the ReadContinuousBuffer command.
         /// </summary>
-        internal enum NanoMic_ContinuousBufferMode : int
+        public enum NanoMic_ContinuousBufferMode : int
         {
             ResetBuffers = 0x00,
             ReadContinuousBuffer = 0x01,

@@ -359,4 +359,27 @@ namespace ObroLin
         {
         }
     }
+
+    /// <summary>
+    /// Raised when a reply stops before the length its header announced, or is shorter than a
+    /// header.
+    /// </summary>
+    public class EncoderPartialReadException : Exception
+    {
+        public EncoderPartialReadException()
+        {
+        }
+
+        public EncoderPartialReadException(string message) : base(message)
+        {
+        }
+
+        public EncoderPartialReadException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+
+        protected EncoderPartialReadException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+        }
+    }
 }

@@ -88,10 +88,9 @@ namespace ObroLin
         }
 
         /// <summary>
-        /// Returns the boxed MIC_Type, or null when the pair is unknown or the table is not yet
-        /// loaded.
+        /// Returns the MIC_Type, or null when the pair is unknown or the table is not yet loaded.
         /// </summary>
-        internal static object getMIC_Type(string vID, string pID)
+        internal static Factory.MIC_Type? getMIC_Type(string vID, string pID)
         {
             if (isContainedValue(vID, pID))
             {

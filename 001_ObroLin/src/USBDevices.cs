@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Security.Permissions;
 using System.Security;
+using ComPort = ObroLin.Connection_CommunicationDeviceWrapper.ComPort;
 
 namespace ObroLin
 {

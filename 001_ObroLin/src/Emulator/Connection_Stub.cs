@@ -244,6 +244,11 @@ namespace ObroLin.Emulator
             return _USBDisconnected;
         }
 
+        public void setUSBDisconnected(bool disconnected)
+        {
+            _USBDisconnected = disconnected;
+        }
+
         /// <summary>
         /// The timeout is ignored and writing always starts at offset 0.
         /// </summary>
