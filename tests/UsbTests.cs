@@ -30,33 +30,109 @@ namespace Tests
             return SpinWait.SpinUntil(() => { Thread.Sleep(100); return condition(); }, 8000);
         }
 
+        /// <summary>
+        /// Points PNP_DEVICES at a file of these PnP lines (DeviceID, PNPDeviceID, Caption).
+        /// </summary>
+        static string ListPnP(params string[] lines)
+        {
+            string pnp = Path.GetTempFileName();
+            File.WriteAllLines(pnp, lines.Select(l => l + "\tUSB\\" + l.Split(' ')[0] + "\\1\t" + l));
+            Environment.SetEnvironmentVariable("PNP_DEVICES", pnp);
+            return pnp;
+        }
+
+        static void UnlistPnP(string pnp)
+        {
+            Environment.SetEnvironmentVariable("PNP_DEVICES", null);
+            File.Delete(pnp);
+        }
+
+        static string Port(IMIC_Communication board) => ((Connection_SerialPort_Config)board.GetConfig()).SerialPortName;
+
         [Fact]
-        public void AutoConnectAll_FindsTheListedBoards()
+        public void AutoConnect_FindsTheListedBoardsOfEachFamilyOnce()
         {
             Environment.SetEnvironmentVariable("PNP_DEVICES", null);
             Assert.Empty(SerialBoards(Factory.AutoConnectAll(Factory.MIC_Type.All)));
 
-            string pnp = Path.GetTempFileName();
-            File.WriteAllLines(pnp, new[]
-            {
-                "USB\\VID_03EB&PID_2404\\1\tUSB\\VID_03EB&PID_2404\\1\tnanoMIC (COM31)",
-                "FTDIBUS\\VID_0403+PID_6001+A1\tFTDIBUS\\VID_0403+PID_6001+A1\\0000\tUSB Serial Port (COM32)",
-            });
-            Environment.SetEnvironmentVariable("PNP_DEVICES", pnp);
+            string pnp = ListPnP("VID_03EB&PID_2404 nanoMIC (COM31)", "VID_0403&PID_6001 BlueBox (COM32)",
+                "VID_0403&PID_6015 ELMO (COM33)", "VID_03EB&PID_6124 Bossa (COM34)",
+                "VID_0403&PID_6011 FT4232 (COM35)", "VID_1234&PID_5678 Adapter (COM36)");
             try
             {
-                Assert.True(Eventually(() => SerialBoards(Factory.AutoConnectAll(Factory.MIC_Type.All)).Count == 2));
+                NanoMIC nanoMIC = null;
+                Assert.True(Eventually(() => (nanoMIC = (NanoMIC)Factory.AutoConnectFirst(Factory.MIC_Type.nanoMIC)) != null));
+                Assert.Equal("COM31", Port(nanoMIC));
+                Assert.Equal("COM33", Port((ELMO)Factory.AutoConnectFirst(Factory.MIC_Type.ELMO)));
+                Assert.Equal("COM34", Port((NanoMICBossa)Factory.AutoConnectFirst(Factory.MIC_Type.nanoMICBossa)));
+
                 var boards = SerialBoards(Factory.AutoConnectAll(Factory.MIC_Type.All));
-                Assert.IsType<NanoMIC>(boards["COM31"]);
+                Assert.Equal(new[] { "COM31", "COM32", "COM33", "COM34", "COM36" }, boards.Keys.OrderBy(k => k));
                 Assert.IsType<BlueBox>(boards["COM32"]);
+                Assert.IsType<BlueBox>(boards["COM36"]);
+                Assert.Equal(5, SerialBoards(Factory.AutoConnectAll(Factory.MIC_Type.All)).Count);
                 foreach (var board in boards.Values)
                     Factory.RemoveCommunicationItem(board);
             }
             finally
             {
-                Environment.SetEnvironmentVariable("PNP_DEVICES", null);
-                File.Delete(pnp);
+                UnlistPnP(pnp);
             }
+        }
+
+        [Fact]
+        public void DeviceAddedAndRemoved_FollowTheBoardsThatComeAndGo()
+        {
+            Environment.SetEnvironmentVariable("PNP_DEVICES", null);
+            Factory.AutoConnectAll(Factory.MIC_Type.All);
+            IMIC_Communication added = null, removed = null;
+            Factory.USBChangedHandler onAdded = (s, board) => added = board;
+            Factory.USBChangedHandler onRemoved = (s, board) => removed = board;
+            Factory.DeviceAdded += onAdded;
+            Factory.DeviceRemoved += onRemoved;
+            string pnp = ListPnP("VID_03EB&PID_2404 nanoMIC (COM51)");
+            try
+            {
+                Assert.True(Eventually(() => added != null));
+                Assert.IsType<NanoMIC>(added);
+                Assert.Equal("COM51", Port(added));
+
+                File.WriteAllText(pnp, "");
+                Assert.True(Eventually(() => removed != null));
+                Assert.Same(added, removed);
+                Assert.True(removed.USBDisconnected());
+                Assert.DoesNotContain(removed, Factory.AutoConnectAll(Factory.MIC_Type.All));
+            }
+            finally
+            {
+                Factory.DeviceAdded -= onAdded;
+                Factory.DeviceRemoved -= onRemoved;
+                UnlistPnP(pnp);
+            }
+        }
+
+        [Fact]
+        public void SerialConfig_IsReadAndWrittenByName()
+        {
+            Connection_Config config = new Connection_SerialPort_Config("COM7");
+            Assert.Equal("COM7", config.getParamValueIfExist("SerialPortName"));
+            Assert.True(config.setParamValueIfExist("BaudRate", 115200));
+            Assert.Equal(115200, config.getParamValueIfExist("BaudRate"));
+            Assert.False(config.setParamValueIfExist("BaudRate", "fast"));
+            Assert.False(config.setParamValueIfExist("Speed", 1));
+            Assert.Equal(false, config.getParamValueIfExist("Speed"));
+            Assert.Contains("ReadTimeout_BetweenPackages", config.getParamNames());
+        }
+
+        [Fact]
+        public void SerialPort_ThatCannotOpen_KeepsTheErrorAndReadsAsDisconnected()
+        {
+            var connection = new Connection_SerialPort(new Connection_SerialPort_Config("/dev/ttyNoSuchPort"));
+            Assert.False(connection.OpenConnection());
+            Assert.NotNull(connection.getLastError());
+            Assert.False(connection.isAlive());
+            Assert.Throws<USBDisconnectedException>(() => connection.Read(new byte[8], 0, 100));
+            Assert.Throws<USBDisconnectedException>(() => connection.Write(new byte[] { 0xB0 }, 1, 100));
         }
     }
 }
