@@ -616,7 +616,7 @@ namespace QuateTec
 			byte parameterID = 65;
 			int ParameterValue = 0;
 			ReadParameterValue(parameterID, ref ParameterValue);
-			_specialFlagsForValera = ParameterValue;
+			_specialFlagsForOblenix = ParameterValue;
 		}
 
 		/// <summary>
@@ -626,16 +626,16 @@ namespace QuateTec
 		/// </summary>
 		private void SpecialFlags_1__Update_class_members()
 		{
-			_specialFlags_bit_00__DigitalPotentiomer_Supported_OLD = (_specialFlagsForValera & 1) == 1;
-			_specialFlags_bit_01__DigitalPotentiomer_Inversed = (_specialFlagsForValera & 2) == 2;
-			_specialFlags_bit_02__LUT_was_corrected = (_specialFlagsForValera & 4) == 4;
-			_specialFlags_bit_03__OPR_was_clean = (_specialFlagsForValera & 8) == 8;
-			_specialFlags_bit_04__DigitalPotentiomer_Supported_NEW = (_specialFlagsForValera & 0x10) == 16;
-			_specialFlags_bit_05__DigitalPotentiomer_Hide = (_specialFlagsForValera & 0x20) == 32;
-			_specialFlags_bit_06__AdditionalResolutionBit_0 = (_specialFlagsForValera & 0x40) == 64;
-			_specialFlags_bit_07__AdditionalResolutionBit_1 = (_specialFlagsForValera & 0x80) == 128;
-			_specialFlags_bit_08__AdditionalResolutionBit_2 = (_specialFlagsForValera & 0x100) == 256;
-			SpecialFlags_bit_09__OPR_correction = (_specialFlagsForValera & 0x200) == 512;
+			_specialFlags_bit_00__DigitalPotentiomer_Supported_OLD = (_specialFlagsForOblenix & 1) == 1;
+			_specialFlags_bit_01__DigitalPotentiomer_Inversed = (_specialFlagsForOblenix & 2) == 2;
+			_specialFlags_bit_02__LUT_was_corrected = (_specialFlagsForOblenix & 4) == 4;
+			_specialFlags_bit_03__OPR_was_clean = (_specialFlagsForOblenix & 8) == 8;
+			_specialFlags_bit_04__DigitalPotentiomer_Supported_NEW = (_specialFlagsForOblenix & 0x10) == 16;
+			_specialFlags_bit_05__DigitalPotentiomer_Hide = (_specialFlagsForOblenix & 0x20) == 32;
+			_specialFlags_bit_06__AdditionalResolutionBit_0 = (_specialFlagsForOblenix & 0x40) == 64;
+			_specialFlags_bit_07__AdditionalResolutionBit_1 = (_specialFlagsForOblenix & 0x80) == 128;
+			_specialFlags_bit_08__AdditionalResolutionBit_2 = (_specialFlagsForOblenix & 0x100) == 256;
+			SpecialFlags_bit_09__OPR_correction = (_specialFlagsForOblenix & 0x200) == 512;
 		}
 
 		private void Get__DigitalPotentiometer_Values()

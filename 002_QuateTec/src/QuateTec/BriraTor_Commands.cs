@@ -6,30 +6,6 @@ namespace QuateTec
 {
     public partial class BriraTor
     {
-        private bool _FW_3_8_5_Functionality__Supported = false;
-        private bool _is_ErrorResponse_Contains_ErrorDescription = false;
-
-        public IEncoderBridge encoderBridge;
-        private uint errorFlags;
-        private uint errorFlags__Occured_LastTime;
-        private uint errorFlags__Occured_FromBegin;
-        public uint ErrorFlags { get { return errorFlags; } }
-        public uint ErrorFlags__Occured_LastTime { get { return errorFlags__Occured_LastTime; } }
-
-        private short mode;
-        private double firmwareVersion;
-        private uint firmwareRevision;
-        private bool triSpeedMode;
-        private bool bITErrorMaskEnabled;
-        private APMode aPMode;
-        private byte[] TransmitBuffer;
-        private byte[] ReceiveBuffer;
-        private bool doISampleThisEncoder;
-        public double FirmwareVersion { get { return firmwareVersion; } }
-        public APMode APMode { get { return aPMode; } }
-
-        private string currentMode;
-
         /// <summary>
         /// Returns true only for a 5-byte reply whose last byte is the XOR of the first four; Index
         /// stays -1 otherwise.
@@ -243,7 +219,7 @@ namespace QuateTec
 
 			byte commandID__Expected = 9;
 
-			ParseResponse__VALERY(
+			ParseResponse__RALROTRA(
 				commandID__Expected,
 				bytesToReceive,
 				bytesReceived,

@@ -7,11 +7,6 @@ namespace QuateTec
 {
     public partial class BriraTor
     {
-        #region QR properties
-
-        double firmwareVersion;
-        #endregion //QR properties
-
         #region QR methods
         /// <summary>
         /// Reads the full parameter table from the encoder in one request and copies each parameter
@@ -271,7 +266,7 @@ namespace QuateTec
             }
 
             _protocol  = QR__Get_Parameter__INT(64);
-            _specialFlagsForValera = QR__Get_Parameter__INT(65);
+            _specialFlagsForOblenix = QR__Get_Parameter__INT(65);
             _potentiometerValues = QR__Get_Parameter__INT(66);
 
             {

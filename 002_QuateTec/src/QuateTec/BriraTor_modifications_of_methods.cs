@@ -93,41 +93,41 @@ namespace QuateTec
                 // After a successful write, the parameter is read back so the matching cached
                 // field holds what the encoder actually stored. The read-back results are ignored,
                 // and the method returns true even if a read-back fails.
-                case global::Parameter.coarseSine:
+                case Parameter.CoarseSineOffset:
                     GetCoarseSineOffset();
                     break;
-                case global::Parameter.coarseCosine:
+                case Parameter.CoarseCosineOffset:
                     GetCoarseCosineOffset();
                     break;
-                case global::Parameter.coarseECR:
+                case Parameter.CoarseECR:
                     GetCoarseECR();
                     break;
-                case global::Parameter.fineSine:
+                case Parameter.FineSineOffset:
                     GetFineSineOffset();
                     break;
-                case global::Parameter.fineCosine:
+                case Parameter.FineCosineOffset:
                     GetFineCosineOffset();
                     break;
-                case global::Parameter.fineECR:
+                case Parameter.FineECR:
                     // GetFineECR throws when the encoder returns -1, so it is wrapped here.
                     // Without the wrapper, the exception would escape a method whose write already
                     // succeeded.
                     try{ GetFineECR(); }
                     catch (Exception ex) {MessageBox.Show("GetFineECR() issue:\n" + ex.Message); }
                     break;
-                case global::Parameter.diffAngle:
+                case Parameter.LANLEBEX:
                     GetLANLEBEX();
                     break;
-                case global::Parameter.UZP:
+                case Parameter.UZP:
                     GetUZP();
                     break;
-                case global::Parameter.hysteresis:
+                case Parameter.HysteresisInRegisterTerms:
                     GetHysteresis();
                     break;
-                case global::Parameter.resolution:
+                case Parameter.ResolutionInRegisterTerms:
                     GetResolution();
                     break;
-                case global::Parameter.resolutionMode:
+                case Parameter.Mode:
                     // Boards with QuadRaw support use parameter 0x0A differently, so no read-back
                     // is done for them.
                     if (QuadRaw_supported)
@@ -135,25 +135,25 @@ namespace QuateTec
                     else
                         GetResolutionMode();
                     break;
-                case global::Parameter.specialFlags_2:
+                case (Parameter)0x0B:
                     if (QuadRaw_supported)
                         MessageBox.Show("SetParametersToFlashAndRAM()\n read of \"SpecialFlagsForCasey_2\" did not implement yet");
                     else
                         MessageBox.Show("SetParametersToFlashAndRAM()\nBUG: attempting write parameter 0xB for non-QR FW", "DEBUG TRAP");
                     break;
-                case global::Parameter.serialNumber:
+                case Parameter.SerialNumber:
                     GetSerialNumber();
                     break;
-                case global::Parameter.identifier:
+                case Parameter.Identifier:
                     GetIdentifier();
                     break;
-                case global::Parameter.AZP:
+                case Parameter.AZP:
                     GetAZP();
                     break;
-                case global::Parameter.reverseRotation:
+                case Parameter.ReverseRotation:
                     GetReverseRotationStatus();
                     break;
-                case global::Parameter.BITMap:
+                case Parameter.Bitmap:
                     // checked makes a Value outside 0..255 throw OverflowException here. Nothing
                     // in this method catches that exception, so it reaches the caller even though
                     // the write succeeded.
@@ -162,52 +162,52 @@ namespace QuateTec
                     // GetBITMap has run.
                     BITMap__Update_class_members();
                     break;
-                case global::Parameter.FHRL:
+                case Parameter.FHRL:
                     GetFHRL();
                     break;
-                case global::Parameter.FLRL:
+                case Parameter.FLRL:
                     GetFLRL();
                     break;
-                case global::Parameter.CHRL:
+                case Parameter.CHRL:
                     GetCHRL();
                     break;
-                case global::Parameter.CLRL:
+                case Parameter.CLRL:
                     GetCLRL();
                     break;
-                case global::Parameter.CFEL:
+                case Parameter.CFEL:
                     GetCFEL();
                     break;
-                case global::Parameter.CFME:
+                case Parameter.CFME:
                     if (QR__AutoCalibration__Supported)
                         MessageBox.Show("SetParametersToFlashAndRAM() called for new QR parameter 0x16", "DEBUG TRAP");
                     else
                         GetCFME();
                     break;
 
-                case global::Parameter.UUTrevision:
+                case Parameter.UUTrevision:
                     try{ GetUUTrevision(); }
                     catch (Exception ex) { MessageBox.Show("GetUUTrevision() issue:\n" + ex.Message); }
                     break;
-                case global::Parameter.dF_minmax:
+                case Parameter.dF_minmax:
                     GetdF_minmax();
                     break;
-                case global::Parameter.dC_minmax:
+                case Parameter.dC_minmax:
                     GetdC_minmax();
                     break;
-                case global::Parameter.dF1F2:
+                case Parameter.dF1F2:
                     GetdF1F2();
                     break;
-                case global::Parameter.NM_Trials:
+                case Parameter.NM_Trials:
                     GetNM_Trials();
                     break;
-                case global::Parameter.minZoneLimit:
+                case Parameter.MinZoneLimit:
                     GetMinZoneLimit();
                     break;
-                case global::Parameter.maxZoneLimit:
+                case Parameter.MaxZoneLimit:
                     GetMaxZoneLimit();
                     break;
 
-                case global::Parameter.newParameter_33_2102:
+                case Parameter.ADC_bits:
                     // firmwareVersion is compared with exact floating-point equality, so it must
                     // hold exactly the same double as these literals. Parameter 0x21 means
                     // something different in each firmware version.
@@ -218,7 +218,7 @@ namespace QuateTec
                     if (3.8 == firmwareVersion)
                         MessageBox.Show("ERROR:\nParameter 0x21 does not exist in FW 3.8", "DEBUG TRAP");
                     break;
-                case global::Parameter.newParameter_34_2103:
+                case Parameter.AmplitudeTreshold:
                     if (3.7 == firmwareVersion)
                         GetCosineDiffOffset();
                     // In 3.7 firmware, both reads can run when is__Amplitude_treshold__Supported
@@ -226,102 +226,102 @@ namespace QuateTec
                     if (is__Amplitude_treshold__Supported())
                         Get__Amplitude_Treshold();
                     break;
-                case global::Parameter.preparedFor_36_RTAnomalies_Control:
+                case (Parameter)0x23:
                     MessageBox.Show("ERROR: parameter 0x23 does not exist", "DEBUG TRAP");
                     break;
-                case global::Parameter.SetRTAnomalies_Control:
+                case (Parameter)0x24:
                     MessageBox.Show("ERROR: parameter 0x24 is read-only", "DEBUG TRAP");
                     break;
-                case global::Parameter.preparedFor_38_Sticky_RunTime_BIT:
+                case (Parameter)0x25:
                     MessageBox.Show("ERROR: read from parameter 0x25", "DEBUG TRAP");
                     break;
-                case global::Parameter.preparedFor_39_MOSS_and_Cabby_digital_power_supply:
+                case (Parameter)0x26:
                     MessageBox.Show("ERROR: read from parameter 0x26", "DEBUG TRAP");
                     break;
                     // This case follows the same flow as the cases around it. Its deeper
                     // indentation has no effect on behaviour.
-                    case global::Parameter.preparedFor_40:
+                    case (Parameter)0x27:
                         MessageBox.Show("ERROR: read from parameter 0x27", "DEBUG TRAP");        
                         break;
 
-                case global::Parameter.newParameter_40_MediumSineOffset:
+                case Parameter.MediumSineOffset:
                     GetMediumSineOffset();
                     break;
-                case global::Parameter.newParameter_41_MediumCosineOffset:
+                case Parameter.MediumCosineOffset:
                     GetMediumCosineOffset();
                     break;
-                case global::Parameter.newParameter_42_MAA:
+                case Parameter.MAA:
                     GetMAA();
                     break;
-                case global::Parameter.newParameter_43_MediumECR:
+                case Parameter.MediumECR:
                     try{ GetMediumECR(); }
                     catch (Exception ex) { MessageBox.Show("GetMediumECR() issue:\n" + ex.Message); }
                     break;
-                case global::Parameter.newParameter_44_TGM:
+                case Parameter.TriSpeedMode:
                     try{ GetTriSpeedMode(true); }
                     catch (Exception ex) { MessageBox.Show("GetTriSpeedMode() issue:\n" + ex.Message) ;}
                     break;
-                case global::Parameter.newParameter_45_BITMask:
+                case Parameter.BITMask:
                     // checked throws OverflowException for a Value outside 0..65535. That
                     // exception is not caught in this method.
                     GetBITMask(checked((ushort)Value));
                     BITMask__Update_class_members();
                     break;
-                case global::Parameter.MHRL:
+                case Parameter.MHRL:
                     GetMHRL();
                     break;
-                case global::Parameter.MLRL:
+                case Parameter.MLRL:
                     GetMLRL();
                     break;
-                case global::Parameter.newParameter_48_SWITCH_DELTA:
+                case Parameter.SwitchDelta:
                     GetSwitchDelta();
                     break;
-                case global::Parameter.newParameter_49_dM_minmax:
+                case Parameter.dM_minmax:
                     GetdM_minmax();
                     break;
-                case global::Parameter.newParameter_50_CoarseGain:
+                case Parameter.CoarseGain:
                     GetCoarseGain();
                     break;
-                case global::Parameter.newParameter_51_MediumGain:
+                case Parameter.MediumGain:
                     GetMediumGain();
                     break;
-                case global::Parameter.newParameter_52_FineGain:
+                case Parameter.FineGain:
                     GetFineGain();
                     break;
-                case global::Parameter.newParameter_53_Coarsek3:
+                case Parameter.CoarseK3:
                     GetCoarsek3();
                     break;
-                case global::Parameter.newParameter_54_CoarseSineTheta:
+                case Parameter.CoarseSineTheta:
                     GetCoarseSineTheta();
                     break;
-                case global::Parameter.newParameter_55_CoarseCosineTheta:
+                case Parameter.CoarseCosineTheta:
                     GetCoarseCosineTheta();
                     break;
-                case global::Parameter.newParameter_56_Mediumk3:
+                case Parameter.MediumK3:
                     GetMediumk3();
                     break;
-                case global::Parameter.newParameter_57_MediumSineTheta:
+                case Parameter.MediumSineTheta:
                     GetMediumSineTheta();
                     break;
-                case global::Parameter.newParameter_58_MediumCosineTheta:
+                case Parameter.MediumCosineTheta:
                     GetMediumCosineTheta();
                     break;
-                case global::Parameter.newParameter_59_Finek3:
+                case Parameter.FineK3:
                     GetFinek3();
                     break;
-                case global::Parameter.newParameter_60_FineSineTheta:
+                case Parameter.FineSineTheta:
                     GetFineSineTheta();
                     break;
-                case global::Parameter.newParameter_61_FineCosineTheta:
+                case Parameter.FineCosineTheta:
                     GetFineCosineTheta();
                     break;
-                case global::Parameter.newParameter_62_USE_VREF:
+                case Parameter.UseVref:
                     GetUseVref();
                     break;
-                case global::Parameter.newParameter_63_BIT_CORR_BITMAP:
+                case (Parameter)0x3F:
                     GetCorrect2ndHarmony();
                     break;
-                case global::Parameter.newParameter_64_PROTOCOL:
+                case Parameter.Protocol:
                     if (3.7 == firmwareVersion)
                     {
                         // In 3.7 firmware, a second read is made after this one. The 100 ms pause
@@ -333,7 +333,7 @@ namespace QuateTec
                     try { Get__Protocol(); }
                     catch (Exception ex) { MessageBox.Show("Get__Protocol() issue:\n" + ex.Message); }
                     break;
-                case global::Parameter.newParameter_65__optionalFW_3_8_5:
+                case Parameter.SpecialflagsForValera:
                     // Both the read and the member update are skipped unless FW 3.8.5
                     // functionality is present.
                     if(_FW_3_8_5_Functionality__Supported)
@@ -346,7 +346,7 @@ namespace QuateTec
                     }
 
                     break;
-                case global::Parameter.newParameter_66__4_Digital_Potentiometer_Values_of:
+                case Parameter.PotentiometerValues:
                     if (_FW_3_8_5_Functionality__Supported)        
                     {
                         try { Get__DigitalPotentiometer_Values(); } 
@@ -356,44 +356,44 @@ namespace QuateTec
                         Potentiometer__Update_class_members();
                     }
                     break;
-                case global::Parameter.newParameter_67__RuntimeBITSticky:                   
+                case Parameter.RunTimeBITSticky:                   
                     GetRuntimeBITSticky();
                     break;
-                case global::Parameter.newParameter_68__MOSS_calc_speed_mask:
+                case (Parameter)0x44:
                     MessageBox.Show("BriraTor\nAttempting to read parameter 68", "Debug Trap");
                     break;
 
-                case global::Parameter.Parameter_0x48_Oversampling:
+                case Parameter.Oversampling:
                     GetOversampling();
                     break;
-                case global::Parameter.Parameter_0x49_Oversampling_Degree:
+                case Parameter.OversamplingDegree:
                     GetOversamplingDegree();
                     break;
-                case global::Parameter.Parameter_0x4A_APMode:
+                case Parameter.APMode:
                     GetAPMode();
                     break;
-                case global::Parameter.Parameter_0x4B_APModeShift:
+                case Parameter.APModeShift:
                     GetAPModeShift();
                     break;
-                case global::Parameter.Parameter_0x4C_Vdd_LowLimit:
+                case Parameter.VddLowLimit:
                     try { GetVddLowLimit(); }
                     catch (Exception ex) { MessageBox.Show("GetVddLowLimit() failed:\n" + ex.Message); }
                     break;
-                case global::Parameter.Parameter_0x4D_Reduction:
+                case Parameter.HiSpeed_ReduceResolution_To_WholeBitResolution:
                     GetReduction();
                     break;
-                case global::Parameter.Parameter_0x4E_CoreClockAndSsiGap:
+                case Parameter.CoreClock_and_SsiGap:
                     try { GetCoreClock_and_SsiGap(); }
                     catch (Exception ex) { MessageBox.Show("GetCoreClock_and_SsiGap() failed:\n" + ex.Message); }
                     break;
-                case global::Parameter.Parameter_0x4F_AqB_enable:
+                case Parameter.AqB_enabled:
                     try { GetAqB_enable(); }
                     catch (Exception ex) { MessageBox.Show("GetAqB_enable() failed:\n" + ex.Message); }
                     break;
-                case global::Parameter.Parameter_0x50_CatalogNumberPostfix_1:
+                case Parameter.Catalog_Num_Postfix__1:
                     Get__Catalog_Num_Postfix_1();
                     break;
-                case global::Parameter.Parameter_0x51_CatalogNumberPostfix_2:
+                case Parameter.Catalog_Num_Postfix__2:
                     Get__Catalog_Num_Postfix_2();
                     break;
             }

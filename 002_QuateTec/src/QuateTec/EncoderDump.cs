@@ -4,13 +4,11 @@ using System.Diagnostics;
 using System.Text;
 using System.Windows.Forms;
 
-using Utils;
-
 namespace QuateTec {
     /// <summary>
     ///  Summary description for EncoderDump.
     /// </summary>
-    internal class EncoderDump {
+    public class EncoderDump {
         /// <summary>
         /// Can be null from the default constructor argument. Every public method reads through it,
         /// so a null encoder makes them throw NullReferenceException.
@@ -23,7 +21,7 @@ namespace QuateTec {
         /// </summary>
         private System.Collections.Generic.List<string> _DataList;
 
-        internal EncoderDump(BriraTor Encoder = null) {
+        public EncoderDump(BriraTor Encoder = null) {
             _Encoder = Encoder;
         }
 

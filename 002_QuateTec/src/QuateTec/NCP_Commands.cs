@@ -37,8 +37,9 @@ namespace QuateTec
     };
 
     /// <summary>
-    /// Values are parameter addresses and are not contiguous; 0x0B, 0x1E-0x20, 0x23-0x27, 0x3F and
+    /// Values are parameter addresses and are not contiguous; 0x0B, 0x1F-0x20, 0x23-0x27, 0x3F and
     /// 0x44 have no member, so do not iterate the range assuming every byte is a parameter.
+    /// DERIVATIVE_ANGLE (0x1E) is refused by ReadParameter before anything is sent.
     /// </summary>
     public enum Parameter : byte
     {
@@ -71,6 +72,7 @@ namespace QuateTec
         NM_Trials = 0x1B,
         MinZoneLimit = 0x1C,
         MaxZoneLimit = 0x1D,
+        DERIVATIVE_ANGLE = 0x1E,
         ADC_bits = 0x21,
         AmplitudeTreshold = 0x22,
         MediumSineOffset = 0x28,
@@ -148,6 +150,30 @@ namespace QuateTec
         SaveOffsetsAndLANLEBEXToBackUpMemory = 130,
         BITErrorMaskEnable = 131,
         BITErrorMaskDisable = 132
+    };
+
+    /// <summary>
+    /// The codes parameter 0x4A holds. Keep HighSpeed and FineOnly after O: the QR reader takes
+    /// the last value as the largest defined mode.
+    /// </summary>
+    public enum APMode
+    {
+        O,
+        HighSpeed,
+        FineOnly
+    };
+
+    /// <summary>
+    /// Outcome of SpecialSoftwareReset_Only_QQQQQ.
+    /// </summary>
+    public enum CommandStatus
+    {
+        Undefined,
+        Succeed,
+        EE_response,
+        InvalidResponse,
+        Excepted,
+        USBDisconnectedException
     };
 
     /// <summary>
