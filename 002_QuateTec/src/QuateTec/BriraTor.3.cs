@@ -873,9 +873,8 @@ namespace QuateTec
             MediumToFineErrorArrayAfterFix = new double[FineEAValueInCounts.Length];
 
 
-            // The raw inputs are passed with IsEAInCounts false. This conversion only takes effect
-            // when the inputs are already in degrees.
-            CalculateLANLEBEXUsingNM(false, MediumEAValue, CoarseEAValue, out MediumMAOut, out CoarseMAOut,
+            // The copies in degrees are passed, with IsEAInCounts false.
+            CalculateLANLEBEXUsingNM(false, MediumEAValueInCounts, CoarseEAValueInCounts, out MediumMAOut, out CoarseMAOut,
                 out CoarseToMediumErrorArrayBeforeFix, out CoarseToMediumErrorArrayAfterFix,
                 out WasOverFlowDetectedLANLEBEX, out LANLEBEX, out MediumIndexOut, out CoarseIndexOut, MediumECR, CoarseECR,
                 MediumResolution, CoarseResolution, out NumberOfIterationsLANLEBEX);
@@ -884,12 +883,12 @@ namespace QuateTec
             CoarseEAValueAdjustedForOverFlow = new double[CoarseEAValue.Length];
             for (int i = 0; i < CoarseEAValue.Length; i++)
             {
-                // Removes LANLEBEX in degrees and converts back to counts using CoarseResolution.
+                // Removes LANLEBEX, in degrees.
                 CoarseEAValueAdjustedForOverFlow[i] =
-                    ((CoarseEAValueInCounts[i] - LANLEBEX + 360) % 360) / 360 * CoarseResolution;
+                    ((CoarseEAValueInCounts[i] - LANLEBEX + 360) % 360);
             }
 
-            CalculateLANLEBEXUsingNM(false, MediumEAValue, CoarseEAValueAdjustedForOverFlow, out MediumMAOut, out CoarseMAOut,
+            CalculateLANLEBEXUsingNM(false, MediumEAValueInCounts, CoarseEAValueAdjustedForOverFlow, out MediumMAOut, out CoarseMAOut,
                 out CoarseToMediumErrorTempVar, out CoarseToMediumErrorArrayAfterFix,
                 out WasOverFlowDetectedLANLEBEXTempVar, out LANLEBEXTempVar,
                 out MediumIndexOut, out CoarseIndexOut, MediumECR, CoarseECR, MediumResolution, CoarseResolution,

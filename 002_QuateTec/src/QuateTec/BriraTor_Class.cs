@@ -583,7 +583,7 @@ namespace QuateTec
 		}
 		/// <summary>
 		/// Without protocol-parameter support the protocol is 0 and no query is sent. Otherwise the
-		/// raw value is stored even when it is outside 0 to 1.
+		/// raw value is stored, and a value outside 0 to 1 then throws.
 		/// </summary>
 		private void Get__Protocol()
 		{
@@ -598,7 +598,7 @@ namespace QuateTec
 			_protocol = ParameterValue;
 			if (ParameterValue < 0 || ParameterValue > 1)
 			{
-				string.Format("Illegal \"BiSS_Header\" value 0x{0:X}. May be only 0 or 1.", ParameterValue);
+				throw new Exception(string.Format("Illegal \"BiSS_Header\" value 0x{0:X}. May be only 0 or 1.", ParameterValue));
 			}
 		}
 

@@ -407,9 +407,7 @@ namespace QuateTec
         #region create_log
         internal static void Create_Log(string File_name, StringBuilder SB)
         {
-            // OpenOrCreate does not truncate. If the new text is shorter than an existing file,
-            // the old tail bytes stay after it.
-            using (FileStream LogStream = new FileStream(File_name, FileMode.OpenOrCreate, FileAccess.Write))
+            using (FileStream LogStream = new FileStream(File_name, FileMode.Create, FileAccess.Write))
             {
                 using (BufferedStream BufferStream = new BufferedStream(LogStream))
                 {
