@@ -33,6 +33,10 @@ namespace BoardStandIn
         public short NMIndex;
         public uint MultiturnPosition;
         public int MultiturnCounter;
+        /// <summary>
+        /// Without a multiturn unit every request passed to it times out.
+        /// </summary>
+        public bool MultiturnUnitAttached = true;
         public int CPLDVersion;
         public byte PotentiometerResolution;
         public byte PotentiometerStep;
@@ -146,7 +150,7 @@ namespace BoardStandIn
         /// </summary>
         private byte[] Multiturn(byte[] Command)
         {
-            if (Command.Length != 2 || Command[1] != Command[0])
+            if (!MultiturnUnitAttached || Command.Length != 2 || Command[1] != Command[0])
             {
                 return null;
             }

@@ -3,6 +3,9 @@ using System.Security.Cryptography;
 using System.IO;
 using System.Windows.Forms;
 
+// The tests decrypt dumps through this internal class.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace QuateTec {
     /// <summary>
     /// Summary description for Decryptor.
