@@ -1373,11 +1373,11 @@ namespace ObroLin
             }
         }
         /// <summary>
-        /// The count is taken from the member count of the nonVolotileNanoMicParameters type.
+        /// Reads every parameter that non_Volotile_NanoMic_Parameters defines, starting at index 1.
         /// </summary>
         public int ReadNVMParameters(out nonVolotileNanoMicParameters Parameters)
         {
-            int numberOfParams = Enum.GetValues(typeof(ObroLin.Parameters.nonVolotileNanoMicParameters)).Length;
+            int numberOfParams = Enum.GetValues(typeof(ObroLin.Parameters.non_Volotile_NanoMic_Parameters)).Length;
             return ReadNVMParameters(numberOfParams, 1, out Parameters);
         }
         /// <summary>

@@ -2,6 +2,9 @@ using System;
 using System.IO.Ports;
 using System.Runtime.Remoting;
 
+// The tests build ELMO and nanoMICBossa boards over the emulator through their internal constructors.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace ObroLin
 {
     /// <summary>

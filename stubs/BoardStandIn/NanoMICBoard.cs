@@ -33,6 +33,11 @@ namespace BoardStandIn
         /// When not 0, every board frame is answered with this status and no data.
         /// </summary>
         public byte Status;
+        /// <summary>
+        /// While false no encoder is attached: its requests go unanswered (a timeout status in a
+        /// board frame).
+        /// </summary>
+        public bool EncoderAttached = true;
 
         private readonly List<byte> Received = new List<byte>();
 
@@ -59,7 +64,7 @@ namespace BoardStandIn
                 {
                     if (Received[0] != 0xB2)
                     {
-                        Send(Encoder.Answer(Received.ToArray()));
+                        Send(EncoderAttached ? Encoder.Answer(Received.ToArray()) : null);
                         Received.Clear();
                     }
                     else if (Received.Count >= 6 && Received.Count >= 5 + Integer(Received, 1))
@@ -86,7 +91,7 @@ namespace BoardStandIn
             {
                 case 0x01:
                     // Timeout and most bytes to read (0 = no limit), then the encoder's bytes.
-                    byte[] Encoded = Encoder.Answer(Payload.Skip(4).ToArray());
+                    byte[] Encoded = EncoderAttached ? Encoder.Answer(Payload.Skip(4).ToArray()) : null;
                     if (Encoded == null)
                     {
                         return Reply(Command, HOST_NCP_ERROR_STATUS_TIMEOUT);
