@@ -13,17 +13,6 @@ namespace Tests
     public class EncoderParameterTests
     {
         /// <summary>
-        /// The encoder on the board stand-in, connected as a caller connects it.
-        /// </summary>
-        static BriraTor Connect(NanoMICBoard board)
-        {
-            var mic = (NanoMIC)Factory.StubConnect(Factory.MIC_Type.nanoMIC, board.HostEnd);
-            var encoder = new BriraTor(mic.generateBridge());
-            Assert.True(encoder.Connect__RALROTRA(false));
-            return encoder;
-        }
-
-        /// <summary>
         /// Job 15: single reads decode the encoder's big-endian words, a write reaches its table and
         /// the cached property reads it back; the derivative angle is refused.
         /// </summary>
@@ -33,7 +22,7 @@ namespace Tests
             var board = new NanoMICBoard();
             board.Encoder.Parameters[(int)Parameter.UZP] = 300;
             board.Encoder.Parameters[(int)Parameter.LANLEBEX] = -5;
-            var encoder = Connect(board);
+            var encoder = EncoderTests.Connected(board);
 
             Assert.True(encoder.ReadParameter(Parameter.UZP, out byte[] answer));
             Assert.Equal(new byte[] { 0x2C, 0x01, 0x00, 0x00 }, answer);
@@ -59,7 +48,7 @@ namespace Tests
             var board = new NanoMICBoard();
             board.Encoder.FirmwareVersion = 420;
             board.Encoder.Parameters[(int)Parameter.FineECR] = 64;
-            var encoder = Connect(board);
+            var encoder = EncoderTests.Connected(board);
 
             encoder.QR__Burn_Parameter((byte)Parameter.FineECR, 128u);
             Assert.Equal(128, board.Encoder.Parameters[(int)Parameter.FineECR]);
@@ -92,7 +81,7 @@ namespace Tests
             board.Encoder.FirmwareVersion = 510;
             board.Encoder.MultiturnPosition = 0x01020304;
             board.Encoder.MultiturnCounter = 258;
-            var encoder = Connect(board);
+            var encoder = EncoderTests.Connected(board);
 
             Assert.True(encoder.ReadMultiturnNew(out uint position));
             Assert.Equal(0x01020304u, position);
@@ -118,7 +107,7 @@ namespace Tests
             board.Encoder.Parameters[(int)Parameter.SerialNumber] = 4321;
             board.Encoder.Parameters[(int)Parameter.Identifier] = 12;
             board.Encoder.Parameters[(int)Parameter.FineECR] = 64;
-            var encoder = Connect(board);
+            var encoder = EncoderTests.Connected(board);
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
             try

@@ -22,7 +22,10 @@ namespace Tests
             return new BriraTor(mic.generateBridge());
         }
 
-        static BriraTor Connected(NanoMICBoard board)
+        /// <summary>
+        /// The encoder on the board stand-in, connected as a caller connects it.
+        /// </summary>
+        internal static BriraTor Connected(NanoMICBoard board)
         {
             var encoder = Encoder(board);
             Assert.True(encoder.Connect__RALROTRA(false));
