@@ -31,12 +31,13 @@ namespace Tests
         }
 
         /// <summary>
-        /// Points PNP_DEVICES at a file of these PnP lines (DeviceID, PNPDeviceID, Caption).
+        /// Points PNP_DEVICES at a file of these PnP lines (DeviceID, PNPDeviceID, Caption); each
+        /// line has its own PNPDeviceID, as the monitor drops an arrival whose id it knows.
         /// </summary>
         static string ListPnP(params string[] lines)
         {
             string pnp = Path.GetTempFileName();
-            File.WriteAllLines(pnp, lines.Select(l => l + "\tUSB\\" + l.Split(' ')[0] + "\\1\t" + l));
+            File.WriteAllLines(pnp, lines.Select(l => l + "\tUSB\\" + l.Replace(' ', '\\') + "\t" + l));
             Environment.SetEnvironmentVariable("PNP_DEVICES", pnp);
             return pnp;
         }
@@ -45,6 +46,20 @@ namespace Tests
         {
             Environment.SetEnvironmentVariable("PNP_DEVICES", null);
             File.Delete(pnp);
+        }
+
+        /// <summary>
+        /// Empties the PnP file and waits until the hot-plug path has taken these boards off
+        /// Factory's list, so that the monitor no longer lists them for the next search.
+        /// </summary>
+        static void Unplug(string pnp, IEnumerable<IMIC_Communication> boards)
+        {
+            var removed = new List<IMIC_Communication>();
+            Factory.USBChangedHandler onRemoved = (s, board) => { lock (removed) removed.Add(board); };
+            Factory.DeviceRemoved += onRemoved;
+            File.WriteAllText(pnp, "");
+            Assert.True(Eventually(() => { lock (removed) return boards.All(removed.Contains); }));
+            Factory.DeviceRemoved -= onRemoved;
         }
 
         static string Port(IMIC_Communication board) => ((Connection_SerialPort_Config)board.GetConfig()).SerialPortName;
@@ -71,8 +86,45 @@ namespace Tests
                 Assert.IsType<BlueBox>(boards["COM32"]);
                 Assert.IsType<BlueBox>(boards["COM36"]);
                 Assert.Equal(5, SerialBoards(Factory.AutoConnectAll(Factory.MIC_Type.All)).Count);
-                foreach (var board in boards.Values)
-                    Factory.RemoveCommunicationItem(board);
+                Unplug(pnp, boards.Values);
+            }
+            finally
+            {
+                UnlistPnP(pnp);
+            }
+        }
+
+        [Fact]
+        public void DisposingALookAlike_LeavesTheListedBoard()
+        {
+            string pnp = ListPnP("VID_0403&PID_6001 BlueBox (COM43)");
+            try
+            {
+                IMIC_Communication listed = null;
+                Assert.True(Eventually(() => SerialBoards(Factory.AutoConnectAll(Factory.MIC_Type.All)).TryGetValue("COM43", out listed)));
+                var lookAlike = new BlueBox(new Connection_SerialPort(new Connection_SerialPort_Config("COM43")));
+                Assert.Equal(listed, lookAlike);
+                lookAlike.Dispose();
+                Assert.Same(listed, SerialBoards(Factory.AutoConnectAll(Factory.MIC_Type.All))["COM43"]);
+                Unplug(pnp, new[] { listed });
+            }
+            finally
+            {
+                UnlistPnP(pnp);
+            }
+        }
+
+        [Fact]
+        public void NanoMICSearch_SkipsAnEntryWithNoCOMPort()
+        {
+            string pnp = ListPnP("VID_03EB&PID_2404 USB Composite Device", "VID_03EB&PID_2404 nanoMIC (COM62)");
+            try
+            {
+                Func<List<IMIC_Communication>> nanoMICs = () => Factory.AutoConnectAll(Factory.MIC_Type.nanoMIC)
+                    .Where(b => b is NanoMIC && b.GetConfig() is Connection_SerialPort_Config).ToList();
+                Assert.True(Eventually(() => nanoMICs().Count > 0));
+                Assert.Equal(new[] { "COM62" }, nanoMICs().Select(Port));
+                Unplug(pnp, nanoMICs());
             }
             finally
             {

@@ -74,6 +74,8 @@ namespace ObroLin
                     var comPorts = exsistingNanoMIC.Select(z =>new Connection_CommunicationDeviceWrapper.ComPort { COMPort = z.GetConfig().getParamValueIfExist("SerialPortName").ToString() }).ToList();
                     foreach (var port in USBDevices.Filter(PID_VID.List[ObroLin.Factory.MIC_Type.nanoMIC], comPorts))
                     {
+                        if (port.COMPort == null)
+                            continue;
                         try
                         {
                             NanoMIC mic = new NanoMIC(new Connection_SerialPort(new Connection_SerialPort_Config(port.COMPort)));
@@ -412,6 +414,7 @@ namespace ObroLin
 
         /// <summary>
         /// Removing an item does not close its connection; the caller keeps that responsibility.
+        /// Only that very item is removed, never a listed board that merely equals it.
         /// </summary>
         public static void RemoveCommunicationItem(IMIC_Communication item)
         {
@@ -419,7 +422,7 @@ namespace ObroLin
             {
                 lock (list)
                 {
-                    list.Remove(item);
+                    list.RemoveAll(o => ReferenceEquals(o, item));
                 }
             }
         }

@@ -108,11 +108,9 @@ namespace ObroLin
         }
 
         /// <summary>
-        /// Drops the first seven characters of the full type name, then appends the inner
-        /// description in parentheses; a type name shorter than seven characters makes Remove
-        /// throw.
+        /// The type name without its namespace, then the inner description in parentheses.
         /// </summary>
-        public virtual string getConnectionDescription() => this.GetType().ToString().Remove(0, 7)
+        public virtual string getConnectionDescription() => this.GetType().Name
             + "(" + ConnectionObject.getConnectionDescription() + ")";
 
         /// <summary>
