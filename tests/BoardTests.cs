@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using BoardStandIn;
 using ObroLin;
 using ObroLin.Emulator;
@@ -87,6 +88,16 @@ namespace Tests
             Assert.Equal(5, board.Encoder.Parameters[0x20]);
             Assert.Equal(6, board.Encoder.Parameters[0x21]);
             Assert.True(mic.IsEncoderConnected());
+
+            mic.DiscardInBuffer();
+            mic.Write(ReadPosition, 3, 100);
+            Assert.Equal(BitConverter.ToString(reply), mic.ReadExisting());
+            if (kind != Factory.MIC_Type.nanoMIC)
+            {
+                byte[] two = new byte[2];
+                Assert.Equal(2, mic.EncoderSendWithResponse(ReadPosition, 3, two, 100, 100));
+                Assert.Equal(reply.Take(2), two);
+            }
         }
 
         /// <summary>
@@ -125,12 +136,12 @@ namespace Tests
 
         /// <summary>
         /// Job 5: the position buffers, the single sample and the reference hold what the board
-        /// holds.
+        /// holds, also when the data comes after the header.
         /// </summary>
         [Fact]
         public void PositionData_ReturnsTheBoardsSamplesAndReference()
         {
-            var board = new NanoMICBoard { ReferencePosition = 123456789 };
+            var board = new NanoMICBoard { ReferencePosition = 123456789, DataDelay = 30 };
             board.Encoder.Position = -70000;
             var mic = ConnectNanoMIC(board);
 
@@ -208,15 +219,38 @@ namespace Tests
         }
 
         /// <summary>
+        /// Job 6: other calls while the buffer is read get their own replies, and a board error
+        /// faults the task the reading returned.
+        /// </summary>
+        [Fact]
+        public void ContinuousBuffer_SharesTheBoardAndReportsItsError()
+        {
+            var board = new NanoMICBoard { ReferencePosition = 9 };
+            var mic = ConnectNanoMIC(board);
+            var stop = new ManualResetEventSlim();
+            mic.ContinuousBuffer_DataReceived += chunk => { if (stop.IsSet) board.Status = 2; };
+
+            Task reading = mic.ReadContinuousBufferAsyc(int.MaxValue, CancellationToken.None);
+            for (int i = 0; i < 20; i++)
+            {
+                Assert.Equal(9, mic.GetReferencePosition());
+            }
+            stop.Set();
+
+            var failure = Assert.Throws<AggregateException>(() => reading.Wait(2000));
+            Assert.IsType<NanoMicTimeoutException>(failure.InnerException);
+        }
+
+        /// <summary>
         /// Job 6: with no handler attached neither form starts.
         /// </summary>
         [Fact]
-        public void ContinuousBuffer_WithoutHandler_Throws()
+        public async Task ContinuousBuffer_WithoutHandler_Throws()
         {
             var mic = ConnectNanoMIC(new NanoMICBoard());
 
-            Assert.Throws<ArgumentNullException>(() => mic.ReadContinuousBufferAsyc(10, CancellationToken.None));
-            Assert.Throws<ArgumentNullException>(() => mic.ReadContinuousBufferWithRefAsyc(10, CancellationToken.None));
+            await Assert.ThrowsAsync<ArgumentNullException>(() => mic.ReadContinuousBufferAsyc(10, CancellationToken.None));
+            await Assert.ThrowsAsync<ArgumentNullException>(() => mic.ReadContinuousBufferWithRefAsyc(10, CancellationToken.None));
         }
 
         /// <summary>
@@ -226,7 +260,7 @@ namespace Tests
         [Fact]
         public void Parameters_ReadBackWhatWasWritten()
         {
-            var board = new NanoMICBoard();
+            var board = new NanoMICBoard { DataDelay = 30 };
             var mic = ConnectNanoMIC(board);
 
             mic.WriteParameters(new NanoMicParameters { new NanoMicParameter(5, 50), new NanoMicParameter(1, 10), new NanoMicParameter(2, 20) });
@@ -246,7 +280,7 @@ namespace Tests
         [Fact]
         public void NVMParameters_ReadBackWhatWasWritten()
         {
-            var board = new NanoMICBoard();
+            var board = new NanoMICBoard { DataDelay = 30 };
             var mic = ConnectNanoMIC(board);
 
             mic.WriteNVMParameters(new nonVolotileNanoMicParameters { new nonVolotileNanoMicParameter(4, 40), new nonVolotileNanoMicParameter(1, 11), new nonVolotileNanoMicParameter(2, 22) });

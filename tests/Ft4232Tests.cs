@@ -76,6 +76,7 @@ namespace Tests
                 Assert.Equal("FT7Q1A", ft.SerialNumber());
                 Assert.Equal("COM9", ft.Get_UART_COMport_Name());
                 ft.SPI_CLOSE();
+                ft.SPI_CLOSE();
 
                 Assert.Equal(5, Connection_FTDI.getLatency("COM9"));
                 Assert.Equal(16, Connection_FTDI.getLatency("COM3"));

@@ -49,17 +49,14 @@ namespace Tests
         }
 
         /// <summary>
-        /// Empties the PnP file and waits until the hot-plug path has taken these boards off
-        /// Factory's list, so that the monitor no longer lists them for the next search.
+        /// Empties the PnP file and waits until the hot-plug path, with no DeviceRemoved
+        /// subscriber, has taken these boards off Factory's list, so that the monitor no longer
+        /// lists them for the next search.
         /// </summary>
         static void Unplug(string pnp, IEnumerable<IMIC_Communication> boards)
         {
-            var removed = new List<IMIC_Communication>();
-            Factory.USBChangedHandler onRemoved = (s, board) => { lock (removed) removed.Add(board); };
-            Factory.DeviceRemoved += onRemoved;
             File.WriteAllText(pnp, "");
-            Assert.True(Eventually(() => { lock (removed) return boards.All(removed.Contains); }));
-            Factory.DeviceRemoved -= onRemoved;
+            Assert.True(Eventually(() => !Factory.AutoConnectAll(Factory.MIC_Type.All).Any(b => boards.Any(x => ReferenceEquals(x, b)))));
         }
 
         static string Port(IMIC_Communication board) => ((Connection_SerialPort_Config)board.GetConfig()).SerialPortName;

@@ -91,11 +91,11 @@ namespace ObroLin
                 case NanoMIC.NanoMic_ReturnStatus.HOST_NCP_ERROR_STATUS_CONTINUOUS_BUFFER_OVERFLOW:
                     return new NanoMicContinuousBufferOverflowException(message);
                 case NanoMIC.NanoMic_ReturnStatus.HOST_NCP_ERROR_STATUS_JUMP_TO_BOOTLOADER_ERROR:
-                    return new NanoMicJumpToBootloaderException();
+                    return new NanoMicJumpToBootloaderException(message);
                 case NanoMIC.NanoMic_ReturnStatus.HOST_NCP_ERROR_STATUS_DURING_ANOTHER_HOST_CHANNEL_REQ:
-                    return new NanoMICDuringAnotherHostChannelReq();
+                    return new NanoMICDuringAnotherHostChannelReq(message);
                 case NanoMIC.NanoMic_ReturnStatus.HOST_NCP_ERROR_STATUS_SINGLE_SAMPLE_IS_NOT_ALLOWED:
-                    return new NanoMICSingleSampleIsNotAllowed();
+                    return new NanoMICSingleSampleIsNotAllowed(message);
                 default:
                     return new NanoMicDefaultException(message);
             }
@@ -135,11 +135,11 @@ namespace ObroLin
                 case NanoMIC.NanoMic_ReturnStatus.HOST_NCP_ERROR_STATUS_CONTINUOUS_BUFFER_OVERFLOW:
                     return new NanoMicContinuousBufferOverflowException(message, innerException);
                 case NanoMIC.NanoMic_ReturnStatus.HOST_NCP_ERROR_STATUS_JUMP_TO_BOOTLOADER_ERROR:
-                    return new NanoMicJumpToBootloaderException();
+                    return new NanoMicJumpToBootloaderException(message, innerException);
                 case NanoMIC.NanoMic_ReturnStatus.HOST_NCP_ERROR_STATUS_DURING_ANOTHER_HOST_CHANNEL_REQ:
-                    return new NanoMICDuringAnotherHostChannelReq();
+                    return new NanoMICDuringAnotherHostChannelReq(message, innerException);
                 case NanoMIC.NanoMic_ReturnStatus.HOST_NCP_ERROR_STATUS_SINGLE_SAMPLE_IS_NOT_ALLOWED:
-                    return new NanoMICSingleSampleIsNotAllowed();
+                    return new NanoMICSingleSampleIsNotAllowed(message, innerException);
                 // Unknown statuses keep both the message and the cause, so a failure the factory
                 // cannot name still carries its context.
                 default:

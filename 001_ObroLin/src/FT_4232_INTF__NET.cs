@@ -148,6 +148,8 @@ namespace ObroLin
             ftStatus = _SPI_device.OpenByDescription(_SPI_dev__Description);
             if (ftStatus != FT_STATUS.FT_OK)
                 throw new Exception($"Can't open \"{_SPI_dev__Description}\" SPI FT2232H device \n");
+            // Set once the handle is open, so SPI_CLOSE releases it even when a later step fails.
+            this._is_SPIdevice_Opened = true;
 
 
             /* Configure Device for initialization */
@@ -194,9 +196,7 @@ namespace ObroLin
 
             ftStatus = _SPI_device.Read(_InputBuffer, numBytesToRead, ref numBytesRead);
             Thread.Sleep(50);
-            // If nothing was read, numBytesRead - 1 wraps around as unsigned, so the loop would
-            // run past the buffer.
-            for (uint dwCount = 0; dwCount < numBytesRead - 1; dwCount++)
+            for (uint dwCount = 0; dwCount + 1 < numBytesRead; dwCount++)
             {
                 if ((_InputBuffer[dwCount] == 0xFA) && (_InputBuffer[dwCount + 1] == 0xAA))
                 {
@@ -219,7 +219,7 @@ namespace ObroLin
             found_bad_command = false;
 
             ftStatus = _SPI_device.Read(_InputBuffer, numBytesToRead, ref numBytesRead);
-            for (uint dwCount = 0; dwCount < numBytesRead - 1; dwCount++)
+            for (uint dwCount = 0; dwCount + 1 < numBytesRead; dwCount++)
             {
                 if ((_InputBuffer[dwCount] == 0xFA) && (_InputBuffer[dwCount + 1] == 0xAB))
                 {
@@ -349,12 +349,13 @@ namespace ObroLin
         public void SPI_CLOSE()
         {
 
-            // Only closes a device opened by SPI_OPEN; the flag is not cleared after closing.
+            // Only closes a device opened by SPI_OPEN, and only once.
             if (_is_SPIdevice_Opened == false)
             {
                 return;
             }
             FTD2XX_NET.FTDI.FT_STATUS ftStatus = _SPI_device.Close();
+            _is_SPIdevice_Opened = false;
             if (ftStatus != FT_STATUS.FT_OK)
             {
                 throw new Exception($"Closing SPI device failed with code {ftStatus}.");
@@ -377,8 +378,8 @@ namespace ObroLin
         public string Get_UART_COMport_Name()
         {
             string serialnumber = null;
-            // Uses a separate handle so the UART channel is opened only for the query; on failure
-            // it throws before Close, leaving that handle open.
+            // Uses a separate handle so the UART channel is opened only for the query, and closes
+            // it before any failure is thrown.
             FTDI ftdi = new FTDI();
             FTDI.FT_STATUS ftStatus = ftdi.OpenByDescription(_UART_dev__Description);
             if (ftStatus != FT_STATUS.FT_OK)
@@ -388,6 +389,7 @@ namespace ObroLin
             ftStatus = ftdi.GetCOMPort(out serialnumber);
             if (ftStatus != FT_STATUS.FT_OK)
             {
+                ftdi.Close();
                 throw new Exception($"Obtaining UART COM port name failed with code {ftStatus}.");
             }
             ftdi.Close();

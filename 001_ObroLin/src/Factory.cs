@@ -49,15 +49,18 @@ namespace ObroLin
             
             // Monitoring is started on a worker task so that only the first call pays for it;
             // every device branch waits on this task before touching USBDevices, which is null
-            // until the task has run.
+            // until the task has run. The lock keeps two first calls from starting two monitors.
             var TaskSetup = Task.Factory.StartNew(() =>
             {
-                if (USBDevices == null)
+                lock (list)
                 {
-                    USBDevices = new ObroLin.USBDevices();
-                    USBDevices.USBDeviceAdded += USBDevices_USBDeviceAdded;
-                    USBDevices.USBDeviceRemoved += USBDevices_USBDeviceRemoved;
-                    USBDevices.startMonitoring();
+                    if (USBDevices == null)
+                    {
+                        USBDevices = new ObroLin.USBDevices();
+                        USBDevices.USBDeviceAdded += USBDevices_USBDeviceAdded;
+                        USBDevices.USBDeviceRemoved += USBDevices_USBDeviceRemoved;
+                        USBDevices.startMonitoring();
+                    }
                 }
             });
             //--------NANOMIC-------
@@ -290,9 +293,9 @@ namespace ObroLin
         //removed
         static void USBDevices_USBDeviceRemoved(object sender, Connection_CommunicationDeviceWrapper.ComPort device)
         {
-            // A device is only closed and removed when someone is subscribed to DeviceRemoved;
-            // with no subscriber its connection stays in the list after unplugging.
-            if (DeviceRemoved != null && list.Any<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName")?.ToString() == device.COMPort))
+            // A listed device is closed and removed whether or not anyone subscribes to
+            // DeviceRemoved.
+            if (list.Any<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName")?.ToString() == device.COMPort))
             {
                 // The first connection whose serial port name matches the removed port is taken; a
                 // connection without that parameter gives null and never matches.
@@ -325,8 +328,9 @@ namespace ObroLin
                         var mic = new NanoMIC(new Connection_SerialPort(new Connection_SerialPort_Config(device.COMPort)));
                         lock (list)
                         {
-                            // Unlike AutoConnect, the hot-plug path adds without checking whether
-                            // the port is already registered.
+                            // As in AutoConnect, a port already registered is not added again.
+                            if (list.Contains(mic))
+                                return;
                             list.Add(mic);
                         }
                         DeviceAdded(null, mic);
@@ -346,6 +350,8 @@ namespace ObroLin
                         var mic = new BlueBox(new Connection_SerialPort(cfg));
                         lock (list)
                         {
+                            if (list.Contains(mic))
+                                return;
                             list.Add(mic);
                         }
                         DeviceAdded(null, mic);
@@ -365,6 +371,8 @@ namespace ObroLin
                         var mic = new BlueBox(new Connection_SerialPort(cfg));
                         lock (list)
                         {
+                            if (list.Contains(mic))
+                                return;
                             list.Add(mic);
                         }
                         DeviceAdded(null, mic);
@@ -381,6 +389,8 @@ namespace ObroLin
                         var elmo = new ELMO(new Connection_SerialPort_Elmo(new Connection_SerialPort_Config(device.COMPort) { BaudRate = 115200 }));
                         lock (list)
                         {
+                            if (list.Contains(elmo))
+                                return;
                             list.Add(elmo);
                         }
                         DeviceAdded(null, elmo);
@@ -399,6 +409,8 @@ namespace ObroLin
                         var nanoBossa = new NanoMICBossa(new Connection_SerialPort(new Connection_SerialPort_Config(device.COMPort)));
                         lock (list)
                         {
+                            if (list.Contains(nanoBossa))
+                                return;
                             list.Add(nanoBossa);
                         }
                         DeviceAdded(null, nanoBossa);

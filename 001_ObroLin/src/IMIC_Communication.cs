@@ -93,6 +93,8 @@ namespace ObroLin
             return (this.getConnectionDescription() == (obj as IMIC_Communication)?.getConnectionDescription());
         }
 
+        public override int GetHashCode() => getConnectionDescription()?.GetHashCode() ?? 0;
+
         public Exception getLastError() => this.ConnectionObject.getLastError();
 
         public virtual void DiscardInBuffer()

@@ -149,7 +149,7 @@ namespace ObroLin
                 return $"Device Command: (0x{Value_MICTypeCommand.ToString("X")})" +
                     $" \t Response Length: {Value_Length} (0x{Value_Length.ToString("X")})" +
                     $" \t CommandType: {Value_CommandType} (0x{((int)Value_CommandType).ToString("X")})" +
-                    $" \t Status:{Value_Status} (0x{(int)Value_Status})";
+                    $" \t Status:{Value_Status} (0x{((int)Value_Status).ToString("X")})";
             }
         }
 
@@ -255,6 +255,7 @@ namespace ObroLin
                 ConnectionObject.Dispose();
                 Factory.RemoveCommunicationItem(this);
             }
+            GC.SuppressFinalize(this);
             GC.Collect();
         }
 
@@ -803,8 +804,10 @@ namespace ObroLin
                         }
                     }
 
-                    // There is no check for fewer than 7 header bytes here. A short header leaves
-                    // zero bytes in the unread header positions.
+                    if (ReceivedBytes < 7)
+                    {
+                        throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
+                    }
                     NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
                     if (IsLogging)
                     {
@@ -916,6 +919,10 @@ namespace ObroLin
                         }
                     }
 
+                    if (ReceivedBytes < 7)
+                    {
+                        throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
+                    }
                     NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
                     if (IsLogging)
                     {
@@ -1085,6 +1092,10 @@ namespace ObroLin
                                 throw E;
                             }
                         }
+                        if (recievedBytes < 7)
+                        {
+                            throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", recievedBytes, BitConverter.ToString(ReceivedData, 0, recievedBytes)));
+                        }
                         //parse the response and check if valid.
                         NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
                         if (IsLogging)
@@ -1211,6 +1222,10 @@ namespace ObroLin
                                 throw E;
                             }
                         }
+                        if (recievedBytes < 7)
+                        {
+                            throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", recievedBytes, BitConverter.ToString(ReceivedData, 0, recievedBytes)));
+                        }
                         //parse the response and check if valid.
                         NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
                         if (IsLogging)
@@ -1300,9 +1315,8 @@ namespace ObroLin
                     }
 
                     byte[] ReceivedData = new byte[ExpctedNumberOfBytes + 7];
-                    // A single read with a 100 ms timeout and no remainder loop. Only the bytes
-                    // that arrive in this one read are decoded correctly.
-                    int ReceivedBytes = Read(ReceivedData, 0, 100);
+                    // Reads until the whole reply came, or no byte came for 100 ms.
+                    int ReceivedBytes = Read(ReceivedData, 0, ReceivedData.Length, 100);
                     if (IsLogging)
                     {
                         Log_Command(String.Format("\t\t{0}: {1}", "Rx Buffer", BitConverter.ToString(ReceivedData, 0, ReceivedBytes)), LoggingOperationTypes.NanoMic);
@@ -1317,6 +1331,10 @@ namespace ObroLin
                         {
                             throw E;
                         }
+                    }
+                    if (ReceivedBytes < 7)
+                    {
+                        throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
                     }
                     NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
                     if (IsLogging)
@@ -1426,7 +1444,7 @@ namespace ObroLin
                     }
 
                     byte[] ReceivedData = new byte[ExpctedNumberOfBytes + 7];
-                    int ReceivedBytes = Read(ReceivedData, 0, 100);
+                    int ReceivedBytes = Read(ReceivedData, 0, ReceivedData.Length, 100);
                     if (IsLogging)
                     {
                         Log_Command(String.Format("\t\t{0}: {1}", "Rx Buffer", BitConverter.ToString(ReceivedData, 0, ReceivedBytes)), LoggingOperationTypes.NanoMic);
@@ -1441,6 +1459,10 @@ namespace ObroLin
                         {
                             throw E;
                         }
+                    }
+                    if (ReceivedBytes < 7)
+                    {
+                        throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
                     }
                     NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
                     if (IsLogging)
@@ -1535,6 +1557,10 @@ namespace ObroLin
                         }
                     }
 
+                    if (ReceivedBytes < 7)
+                    {
+                        throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
+                    }
                     NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
                     if (IsLogging)
                     {
@@ -1569,9 +1595,9 @@ namespace ObroLin
         /// Starts a background loop that polls the device's continuous buffer and raises
         /// ContinuousBuffer_DataReceived for each non-empty chunk. It stops once at least
         /// NumberOfSamples samples have been delivered or the token is cancelled. The method
-        /// returns as soon as the task is started.
+        /// returns the task as soon as it is started; a failure while polling faults that task.
         /// </summary>
-        public void ReadContinuousBufferAsyc(int NumberOfSamples, CancellationToken CancellationToken)
+        public Task ReadContinuousBufferAsyc(int NumberOfSamples, CancellationToken CancellationToken)
         {
             try
             {
@@ -1592,10 +1618,10 @@ namespace ObroLin
                     // Device buffers are reset synchronously under the lock, so the first poll
                     // returns only samples taken after this call.
                     ContinuousBuffer_ResetBuffers();
-                    // The task body does not take AccessLockOgject, so other calls on this
-                    // instance can interleave with its frames. Exceptions inside the task are
-                    // stored in ReadContinuousBufferTask and do not reach the catch block below.
-                    ReadContinuousBufferTask = Task.Factory.StartNew(() =>
+                    // Each poll holds AccessLockOgject, so other calls on this instance cannot
+                    // interleave with its frames. Exceptions inside the task fault the returned
+                    // task and do not reach the catch block below.
+                    return ReadContinuousBufferTask = Task.Factory.StartNew(() =>
                     {
                         NanoMicCommandHaeder CommandHeader = new NanoMicCommandHaeder();
                         // Mode byte 0x01 asks for encoder-only samples
@@ -1604,72 +1630,80 @@ namespace ObroLin
 
                         while (!CancellationToken.IsCancellationRequested)
                         {
-                            Write(CommandtoSend, CommandtoSend.Length, 500);
-
-
-                            // A buffer of 16 MiB plus the header is allocated on every poll, so
-                            // each chunk can be at most 16 MiB.
-                            byte[] ReceivedData = new byte[16777216 + 7];
-                            int ReceivedBytes = Read(ReceivedData, 0, 7, 100);
-                            if (IsLogging)
+                            lock (AccessLockOgject)
                             {
-                                Log_Command(String.Format("{0}: {1}", "Rx Buffer", BitConverter.ToString(ReceivedData, 0, ReceivedBytes)), LoggingOperationTypes.NanoMic);
-                            }
+                                Write(CommandtoSend, CommandtoSend.Length, 500);
 
-                            if (ReceivedBytes == 0)
-                            {
-                                // if ReceivedBytes==0 then it's possible that NanoMIC was disconnected during reading operation.
-                                Exception E = this.ConnectionObject.getLastError();
-                                if (E != null)
+
+                                // A buffer of 16 MiB plus the header is allocated on every poll, so
+                                // each chunk can be at most 16 MiB.
+                                byte[] ReceivedData = new byte[16777216 + 7];
+                                int ReceivedBytes = Read(ReceivedData, 0, 7, 100);
+                                if (IsLogging)
                                 {
-                                    throw E;
+                                    Log_Command(String.Format("{0}: {1}", "Rx Buffer", BitConverter.ToString(ReceivedData, 0, ReceivedBytes)), LoggingOperationTypes.NanoMic);
                                 }
-                            }
 
-                            NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
-                            if (IsLogging)
-                            {
-                                Log_Command(String.Format("{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
-                            }
-                            if (deviceHeader.Value_Status != NanoMic_ReturnStatus.HOST_NCP_SUCCESS)
-                            {
-                                throw ExceptionsFactory.GenerateFromStatus(deviceHeader.Value_Status);
-                            }
-
-                            //read remainder
-                            int BytesReceived = 0;
-                            if (ReceivedBytes > 7)
-                            {
-                                BytesReceived = ReceivedBytes - 7;
-                            }
-                            while (BytesReceived < deviceHeader.Value_DataLength)
-                            {
-                                int NumberOfBytesReceived = Read(ReceivedData, BytesReceived + 7, 100);
-                                if (NumberOfBytesReceived == 0 && BytesReceived < deviceHeader.Value_DataLength)
+                                if (ReceivedBytes == 0)
                                 {
-                                    throw new EncoderPartialReadException();
+                                    // if ReceivedBytes==0 then it's possible that NanoMIC was disconnected during reading operation.
+                                    Exception E = this.ConnectionObject.getLastError();
+                                    if (E != null)
+                                    {
+                                        throw E;
+                                    }
                                 }
-                                BytesReceived += NumberOfBytesReceived;
-                            }
+
+                                if (ReceivedBytes < 7)
+                                {
+                                    throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
+                                }
+                                NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
+                                if (IsLogging)
+                                {
+                                    Log_Command(String.Format("{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
+                                }
+                                if (deviceHeader.Value_Status != NanoMic_ReturnStatus.HOST_NCP_SUCCESS)
+                                {
+                                    throw ExceptionsFactory.GenerateFromStatus(deviceHeader.Value_Status);
+                                }
+
+                                //read remainder
+                                int BytesReceived = 0;
+                                if (ReceivedBytes > 7)
+                                {
+                                    BytesReceived = ReceivedBytes - 7;
+                                }
+                                while (BytesReceived < deviceHeader.Value_DataLength)
+                                {
+                                    int NumberOfBytesReceived = Read(ReceivedData, BytesReceived + 7, 100);
+                                    if (NumberOfBytesReceived == 0 && BytesReceived < deviceHeader.Value_DataLength)
+                                    {
+                                        throw new EncoderPartialReadException();
+                                    }
+                                    BytesReceived += NumberOfBytesReceived;
+                                }
 
 
-                            // Encoder-only samples are 4 bytes each. For example, 1000 bytes
-                            // counts as 250 samples toward NumberOfSamples.
-                            int dataCount = BytesReceived / 4;
-                            if (dataCount > 0)
-                            {
-                                // The handler runs on the background task and gets its own copy of
-                                // the payload, so the receive buffer is not shared with it.
-                                ContinuousBuffer_DataReceived.Invoke(new ContinuousBufferObject(NanoMic_ContinuousBufferMode.ReadContinuousBuffer, ReceivedData.Skip(7).Take(BytesReceived).ToArray()));
-                                // The last chunk can go past the target, so the handler may
-                                // receive more samples than requested.
-                                NumberOfSamples -= dataCount;
+                                // Encoder-only samples are 4 bytes each. For example, 1000 bytes
+                                // counts as 250 samples toward NumberOfSamples.
+                                int dataCount = BytesReceived / 4;
+                                if (dataCount > 0)
+                                {
+                                    // The handler runs on the background task, under the access lock, and
+                                    // gets its own copy of the payload, so the receive buffer is not
+                                    // shared with it.
+                                    ContinuousBuffer_DataReceived.Invoke(new ContinuousBufferObject(NanoMic_ContinuousBufferMode.ReadContinuousBuffer, ReceivedData.Skip(7).Take(BytesReceived).ToArray()));
+                                    // The last chunk can go past the target, so the handler may
+                                    // receive more samples than requested.
+                                    NumberOfSamples -= dataCount;
 
-                                if (NumberOfSamples <= 0)
+                                    if (NumberOfSamples <= 0)
+                                        break;
+                                }
+                                if (CancellationToken.IsCancellationRequested)
                                     break;
                             }
-                            if (CancellationToken.IsCancellationRequested)
-                                break;
                         }
                     }, TaskCreationOptions.LongRunning);
                 }
@@ -1694,7 +1728,7 @@ namespace ObroLin
         /// Same polling loop as ReadContinuousBufferAsyc, but it requests encoder and reference
         /// data together. This task is not marked LongRunning.
         /// </summary>
-        public void ReadContinuousBufferWithRefAsyc(int NumberOfSamples, CancellationToken CancellationToken)
+        public Task ReadContinuousBufferWithRefAsyc(int NumberOfSamples, CancellationToken CancellationToken)
         {
             try
             {
@@ -1711,7 +1745,7 @@ namespace ObroLin
                     }
                     ContinuousBuffer_ResetBuffers();
 
-                    ReadContinuousBufferTask = Task.Factory.StartNew(() =>
+                    return ReadContinuousBufferTask = Task.Factory.StartNew(() =>
                     {
                         NanoMicCommandHaeder CommandHeader = new NanoMicCommandHaeder();
                         // Mode byte 0x02 asks for samples with reference data
@@ -1720,68 +1754,75 @@ namespace ObroLin
 
                         while (!CancellationToken.IsCancellationRequested)
                         {
-                            Write(CommandtoSend, CommandtoSend.Length, 500);
-
-
-                            byte[] ReceivedData = new byte[16777216 + 7];
-                            int ReceivedBytes = Read(ReceivedData, 0, 7, 200);
-                            if (IsLogging)
+                            lock (AccessLockOgject)
                             {
-                                Log_Command(String.Format("{0}: {1}", "Rx Buffer", BitConverter.ToString(ReceivedData, 0, ReceivedBytes)), LoggingOperationTypes.NanoMic);
-                            }
+                                Write(CommandtoSend, CommandtoSend.Length, 500);
 
 
-                            if (ReceivedBytes == 0)
-                            {
-                                // if ReceivedBytes==0 then it's possible that NanoMIC was disconnected during reading operation.
-                                Exception E = this.ConnectionObject.getLastError();
-                                if (E != null)
+                                byte[] ReceivedData = new byte[16777216 + 7];
+                                int ReceivedBytes = Read(ReceivedData, 0, 7, 200);
+                                if (IsLogging)
                                 {
-                                    throw E;
-                                }
-                            }
-
-                            NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
-                            if (IsLogging)
-                            {
-                                Log_Command(String.Format("{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
-                            }
-                            if (deviceHeader.Value_Status != NanoMic_ReturnStatus.HOST_NCP_SUCCESS)
-                            {
-                                throw ExceptionsFactory.GenerateFromStatus(deviceHeader.Value_Status);
-                            }
-
-                            //read remainder
-                            int BytesReceived = 0;
-                            if (ReceivedBytes > 7)
-                            {
-                                BytesReceived = ReceivedBytes - 7;
-                            }
-                            while (BytesReceived < deviceHeader.Value_DataLength)
-                            {
-                                int NumberOfBytesReceived = Read(ReceivedData, BytesReceived + 7, 1000);
-
-                                if (NumberOfBytesReceived == 0 && BytesReceived < deviceHeader.Value_DataLength)
-                                {
-                                    throw new EncoderPartialReadException();
+                                    Log_Command(String.Format("{0}: {1}", "Rx Buffer", BitConverter.ToString(ReceivedData, 0, ReceivedBytes)), LoggingOperationTypes.NanoMic);
                                 }
 
-                                BytesReceived += NumberOfBytesReceived;
-                            }
+
+                                if (ReceivedBytes == 0)
+                                {
+                                    // if ReceivedBytes==0 then it's possible that NanoMIC was disconnected during reading operation.
+                                    Exception E = this.ConnectionObject.getLastError();
+                                    if (E != null)
+                                    {
+                                        throw E;
+                                    }
+                                }
+
+                                if (ReceivedBytes < 7)
+                                {
+                                    throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
+                                }
+                                NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
+                                if (IsLogging)
+                                {
+                                    Log_Command(String.Format("{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
+                                }
+                                if (deviceHeader.Value_Status != NanoMic_ReturnStatus.HOST_NCP_SUCCESS)
+                                {
+                                    throw ExceptionsFactory.GenerateFromStatus(deviceHeader.Value_Status);
+                                }
+
+                                //read remainder
+                                int BytesReceived = 0;
+                                if (ReceivedBytes > 7)
+                                {
+                                    BytesReceived = ReceivedBytes - 7;
+                                }
+                                while (BytesReceived < deviceHeader.Value_DataLength)
+                                {
+                                    int NumberOfBytesReceived = Read(ReceivedData, BytesReceived + 7, 1000);
+
+                                    if (NumberOfBytesReceived == 0 && BytesReceived < deviceHeader.Value_DataLength)
+                                    {
+                                        throw new EncoderPartialReadException();
+                                    }
+
+                                    BytesReceived += NumberOfBytesReceived;
+                                }
 
 
-                            // Each sample carries encoder and reference data, 8 bytes in all. For
-                            // example, 1000 bytes counts as 125 samples.
-                            int dataCount = BytesReceived / 8;
-                            if (dataCount > 0)
-                            {
-                                ContinuousBuffer_DataReceived.Invoke(new ContinuousBufferObject(NanoMic_ContinuousBufferMode.ReadContinuousBufferRef, ReceivedData.Skip(7).Take(BytesReceived).ToArray()));
-                                NumberOfSamples -= dataCount;
-                                if (NumberOfSamples <= 0)
+                                // Each sample carries encoder and reference data, 8 bytes in all. For
+                                // example, 1000 bytes counts as 125 samples.
+                                int dataCount = BytesReceived / 8;
+                                if (dataCount > 0)
+                                {
+                                    ContinuousBuffer_DataReceived.Invoke(new ContinuousBufferObject(NanoMic_ContinuousBufferMode.ReadContinuousBufferRef, ReceivedData.Skip(7).Take(BytesReceived).ToArray()));
+                                    NumberOfSamples -= dataCount;
+                                    if (NumberOfSamples <= 0)
+                                        break;
+                                }
+                                if (CancellationToken.IsCancellationRequested)
                                     break;
                             }
-                            if (CancellationToken.IsCancellationRequested)
-                                break;
                         }
                     });
                 }
@@ -1829,6 +1870,10 @@ namespace ObroLin
                 }
             }
 
+            if (ReceivedBytes < 7)
+            {
+                throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
+            }
             NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
             if (IsLogging)
             {
@@ -1894,6 +1939,10 @@ namespace ObroLin
                         }
                     }
 
+                    if (ReceivedBytes < 7)
+                    {
+                        throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
+                    }
                     NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
                     if (IsLogging)
                     {
@@ -1975,9 +2024,8 @@ namespace ObroLin
 
                     byte[] ReceivedData = new byte[expectedNumberBytes + 7];
 
-                    // A single read with no remainder loop. All 4 data bytes must arrive together
-                    // with the header.
-                    int ReceivedBytes = Read(ReceivedData, 0, 100);
+                    // Reads until the header and the 4 data bytes came, or no byte came for 100 ms.
+                    int ReceivedBytes = Read(ReceivedData, 0, ReceivedData.Length, 100);
                     if (IsLogging)
                     {
                         Log_Command(String.Format("{0}: {1}", "Rx Buffer", BitConverter.ToString(ReceivedData, 0, ReceivedBytes)), LoggingOperationTypes.NanoMic);
@@ -1994,6 +2042,10 @@ namespace ObroLin
                         }
                     }
 
+                    if (ReceivedBytes < 7)
+                    {
+                        throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
+                    }
                     NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
                     if (IsLogging)
                     {
@@ -2009,13 +2061,14 @@ namespace ObroLin
                     // Exactly 4 bytes are copied from the position after the header, whatever data
                     // length the header announced.
                     Buffer.BlockCopy(ReceivedData, 7, EncoderData, 0, expectedNumberBytes);
+                    // Most significant byte first, as the other fields in this class.
+                    if (BitConverter.IsLittleEndian)
+                        Array.Reverse(EncoderData);
 
                     if (IsLogging)
                     {
                         Log_Command(String.Format("{0}: {1} ({2})", "ReferencePosition", BitConverter.ToInt32(EncoderData, 0), BitConverter.ToInt32(EncoderData, 0).ToString("X")), LoggingOperationTypes.NanoMic);
                     }
-                    // These bytes are decoded in host byte order, without the big-endian reversal
-                    // used for the other fields in this class.
                     int referncePosition = BitConverter.ToInt32(EncoderData, 0);
                     return referncePosition;
                 }

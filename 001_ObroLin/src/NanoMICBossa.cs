@@ -18,7 +18,7 @@ namespace ObroLin
         }
         /// <summary>
         /// The finalizer runs Dispose, so the connection is closed and the item removed from the
-        /// factory even if the caller never disposes.
+        /// factory even if the caller never disposes; after a Dispose call it does not run.
         /// </summary>
         ~NanoMICBossa()
         {
@@ -28,6 +28,7 @@ namespace ObroLin
         {
             this.ConnectionObject.Dispose();
             Factory.RemoveCommunicationItem(this);
+            GC.SuppressFinalize(this);
         }
 
         public override void DisconnectBridge()

@@ -39,10 +39,11 @@ namespace ObroLin
         private List<ComPort> GetSerialPorts()
         {
             using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity"))
+            using (var found = searcher.Get())
             {
                 // Lists every PnP entity, not only serial ports; entries without ids or a COM name
-                // are filtered out later.
-                return searcher.Get().Cast<ManagementBaseObject>().ToList().Select((p) => ComPort_From_ManagementObject(p)).ToList();
+                // are filtered out later. Each entity is released once it has been read.
+                return found.Cast<ManagementBaseObject>().ToList().Select((p) => { using (p) return ComPort_From_ManagementObject(p); }).ToList();
             }
         }
 

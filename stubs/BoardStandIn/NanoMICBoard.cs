@@ -3,6 +3,7 @@
 // encoder frames) and set the state through the public members.
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using ObroLin.Emulator;
 
 namespace BoardStandIn
@@ -38,6 +39,11 @@ namespace BoardStandIn
         /// board frame).
         /// </summary>
         public bool EncoderAttached = true;
+        /// <summary>
+        /// When not 0, the data of a board frame's reply follows its 7-byte header this many ms
+        /// later, as a second chunk.
+        /// </summary>
+        public int DataDelay;
 
         private readonly List<byte> Received = new List<byte>();
 
@@ -71,7 +77,16 @@ namespace BoardStandIn
                     {
                         byte[] Frame = Received.Take(5 + Integer(Received, 1)).ToArray();
                         Received.RemoveRange(0, Frame.Length);
-                        Send(Answer(Frame[5], Frame.Skip(6).ToArray()));
+                        byte[] Answered = Answer(Frame[5], Frame.Skip(6).ToArray());
+                        if (DataDelay > 0 && Answered.Length > 7)
+                        {
+                            Send(Answered.Take(7).ToArray());
+                            Task.Delay(DataDelay).ContinueWith(z => Send(Answered.Skip(7).ToArray()));
+                        }
+                        else
+                        {
+                            Send(Answered);
+                        }
                     }
                     else
                     {
@@ -141,8 +156,7 @@ namespace BoardStandIn
                     }
                     return Reply(Command, HOST_NCP_ERROR_STATUS_ILLEGAL_PARAMETER_VALUE);
                 case 0x08:
-                    // The reference position alone goes least significant byte first.
-                    return Reply(Command, 0, NCPEncoder.BigEndian(ReferencePosition).Reverse());
+                    return Reply(Command, 0, NCPEncoder.BigEndian(ReferencePosition));
             }
             return Reply(Command, HOST_NCP_ERROR_STATUS_UNKNOWN_REQUEST);
         }

@@ -13,7 +13,7 @@ using System.Threading;
 
 namespace System.Management
 {
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         readonly Dictionary<string, object> properties;
 
@@ -25,6 +25,10 @@ namespace System.Management
         public object this[string propertyName] => properties[propertyName];
 
         public object GetPropertyValue(string propertyName) => properties[propertyName];
+
+        public void Dispose()
+        {
+        }
 
         internal static List<string> ReadLines(string className)
         {

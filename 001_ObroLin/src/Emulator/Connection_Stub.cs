@@ -97,10 +97,11 @@ namespace ObroLin.Emulator
                 {
                     if (byteRead > 0)
                     {
-                        // There is no bound check against data, so a long reply can overflow the
-                        // caller's array.
-                        Buffer.BlockCopy(ReadArray, 0, data, offset + tempoffset, byteRead);
-                        tempoffset += byteRead;
+                        // A copy that would pass the end of data is cut there, and the bytes
+                        // beyond it are dropped.
+                        var copied = Math.Min(byteRead, data.Length - (offset + tempoffset));
+                        Buffer.BlockCopy(ReadArray, 0, data, offset + tempoffset, copied);
+                        tempoffset += copied;
                     }
                     Thread.Sleep(0);
                     byteRead = Stub.Read(ReadArray, 0, 1);
@@ -228,10 +229,10 @@ namespace ObroLin.Emulator
 
         public string ReadExisting()
         {
-            // Hex text of the whole buffer, including unused trailing zero bytes, is returned.
+            // Hex text of the bytes that were waiting.
             var arr = new byte[Config.ReadBufferSize];
-            Stub.ReadExisting(arr, 0);
-            return BitConverter.ToString(arr);
+            var count = Stub.ReadExisting(arr, 0);
+            return BitConverter.ToString(arr, 0, count);
         }
 
         public void SetConfig(Connection_Config config)
