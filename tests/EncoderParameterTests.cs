@@ -36,6 +36,12 @@ namespace Tests
 
             Assert.False(encoder.ReadParameter(Parameter.DERIVATIVE_ANGLE, out answer));
             Assert.Null(answer);
+
+            var board37 = new NanoMICBoard();
+            board37.Encoder.FirmwareVersion = 370;
+            var encoder37 = EncoderTests.Connected(board37);
+            Assert.True(encoder37.SetParametersToFlashAndRAM(Parameter.AmplitudeTreshold, 7));
+            Assert.Equal(7, encoder37.CosineTagOffset);
         }
 
         /// <summary>
@@ -68,6 +74,8 @@ namespace Tests
             encoder.QR__Burn_Parameter("No_Such_Parameter", 9u, out error);
             Assert.Null(error);
             Assert.Equal(before, board.Encoder.Parameters);
+
+            Assert.Equal(0xFE020401u, new AUTO_CALIBRATION_FLAGS(0xFE020401).Calculate__AUTO_CALIBRATION_FLAGS__Value());
         }
 
         /// <summary>

@@ -1045,6 +1045,10 @@ namespace QuateTec
                     }
                 }
             }
+            catch (ObroLin.USBDisconnectedException ex)
+            {
+                throw ex;
+            }
             catch (System.Exception ex_a)
             {
                 return false;

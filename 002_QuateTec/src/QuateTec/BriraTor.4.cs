@@ -404,7 +404,7 @@ namespace QuateTec
                 * Second byte is int16_t as big endian
             **/
 
-            MessageBox.Show("GetCosineDiffOffset() call", "DEBUG");
+            System.Diagnostics.Debug.WriteLine("GetCosineDiffOffset() call", "DEBUG");
             bool response;
             Clear_TransmitBuffer();
             Clear_ReceiveBuffer();

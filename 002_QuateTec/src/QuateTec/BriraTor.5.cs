@@ -71,9 +71,8 @@ namespace QuateTec
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+                return null;
             }
-            // A failed send leaves the buffer all zeros at the full length, so callers cannot tell
-            // it apart by length alone.
             return buffer;
         }
 

@@ -780,7 +780,7 @@ namespace QuateTec
             //Если не совпало - проверяем не ошибочный ли ответ прислали спецом
             //Чек-ошибка
             //ВСегда соотношение: "B0-EE-XX-YY-ZZ-CS" или "B0-EE-XX-YY-CS"
-            if (ActualReceived >= 6 && Candidate__Response.Contains("B0-EE"))
+            if (ActualReceived >= 5 && Candidate__Response.Contains("B0-EE"))
             {
                 byte cs =
                         ReceiveBuffer[ActualReceived - 1];
@@ -792,8 +792,8 @@ namespace QuateTec
                     ReceiveBuffer[ActualReceived - 4];
                 byte ln =
                     ReceiveBuffer[ActualReceived - 5];
-                byte b0 =
-                    ReceiveBuffer[ActualReceived - 6];
+                byte b0 = ActualReceived >= 6 ?
+                    ReceiveBuffer[ActualReceived - 6] : (byte)0;
                 // The checksum of an error reply is the XOR of the five bytes before it, not
                 // Buffer_Checksum. A tail that starts with 0xB0 0xEE but has a wrong XOR is
                 // reported as invalid.
@@ -807,6 +807,14 @@ namespace QuateTec
                     Response = Candidate__Response;
                     return;
                 }//if valid EE exist
+                // The five-byte form "B0-EE-YY-ZZ-CS" carries the two low flag bytes only.
+                if (ln == 0xB0 && HL == 0xEE && ((byte)(ln ^ HL ^ HH ^ LL)) == cs)
+                {
+                    ErrorFlags = (UInt32)((UInt32)LL | ((UInt32)HH << 8));
+                    ResponseErrorState = true;
+                    Response = Candidate__Response;
+                    return;
+                }
 
             }//if EE-response
             // This is reached by any reply that is neither standard nor a well-formed error reply.

@@ -838,9 +838,12 @@ namespace QuateTec
 			}
 			catch (Exception)
 			{
+				return false;
 			}
-			// The checksum is checked even after a send exception, against whatever ReceiveBuffer
-			// holds.
+			if (num != 7)
+			{
+				return false;
+			}
 			byte[] receiveBuffer = ReceiveBuffer;
 			if (receiveBuffer[6] != (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
 			{

@@ -608,8 +608,8 @@ namespace QuateTec
             TransmitBuffer[2] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1]);
 
             // On firmware exactly 3.7 the command is sent twice, and the second send also runs if
-            // the first throws; only the second reply is checked, and ParseResponse is not called
-            // on this path.
+            // the first throws; a failure of the first is ignored, only the second reply is
+            // checked, and ParseResponse is not called on this path.
             if (FirmwareVersion == (double)3.7)
 			{
 				try
@@ -618,6 +618,10 @@ namespace QuateTec
 					try
 					{
 						bytesReceived = SendWithResponse(3, 3, 100, 10000);
+					}
+					catch (Exception)
+					{
+						// A failed first request is left to the second one.
 					}
 					finally
 					{

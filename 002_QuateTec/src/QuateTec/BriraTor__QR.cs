@@ -567,8 +567,9 @@ namespace QuateTec
             TransmitBuffer[6] = 4;
             TransmitBuffer[Tx_length - 1] = Buffer_Checksum(TransmitBuffer, Tx_length - 1);
             // The 68-byte reply is 3 header bytes, 64 payload bytes and a checksum, so the payload
-            // is at ReceiveBuffer[3..66].
-            _ = SendWithResponse((int)Tx_length, (int)Rx_length, 500, 2000);
+            // is at ReceiveBuffer[3..66]. Without it nothing is written back.
+            if (SendWithResponse((int)Tx_length, (int)Rx_length, 500, 2000) != Rx_length)
+                throw new Exception("Temporary_Disable_Noise_Test: the subcommand 4 parameters were not read.");
 
             #endregion //Set_configuration change flag
 
@@ -622,7 +623,8 @@ namespace QuateTec
             TransmitBuffer[5] = 4;
             TransmitBuffer[6] = 4;
             TransmitBuffer[7] = Buffer_Checksum(TransmitBuffer, 7);
-            _ = SendWithResponse(8, 68, 500, 2000);
+            if (SendWithResponse(8, 68, 500, 2000) != 68)
+                throw new Exception("Set_Temporary_Jitter_Limits: the subcommand 4 parameters were not read.");
 
             #endregion //Set_configuration change flag
 
@@ -732,7 +734,7 @@ namespace QuateTec
 
             //----------------------------------------------------------------
             //Create and Export Data Package Byte[]
-            SubCommand_04_Parameters__2__Byte_array(Parameters);
+            dataBuffer = SubCommand_04_Parameters__2__Byte_array(Parameters);
             //----------------------------------------------------------------
 
             Clear_TransmitBuffer();
@@ -830,7 +832,8 @@ namespace QuateTec
             TransmitBuffer[5] = 4;
             TransmitBuffer[6] = 4;
             TransmitBuffer[7] = Buffer_Checksum(TransmitBuffer, 7);
-            _ = SendWithResponse(8, 68, 500, 2000);
+            if (SendWithResponse(8, 68, 500, 2000) != 68)
+                throw new Exception("Get_Subcommand_04_Parameters: the subcommand 4 parameters were not read.");
 
             byte[] srcBuf = new byte[64];
             Array.Copy(ReceiveBuffer, 3, srcBuf, 0, 64);

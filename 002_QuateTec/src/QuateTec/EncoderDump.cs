@@ -61,6 +61,7 @@ namespace QuateTec {
 
             Process Prc = new Process { StartInfo = ProcessInfo };
             Prc.Start();
+            Prc.Dispose();
         }
 
         /// <summary>

@@ -368,6 +368,7 @@ namespace QuateTec
             Ps.StartInfo = Info;
 
             Ps.Start();
+            Ps.Dispose();
         }
         public static void Display_Folder(string Folder_FullName)
         {
@@ -380,6 +381,7 @@ namespace QuateTec
             Ps.StartInfo = Info;
 
             Ps.Start();
+            Ps.Dispose();
         }
         public static void Open_Folder_with_saved_data__And__Highlight_file(string FileName_without_Path)
         {
@@ -401,6 +403,7 @@ namespace QuateTec
             Ps.StartInfo = Info;
 
             Ps.Start();
+            Ps.Dispose();
         }
         #endregion Open_Saved_data
 
@@ -514,9 +517,9 @@ namespace QuateTec
             {
                 char Sign = str.ElementAt(i);
                             short Sign_int = checked((short)Sign);      // checked generates exception in NASTY program bugs   
-                // Shifting first widens the char to int. A char above 0xFF spills into the next
-                // byte's bits.
-                uint  temp = checked((uint)(Sign << (Pos * 8)));;           // checked generates exception in NASTY program bugs. IMPORTANT: It IS NOT POSSIBLE to shift short!
+                // Shifting first widens the char to long. A char above 0xFF spills into the next
+                // byte's bits, and a fifth character overflows the uint and throws.
+                uint  temp = checked((uint)((long)Sign << (Pos * 8)));;           // checked generates exception in NASTY program bugs. IMPORTANT: It IS NOT POSSIBLE to shift short!
                 
                 RetVal = RetVal | temp;
 

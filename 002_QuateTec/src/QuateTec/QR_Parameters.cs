@@ -81,7 +81,7 @@ namespace QuateTec
 
             RetVal = checked(RetVal + (uint)(Amplitude_Samples << 11));
             RetVal = checked(RetVal + (uint)(Offset_Samples << 18));
-            RetVal = checked(RetVal + (uint)(LANLEBEX_MAA_Samples << 25));
+            RetVal = checked(RetVal + ((uint)LANLEBEX_MAA_Samples << 25));
 
             AUTO_CALIBRATION_FLAGS__Value = RetVal;
             return RetVal;
