@@ -144,6 +144,19 @@ namespace ObroLin
                 return deviceHeader;
             }
 
+            /// <summary>
+            /// As parseHeader, but a reply shorter than the 7-byte header raises
+            /// EncoderPartialReadException instead of being read as zeros.
+            /// </summary>
+            internal NanoMicCommandHaeder parseHeader(byte[] Header, int ReceivedBytes)
+            {
+                if (ReceivedBytes < 7)
+                {
+                    throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(Header, 0, ReceivedBytes)));
+                }
+                return parseHeader(Header);
+            }
+
             public override string ToString()
             {
                 return $"Device Command: (0x{Value_MICTypeCommand.ToString("X")})" +
@@ -804,11 +817,7 @@ namespace ObroLin
                         }
                     }
 
-                    if (ReceivedBytes < 7)
-                    {
-                        throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
-                    }
-                    NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
+                    NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData, ReceivedBytes);
                     if (IsLogging)
                     {
                         Log_Command(String.Format("{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
@@ -919,11 +928,7 @@ namespace ObroLin
                         }
                     }
 
-                    if (ReceivedBytes < 7)
-                    {
-                        throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
-                    }
-                    NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
+                    NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData, ReceivedBytes);
                     if (IsLogging)
                     {
                         Log_Command(String.Format("{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
@@ -1092,12 +1097,8 @@ namespace ObroLin
                                 throw E;
                             }
                         }
-                        if (recievedBytes < 7)
-                        {
-                            throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", recievedBytes, BitConverter.ToString(ReceivedData, 0, recievedBytes)));
-                        }
                         //parse the response and check if valid.
-                        NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
+                        NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData, recievedBytes);
                         if (IsLogging)
                         {
                             Log_Command(String.Format("\t\t{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
@@ -1222,12 +1223,8 @@ namespace ObroLin
                                 throw E;
                             }
                         }
-                        if (recievedBytes < 7)
-                        {
-                            throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", recievedBytes, BitConverter.ToString(ReceivedData, 0, recievedBytes)));
-                        }
                         //parse the response and check if valid.
-                        NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
+                        NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData, recievedBytes);
                         if (IsLogging)
                         {
                             Log_Command(String.Format("\t\t{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
@@ -1332,11 +1329,7 @@ namespace ObroLin
                             throw E;
                         }
                     }
-                    if (ReceivedBytes < 7)
-                    {
-                        throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
-                    }
-                    NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
+                    NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData, ReceivedBytes);
                     if (IsLogging)
                     {
                         Log_Command(String.Format("\t\t{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
@@ -1460,11 +1453,7 @@ namespace ObroLin
                             throw E;
                         }
                     }
-                    if (ReceivedBytes < 7)
-                    {
-                        throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
-                    }
-                    NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
+                    NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData, ReceivedBytes);
                     if (IsLogging)
                     {
                         Log_Command(String.Format("\t\t{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
@@ -1557,11 +1546,7 @@ namespace ObroLin
                         }
                     }
 
-                    if (ReceivedBytes < 7)
-                    {
-                        throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
-                    }
-                    NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
+                    NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData, ReceivedBytes);
                     if (IsLogging)
                     {
                         Log_Command(String.Format("{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
@@ -1654,11 +1639,7 @@ namespace ObroLin
                                     }
                                 }
 
-                                if (ReceivedBytes < 7)
-                                {
-                                    throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
-                                }
-                                NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
+                                NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData, ReceivedBytes);
                                 if (IsLogging)
                                 {
                                     Log_Command(String.Format("{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
@@ -1777,11 +1758,7 @@ namespace ObroLin
                                     }
                                 }
 
-                                if (ReceivedBytes < 7)
-                                {
-                                    throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
-                                }
-                                NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
+                                NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData, ReceivedBytes);
                                 if (IsLogging)
                                 {
                                     Log_Command(String.Format("{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
@@ -1870,11 +1847,7 @@ namespace ObroLin
                 }
             }
 
-            if (ReceivedBytes < 7)
-            {
-                throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
-            }
-            NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
+            NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData, ReceivedBytes);
             if (IsLogging)
             {
                 Log_Command(String.Format("{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
@@ -1939,11 +1912,7 @@ namespace ObroLin
                         }
                     }
 
-                    if (ReceivedBytes < 7)
-                    {
-                        throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
-                    }
-                    NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
+                    NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData, ReceivedBytes);
                     if (IsLogging)
                     {
                         Log_Command(String.Format("{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
@@ -2042,11 +2011,7 @@ namespace ObroLin
                         }
                     }
 
-                    if (ReceivedBytes < 7)
-                    {
-                        throw new EncoderPartialReadException(string.Format("EncoderPartialReadException(Bytes Received: {0}, {1})", ReceivedBytes, BitConverter.ToString(ReceivedData, 0, ReceivedBytes)));
-                    }
-                    NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData);
+                    NanoMicCommandHaeder deviceHeader = CommandHeader.parseHeader(ReceivedData, ReceivedBytes);
                     if (IsLogging)
                     {
                         Log_Command(String.Format("{0} [{1}]", "Parsed Header", deviceHeader.ToString()), LoggingOperationTypes.NanoMic);
