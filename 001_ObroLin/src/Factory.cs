@@ -73,7 +73,11 @@ namespace ObroLin
                 {
                     // Ports already held by a registered connection are collected so that Filter
                     // can leave them out and no second connection is opened on the same port.
-                    IEnumerable<IMIC_Communication> exsistingNanoMIC = list.Where<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList<IMIC_Communication>();
+                    IEnumerable<IMIC_Communication> exsistingNanoMIC;
+                    lock (list)
+                    {
+                        exsistingNanoMIC = list.Where<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList<IMIC_Communication>();
+                    }
                     var comPorts = exsistingNanoMIC.Select(z =>new Connection_CommunicationDeviceWrapper.ComPort { COMPort = z.GetConfig().getParamValueIfExist("SerialPortName").ToString() }).ToList();
                     foreach (var port in USBDevices.Filter(PID_VID.List[ObroLin.Factory.MIC_Type.nanoMIC], comPorts))
                     {
@@ -86,9 +90,9 @@ namespace ObroLin
                             // a device that is already known is not added or announced twice.
                             if (!list.Contains(mic))
                             {
-                                // The list is locked for writes, but the Contains checks and LINQ
-                                // reads around it run without the lock and can race with the USB
-                                // event handlers.
+                                // The list is locked for writes and for the LINQ read above, but
+                                // the Contains check runs without the lock and can race with the
+                                // USB event handlers.
                                 lock (list)
                                 {
                                     list.Add(mic);
@@ -123,7 +127,11 @@ namespace ObroLin
 
                 try
                 {
-                    IEnumerable<IMIC_Communication> exsistingBlueBoxMIC = list.Where<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList<IMIC_Communication>();
+                    IEnumerable<IMIC_Communication> exsistingBlueBoxMIC;
+                    lock (list)
+                    {
+                        exsistingBlueBoxMIC = list.Where<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList<IMIC_Communication>();
+                    }
                     var comPortsBlueBox = exsistingBlueBoxMIC.Select(z => new Connection_CommunicationDeviceWrapper.ComPort { COMPort = z.GetConfig().getParamValueIfExist("SerialPortName").ToString() }).ToList();
                     // Serial ports whose VID/PID matches no known family and is not on the ignored
                     // list are also tried as BlueBox devices, so an unrecognised adapter defaults
@@ -145,7 +153,12 @@ namespace ObroLin
                             {
                                 // A port already held through an FT4232 connection, matched by its
                                 // UART port name, is not opened again as a plain serial BlueBox.
-                                if (!list.Any(o => typeof(Connection_FT4232_Config) == o.GetConfig().GetType() && ((Connection_FT4232_Config)((object)o.GetConfig())).UartPortName == device.COMPort))
+                                bool heldByFT4232;
+                                lock (list)
+                                {
+                                    heldByFT4232 = list.Any(o => typeof(Connection_FT4232_Config) == o.GetConfig().GetType() && ((Connection_FT4232_Config)((object)o.GetConfig())).UartPortName == device.COMPort);
+                                }
+                                if (!heldByFT4232)
                                 {
                                     var config = new Connection_SerialPort_Config(device.COMPort);
                                     config.BaudRate = 115200;
@@ -189,7 +202,11 @@ namespace ObroLin
                 TaskSetup.Wait();
                 try
                 {
-                    IEnumerable<IMIC_Communication> exsistingELMO = list.Where<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList<IMIC_Communication>();
+                    IEnumerable<IMIC_Communication> exsistingELMO;
+                    lock (list)
+                    {
+                        exsistingELMO = list.Where<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList<IMIC_Communication>();
+                    }
                     var comPorts = exsistingELMO.Select(z => new Connection_CommunicationDeviceWrapper.ComPort { COMPort = z.GetConfig().getParamValueIfExist("SerialPortName").ToString() }).ToList();
                     foreach (var port in USBDevices.Filter(PID_VID.List[ObroLin.Factory.MIC_Type.ELMO], comPorts))
                     {
@@ -234,7 +251,11 @@ namespace ObroLin
                 TaskSetup.Wait();
                 try
                 {
-                    IEnumerable<IMIC_Communication> exsistingnanoMIC_Bossa = list.Where<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList<IMIC_Communication>();
+                    IEnumerable<IMIC_Communication> exsistingnanoMIC_Bossa;
+                    lock (list)
+                    {
+                        exsistingnanoMIC_Bossa = list.Where<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList<IMIC_Communication>();
+                    }
                     var comPorts = exsistingnanoMIC_Bossa.Select(z => new Connection_CommunicationDeviceWrapper.ComPort { COMPort = z.GetConfig().getParamValueIfExist("SerialPortName").ToString() }).ToList();
                     foreach (var port in USBDevices.Filter(PID_VID.List[ObroLin.Factory.MIC_Type.nanoMICBossa], comPorts))
                     {
@@ -295,11 +316,15 @@ namespace ObroLin
         {
             // A listed device is closed and removed whether or not anyone subscribes to
             // DeviceRemoved.
-            if (list.Any<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName")?.ToString() == device.COMPort))
+            // The first connection whose serial port name matches the removed port is taken; a
+            // connection without that parameter gives null and never matches.
+            IMIC_Communication mic;
+            lock (list)
             {
-                // The first connection whose serial port name matches the removed port is taken; a
-                // connection without that parameter gives null and never matches.
-                IMIC_Communication mic = list.First<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName")?.ToString() == device.COMPort);
+                mic = list.FirstOrDefault<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName")?.ToString() == device.COMPort);
+            }
+            if (mic != null)
+            {
                 // The connection is flagged as USB-disconnected before it is closed, and the event
                 // is raised only after it has left the list.
                 mic.setUSBDisconnected(true);

@@ -16,6 +16,8 @@ namespace ObroLin
     public class USBDevices
     {
         List<ComPort> devices;
+        // Guards devices against the WMI event threads that add and remove entries.
+        readonly object devicesLock = new object();
         const string vidPattern = @"VID_([0-9A-F]{4})";
         const string pidPattern = @"PID_([0-9A-F]{4})";
 
@@ -84,7 +86,11 @@ namespace ObroLin
         internal List<ComPort> Filter(List<PID_VID> List_PID_VID, List<ComPort> Except = null)
         {
             // Entries are only kept when both ids were parsed.
-            var result = devices.FindAll(c => c.pid != null && c.vid != null && List_PID_VID.Any(y => y.VID_str == c.vid && y.PID_str == c.pid));
+            List<ComPort> result;
+            lock (devicesLock)
+            {
+                result = devices.FindAll(c => c.pid != null && c.vid != null && List_PID_VID.Any(y => y.VID_str == c.vid && y.PID_str == c.pid));
+            }
             if (Except != null && Except.Count > 0)
             {
                 // Exclusion compares COM port names, not device ids.
@@ -96,7 +102,11 @@ namespace ObroLin
         }
         public List<ComPort> Filter(string VID, string PID, List<ComPort> Except = null)
         {
-            var result = devices.FindAll(c => c.pid != null && c.vid != null && c.vid.Equals(VID) && c.pid.Equals(PID));
+            List<ComPort> result;
+            lock (devicesLock)
+            {
+                result = devices.FindAll(c => c.pid != null && c.vid != null && c.vid.Equals(VID) && c.pid.Equals(PID));
+            }
             if (Except != null)
             {
                 return result.Where(o => !Except.Any(z => z.COMPort == o.COMPort)).ToList();
@@ -113,7 +123,11 @@ namespace ObroLin
         public List<ComPort> FilterComportsOnly(List<ComPort> Except = null)
         {
             // COM1 is always left out, and entries without a COM name are dropped.
-            var result = devices.FindAll(c => !string.IsNullOrEmpty(c.COMPort) && c.COMPort != "COM1");
+            List<ComPort> result;
+            lock (devicesLock)
+            {
+                result = devices.FindAll(c => !string.IsNullOrEmpty(c.COMPort) && c.COMPort != "COM1");
+            }
             if (Except != null)
             {
                 return result.Where(o => !Except.Any(z => z.COMPort == o.COMPort)).ToList();
@@ -152,13 +166,16 @@ namespace ObroLin
             var mbo = (ManagementBaseObject)e.NewEvent["TargetInstance"];
             // Duplicate arrivals with a known PNP id are ignored, so USBDeviceAdded fires once per
             // id.
-            if (!devices.Any(z => z.PNP_ID == mbo.GetPropertyValue("PNPDeviceID").ToString()))
+            lock (devicesLock)
             {
-                var dev = ComPort_From_ManagementObject(mbo);
-                devices.Add(dev);
-                if (USBDeviceAdded != null)
+                if (!devices.Any(z => z.PNP_ID == mbo.GetPropertyValue("PNPDeviceID").ToString()))
                 {
-                    USBDeviceAdded(this, dev);
+                    var dev = ComPort_From_ManagementObject(mbo);
+                    devices.Add(dev);
+                    if (USBDeviceAdded != null)
+                    {
+                        USBDeviceAdded(this, dev);
+                    }
                 }
             }
         }
@@ -168,13 +185,16 @@ namespace ObroLin
             var mbo = (ManagementBaseObject)e.NewEvent["TargetInstance"];
 
             // Removals of ids not in the list raise no event.
-            if (devices.Any(z => z.PNP_ID == mbo.GetPropertyValue("PNPDeviceID").ToString()))
+            lock (devicesLock)
             {
-                var dev = devices.First(z => z.PNP_ID == mbo.GetPropertyValue("PNPDeviceID").ToString());
-                devices.Remove(dev);
-                if (USBDeviceRemoved != null)
+                if (devices.Any(z => z.PNP_ID == mbo.GetPropertyValue("PNPDeviceID").ToString()))
                 {
-                    USBDeviceRemoved(this, dev);
+                    var dev = devices.First(z => z.PNP_ID == mbo.GetPropertyValue("PNPDeviceID").ToString());
+                    devices.Remove(dev);
+                    if (USBDeviceRemoved != null)
+                    {
+                        USBDeviceRemoved(this, dev);
+                    }
                 }
             }
         }
