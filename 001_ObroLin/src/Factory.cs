@@ -76,7 +76,7 @@ namespace ObroLin
                     IEnumerable<IMIC_Communication> exsistingNanoMIC;
                     lock (list)
                     {
-                        exsistingNanoMIC = list.Where<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList<IMIC_Communication>();
+                        exsistingNanoMIC = list.Where(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList();
                     }
                     var comPorts = exsistingNanoMIC.Select(z =>new Connection_CommunicationDeviceWrapper.ComPort { COMPort = z.GetConfig().getParamValueIfExist("SerialPortName").ToString() }).ToList();
                     foreach (var port in USBDevices.Filter(PID_VID.List[ObroLin.Factory.MIC_Type.nanoMIC], comPorts))
@@ -130,7 +130,7 @@ namespace ObroLin
                     IEnumerable<IMIC_Communication> exsistingBlueBoxMIC;
                     lock (list)
                     {
-                        exsistingBlueBoxMIC = list.Where<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList<IMIC_Communication>();
+                        exsistingBlueBoxMIC = list.Where(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList();
                     }
                     var comPortsBlueBox = exsistingBlueBoxMIC.Select(z => new Connection_CommunicationDeviceWrapper.ComPort { COMPort = z.GetConfig().getParamValueIfExist("SerialPortName").ToString() }).ToList();
                     // Serial ports whose VID/PID matches no known family and is not on the ignored
@@ -156,7 +156,7 @@ namespace ObroLin
                                 bool heldByFT4232;
                                 lock (list)
                                 {
-                                    heldByFT4232 = list.Any(o => typeof(Connection_FT4232_Config) == o.GetConfig().GetType() && ((Connection_FT4232_Config)((object)o.GetConfig())).UartPortName == device.COMPort);
+                                    heldByFT4232 = list.Any(o => typeof(Connection_FT4232_Config) == o.GetConfig().GetType() && ((Connection_FT4232_Config)o.GetConfig()).UartPortName == device.COMPort);
                                 }
                                 if (!heldByFT4232)
                                 {
@@ -205,7 +205,7 @@ namespace ObroLin
                     IEnumerable<IMIC_Communication> exsistingELMO;
                     lock (list)
                     {
-                        exsistingELMO = list.Where<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList<IMIC_Communication>();
+                        exsistingELMO = list.Where(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList();
                     }
                     var comPorts = exsistingELMO.Select(z => new Connection_CommunicationDeviceWrapper.ComPort { COMPort = z.GetConfig().getParamValueIfExist("SerialPortName").ToString() }).ToList();
                     foreach (var port in USBDevices.Filter(PID_VID.List[ObroLin.Factory.MIC_Type.ELMO], comPorts))
@@ -254,7 +254,7 @@ namespace ObroLin
                     IEnumerable<IMIC_Communication> exsistingnanoMIC_Bossa;
                     lock (list)
                     {
-                        exsistingnanoMIC_Bossa = list.Where<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList<IMIC_Communication>();
+                        exsistingnanoMIC_Bossa = list.Where(z => z.GetConfig().getParamValueIfExist("SerialPortName") != null && z.GetConfig().getParamValueIfExist("SerialPortName").ToString() != false.ToString()).ToList();
                     }
                     var comPorts = exsistingnanoMIC_Bossa.Select(z => new Connection_CommunicationDeviceWrapper.ComPort { COMPort = z.GetConfig().getParamValueIfExist("SerialPortName").ToString() }).ToList();
                     foreach (var port in USBDevices.Filter(PID_VID.List[ObroLin.Factory.MIC_Type.nanoMICBossa], comPorts))
@@ -321,7 +321,7 @@ namespace ObroLin
             IMIC_Communication mic;
             lock (list)
             {
-                mic = list.FirstOrDefault<IMIC_Communication>(z => z.GetConfig().getParamValueIfExist("SerialPortName")?.ToString() == device.COMPort);
+                mic = list.FirstOrDefault(z => z.GetConfig().getParamValueIfExist("SerialPortName")?.ToString() == device.COMPort);
             }
             if (mic != null)
             {

@@ -86,7 +86,7 @@ namespace ObroLin
                 return false;
             // Exact runtime type match is required, so a subclass instance never equals its base
             // even with the same description.
-            if ((object)this.GetType() != obj.GetType())
+            if (this.GetType() != obj.GetType())
                 return false;
             // Equality rests only on the description text, so two wrappers over the same
             // underlying port compare equal.

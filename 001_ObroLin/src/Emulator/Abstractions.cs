@@ -112,7 +112,7 @@ namespace ObroLin.Emulator
             arr[3] = data[2];
             arr[4] = data[3];
             arr[5] = (byte)(arr[0] ^ arr[1] ^ arr[2] ^ arr[3] ^ arr[4]);
-            return new Action<CommandResponseObject>(new Action<CommandResponseObject>((respObject) => cloneAndPasteInStream(respObject, arr)));
+            return (respObject) => cloneAndPasteInStream(respObject, arr);
         }
 
         /// <summary>
@@ -124,17 +124,17 @@ namespace ObroLin.Emulator
             arr[0] = 0xB0;
             arr[1] = 0xEE;
             arr[2] = 0x5E;
-            return new Action<CommandResponseObject>(new Action<CommandResponseObject>((respObject) => cloneAndPasteInStream(respObject, arr)));
+            return (respObject) => cloneAndPasteInStream(respObject, arr);
         }
         /// <summary>
         /// Replies for the enter command: the correct reply, truncated replies that make the reader
         /// time out, and one with a wrong checksum byte.
         /// </summary>
-        static public Action<CommandResponseObject> EnterNCP_OK = new Action<CommandResponseObject>(new Action<CommandResponseObject>((respObject) => cloneAndPasteInStream(respObject, new byte[] { 0xB0, 0x13, 0xA3 })));
-        static public Action<CommandResponseObject> EnterNCP_Timeout_after_0_bytes = new Action<CommandResponseObject>(new Action<CommandResponseObject>((respObject) => cloneAndPasteInStream(respObject, new byte[0] { })));
-        static public Action<CommandResponseObject> EnterNCP_Timeout_after_1_bytes = new Action<CommandResponseObject>(new Action<CommandResponseObject>((respObject) => cloneAndPasteInStream(respObject, new byte[] { 0xB0 })));
-        static public Action<CommandResponseObject> EnterNCP_Timeout_after_2_bytes = new Action<CommandResponseObject>(new Action<CommandResponseObject>((respObject) => cloneAndPasteInStream(respObject, new byte[] { 0xB0, 0x13 })));
-        static public Action<CommandResponseObject> EnterNCP_WrongChecksum = new Action<CommandResponseObject>(new Action<CommandResponseObject>((respObject) => cloneAndPasteInStream(respObject, new byte[] { 0xB0, 0x13, 0xB3 })));
+        static public Action<CommandResponseObject> EnterNCP_OK = (respObject) => cloneAndPasteInStream(respObject, new byte[] { 0xB0, 0x13, 0xA3 });
+        static public Action<CommandResponseObject> EnterNCP_Timeout_after_0_bytes = (respObject) => cloneAndPasteInStream(respObject, new byte[0]);
+        static public Action<CommandResponseObject> EnterNCP_Timeout_after_1_bytes = (respObject) => cloneAndPasteInStream(respObject, new byte[] { 0xB0 });
+        static public Action<CommandResponseObject> EnterNCP_Timeout_after_2_bytes = (respObject) => cloneAndPasteInStream(respObject, new byte[] { 0xB0, 0x13 });
+        static public Action<CommandResponseObject> EnterNCP_WrongChecksum = (respObject) => cloneAndPasteInStream(respObject, new byte[] { 0xB0, 0x13, 0xB3 });
 
     }
 }

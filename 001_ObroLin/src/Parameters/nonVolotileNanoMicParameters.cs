@@ -94,7 +94,7 @@ namespace ObroLin.Parameters
         public nonVolotileNanoMicParameter(int index, byte Value)
         {
             _Index = index;
-            _Value = (int)0 | Value;
+            _Value = (int)Value;
         }
 
         public void SetValue(int val)
