@@ -64,7 +64,6 @@ namespace ObroLin
         #region Enumeration Test
         public void Console_EnumerationTest()
         {
-            uint ftdiDeviceCount = 0;
             uint libraryVersion = 0;
             int Spi_index_InDevices = -1;
             int Uart_index_InDevices = -1;
@@ -73,22 +72,22 @@ namespace ObroLin
 
             Console.WriteLine("Library version {0}\n", libraryVersion);
 
-            uint DeviceNumOpen = 0;
-            _SPI_device.GetNumberOfDevices(ref DeviceNumOpen);
+            uint ftdiDeviceCount = 0;
+            _SPI_device.GetNumberOfDevices(ref ftdiDeviceCount);
 
-            Console.WriteLine("Number of detected devices {0}:\n", DeviceNumOpen);
+            Console.WriteLine("Number of detected devices {0}:\n", ftdiDeviceCount);
 
-            if (DeviceNumOpen == 0)
+            if (ftdiDeviceCount == 0)
                 return;
             
             
             // Sized by the count just read; if devices change between the two calls the list may
             // not match.
-            FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[] devInfoList = new FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[DeviceNumOpen];
+            FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[] devInfoList = new FTD2XX_NET.FTDI.FT_DEVICE_INFO_NODE[ftdiDeviceCount];
             _SPI_device.GetDeviceList(devInfoList);
             bool found_SPI = false;
             bool  found_UART = false;
-            for (int i = 0; i < DeviceNumOpen; i++)
+            for (int i = 0; i < ftdiDeviceCount; i++)
             {
                 string description = devInfoList[i].Description;
                 Console.WriteLine("Device {0}:\t{1}", i, description);
@@ -309,7 +308,7 @@ namespace ObroLin
 
             uint bytesRead = 0;
             uint bytesWritten = 0;
-            uint TxBuffer = 0;
+            uint txBytesWaiting = 0;
 
 
             _dwNumBytesToSend = 0;
@@ -330,7 +329,7 @@ namespace ObroLin
 
             ftStatus = _SPI_device.Write(_OutputBuffer, _dwNumBytesToSend, ref bytesWritten);
 
-            ftStatus = _SPI_device.GetTxBytesWaiting(ref TxBuffer);
+            ftStatus = _SPI_device.GetTxBytesWaiting(ref txBytesWaiting);
 
 
             // Rx_buffer must hold at least byLen bytes; a read that ends by timeout can return
@@ -377,7 +376,7 @@ namespace ObroLin
 
         public string Get_UART_COMport_Name()
         {
-            string serialnumber = null;
+            string comPortName = null;
             // Uses a separate handle so the UART channel is opened only for the query, and closes
             // it before any failure is thrown.
             FTDI ftdi = new FTDI();
@@ -386,14 +385,14 @@ namespace ObroLin
             {
                 throw new Exception($"Opening UART device \"{_UART_dev__Description}\" by description failed with code {ftStatus}.");
             }
-            ftStatus = ftdi.GetCOMPort(out serialnumber);
+            ftStatus = ftdi.GetCOMPort(out comPortName);
             if (ftStatus != FT_STATUS.FT_OK)
             {
                 ftdi.Close();
                 throw new Exception($"Obtaining UART COM port name failed with code {ftStatus}.");
             }
             ftdi.Close();
-            return serialnumber;
+            return comPortName;
         }
         #endregion
 

@@ -136,14 +136,14 @@ namespace ObroLin
                     // Serial ports whose VID/PID matches no known family and is not on the ignored
                     // list are also tried as BlueBox devices, so an unrecognised adapter defaults
                     // to BlueBox.
-                    IEnumerable<Connection_CommunicationDeviceWrapper.ComPort> mediosPuertosStubBlueBox = USBDevices.FilterComportsOnly(comPortsBlueBox).Where(z=>!PID_VID.isContainedValue(z.vid, z.pid) && !PID_VID.isIgnoredDevice(z.vid, z.pid)).ToList();
+                    IEnumerable<Connection_CommunicationDeviceWrapper.ComPort> unknownPortsBlueBox = USBDevices.FilterComportsOnly(comPortsBlueBox).Where(z=>!PID_VID.isContainedValue(z.vid, z.pid) && !PID_VID.isIgnoredDevice(z.vid, z.pid)).ToList();
                     List<Connection_CommunicationDeviceWrapper.ComPort> PuertosBlueBoxEncontrados = USBDevices.Filter(PID_VID.List[ObroLin.Factory.MIC_Type.BlueBox], null);
                     // The union is skipped when no unknown ports were found or either list is
                     // null; a null PuertosBlueBoxEncontrados then fails in the foreach below and
                     // is swallowed by the outer catch.
-                    if (mediosPuertosStubBlueBox != null && PuertosBlueBoxEncontrados != null && mediosPuertosStubBlueBox.Count() > 0)
+                    if (unknownPortsBlueBox != null && PuertosBlueBoxEncontrados != null && unknownPortsBlueBox.Count() > 0)
                     {
-                        PuertosBlueBoxEncontrados = PuertosBlueBoxEncontrados.Union(mediosPuertosStubBlueBox).ToList();
+                        PuertosBlueBoxEncontrados = PuertosBlueBoxEncontrados.Union(unknownPortsBlueBox).ToList();
                     }
                     foreach (var device in PuertosBlueBoxEncontrados)
                     {

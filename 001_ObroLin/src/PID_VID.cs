@@ -108,28 +108,28 @@ namespace ObroLin
         private static Dictionary<Factory.MIC_Type, List<PID_VID>> populateListFromXML(string xmlPath)
         {
             XDocument xDoc = XDocument.Load(xmlPath);
-            var rootElement = xDoc.Descendants("DeviceType");
-            var query = rootElement.Select(lv1 => new
+            var deviceTypes = xDoc.Descendants("DeviceType");
+            var query = deviceTypes.Select(deviceType => new
             {
-                Device = lv1.Attribute("name").Value,
-                Children = lv1.Descendants("VID_PID")
+                Device = deviceType.Attribute("name").Value,
+                Children = deviceType.Descendants("VID_PID")
             });
             var DeviceDictionary = new Dictionary<Factory.MIC_Type, List<PID_VID>>();
 
             foreach (var item in query)
             {
-                var l = new List<PID_VID>();
+                var ids = new List<PID_VID>();
                 foreach (var ch in item.Children)
                 {
-                    l.Add(new PID_VID(ch.Attribute("VID").Value, ch.Attribute("PID").Value));
+                    ids.Add(new PID_VID(ch.Attribute("VID").Value, ch.Attribute("PID").Value));
                 }
 
                 if (item.Device.Equals("Ignored"))
                 { 
-                    mIgnoreDeviceList.AddRange(l);
+                    mIgnoreDeviceList.AddRange(ids);
                 }
                 else
-                    DeviceDictionary.Add((Factory.MIC_Type)Enum.Parse(typeof(Factory.MIC_Type), item.Device), l);
+                    DeviceDictionary.Add((Factory.MIC_Type)Enum.Parse(typeof(Factory.MIC_Type), item.Device), ids);
 
             }
             return DeviceDictionary;
