@@ -285,7 +285,7 @@ namespace ObroLin
                 {
                     if (IsLogging)
                     {
-                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\t{"EncoderSendWithResponse"} {new string('-', 50)}", LoggingOperationTypes.Encoder);
+                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\tEncoderSendWithResponse {new string('-', 50)}", LoggingOperationTypes.Encoder);
                     }
 
                     //prepare command to be passed to encoder
@@ -400,7 +400,7 @@ namespace ObroLin
                 {
                     if (IsLogging)
                     {
-                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\t{"EncoderSendWithResponse"} {new string('-', 50)}", LoggingOperationTypes.Encoder);
+                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\tEncoderSendWithResponse {new string('-', 50)}", LoggingOperationTypes.Encoder);
                     }
 
                     //prepare command to be passed to encoder
@@ -501,7 +501,7 @@ namespace ObroLin
                 {
                     if (IsLogging)
                     {
-                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\t{"EncoderSendWithoutResponse"} {new string('-', 50)}", LoggingOperationTypes.Encoder);
+                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\tEncoderSendWithoutResponse {new string('-', 50)}", LoggingOperationTypes.Encoder);
                     }
 
                     // This is scratch space for the discarded reply. Replies are limited to 1000
@@ -664,7 +664,7 @@ namespace ObroLin
                 {
                     if (IsLogging)
                     {
-                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\t{"PassToEncoder"} {new string('-', 50)}", LoggingOperationTypes.Encoder);
+                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\tPassToEncoder {new string('-', 50)}", LoggingOperationTypes.Encoder);
                     }
 
                     byte[] Data2Send = CommandBuilder.generateWriteCommand(NanoMic_Commands.PassToEncoder, SnedData, SnedLength, SendTimeout);
@@ -770,7 +770,7 @@ namespace ObroLin
                 {
                     if (IsLogging)
                     {
-                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\t{"ReadUUTPositionBuffer"}({NumberOfSamples}) {new string('-', 50)}", LoggingOperationTypes.NanoMic);
+                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\tReadUUTPositionBuffer({NumberOfSamples}) {new string('-', 50)}", LoggingOperationTypes.NanoMic);
                     }
 
                     // Each sample is 4 bytes. For example, 100 samples means 400 data bytes and a
@@ -778,7 +778,7 @@ namespace ObroLin
                     int ExpctedNumberOfBytes = NumberOfSamples * 4;
                     if (IsLogging)
                     {
-                        Log_Command($"{"Number of data Bytes expected on receive"} = {ExpctedNumberOfBytes + 7}", LoggingOperationTypes.NanoMic);
+                        Log_Command($"Number of data Bytes expected on receive = {ExpctedNumberOfBytes + 7}", LoggingOperationTypes.NanoMic);
                     }
 
                     // The sample count is sent as a 4-byte big-endian int, unlike the 2-byte
@@ -882,7 +882,7 @@ namespace ObroLin
                 {
                     if (IsLogging)
                     {
-                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\t{"ReadUUTAndRefferencePositionBuffer"}({NumberOfSamples}) {new string('-', 50)}", LoggingOperationTypes.NanoMic);
+                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\tReadUUTAndRefferencePositionBuffer({NumberOfSamples}) {new string('-', 50)}", LoggingOperationTypes.NanoMic);
                     }
 
                     // Each sample carries 4 encoder bytes and 4 reference bytes. For example, 100
@@ -890,7 +890,7 @@ namespace ObroLin
                     int ExpctedNumberOfBytes = NumberOfSamples * 8;
                     if (IsLogging)
                     {
-                        Log_Command($"{"Number of data Bytes expected on receive"} = {ExpctedNumberOfBytes + 7}", LoggingOperationTypes.NanoMic);
+                        Log_Command($"Number of data Bytes expected on receive = {ExpctedNumberOfBytes + 7}", LoggingOperationTypes.NanoMic);
                     }
 
                     byte[] NumberOfSamplesData = BitConverter.GetBytes(NumberOfSamples); //Create an 4 bytes representation of 32bit signed int
@@ -1007,7 +1007,7 @@ namespace ObroLin
 
                     if (IsLogging)
                     {
-                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\t{"WriteParameters"} {new string('-', 50)}", LoggingOperationTypes.NanoMic);
+                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\tWriteParameters {new string('-', 50)}", LoggingOperationTypes.NanoMic);
                     }
 
                     List<NanoMicParameters> paramsGrp = Parameters.SplitIntoWritebleGroupsByIndex();
@@ -1143,7 +1143,7 @@ namespace ObroLin
 
                     if (IsLogging)
                     {
-                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\t{"WriteParameters"} {new string('-', 50)}", LoggingOperationTypes.NanoMic);
+                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\tWriteParameters {new string('-', 50)}", LoggingOperationTypes.NanoMic);
                     }
 
                     List<nonVolotileNanoMicParameters> paramsGrp = Parameters.SplitIntoWritebleGroupsByIndex();
@@ -1276,14 +1276,14 @@ namespace ObroLin
                 {
                     if (IsLogging)
                     {
-                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\t{"ReadParameters"}({NumberOfParametersToRead},{((short)IndexOfFirstParameter).ToString("X")}) {new string('-', 50)}", LoggingOperationTypes.NanoMic);
+                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\tReadParameters({NumberOfParametersToRead},{((short)IndexOfFirstParameter).ToString("X")}) {new string('-', 50)}", LoggingOperationTypes.NanoMic);
                     }
 
                     Parameters = null;
                     int ExpctedNumberOfBytes = NumberOfParametersToRead * 4;
                     if (IsLogging)
                     {
-                        Log_Command($"{"Number of data Bytes expected on receive"} = {ExpctedNumberOfBytes + 7}", LoggingOperationTypes.NanoMic);
+                        Log_Command($"Number of data Bytes expected on receive = {ExpctedNumberOfBytes + 7}", LoggingOperationTypes.NanoMic);
                     }
 
                     // The request payload is a 2-byte big-endian count followed by a 2-byte
@@ -1403,14 +1403,14 @@ namespace ObroLin
                 {
                     if (IsLogging)
                     {
-                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\t{"ReadParameters"}({NumberOfParametersToRead},{((short)IndexOfFirstParameter).ToString("X")}) {new string('-', 50)}", LoggingOperationTypes.NanoMic);
+                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\tReadParameters({NumberOfParametersToRead},{((short)IndexOfFirstParameter).ToString("X")}) {new string('-', 50)}", LoggingOperationTypes.NanoMic);
                     }
 
                     Parameters = null;
                     int ExpctedNumberOfBytes = NumberOfParametersToRead * 4;
                     if (IsLogging)
                     {
-                        Log_Command($"{"Number of data Bytes expected on receive"} = {ExpctedNumberOfBytes + 7}", LoggingOperationTypes.NanoMic);
+                        Log_Command($"Number of data Bytes expected on receive = {ExpctedNumberOfBytes + 7}", LoggingOperationTypes.NanoMic);
                     }
 
                     byte[] ParamsData = new byte[4];
@@ -1870,13 +1870,13 @@ namespace ObroLin
                 {
                     if (IsLogging)
                     {
-                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\t{"ReadUUTPositionBuffer"}({1}) {new string('-', 50)}", LoggingOperationTypes.NanoMic);
+                        Log_Command($"{DateTime.Now.ToString("yyyy.MM.dd__hh:mm:ss.fff")}\tReadUUTPositionBuffer(1) {new string('-', 50)}", LoggingOperationTypes.NanoMic);
                     }
 
                     int ExpctedNumberOfBytes = 4;
                     if (IsLogging)
                     {
-                        Log_Command($"{"Number of data Bytes expected on receive"} = {ExpctedNumberOfBytes + 7}", LoggingOperationTypes.NanoMic);
+                        Log_Command($"Number of data Bytes expected on receive = {ExpctedNumberOfBytes + 7}", LoggingOperationTypes.NanoMic);
                     }
 
                     byte[] NumberOfSamplesData = BitConverter.GetBytes(1); //Create an 4 bytes representation of 32bit signed int
@@ -2034,8 +2034,7 @@ namespace ObroLin
                     {
                         Log_Command(String.Format("{0}: {1} ({2})", "ReferencePosition", BitConverter.ToInt32(EncoderData, 0), BitConverter.ToInt32(EncoderData, 0).ToString("X")), LoggingOperationTypes.NanoMic);
                     }
-                    int referncePosition = BitConverter.ToInt32(EncoderData, 0);
-                    return referncePosition;
+                    return BitConverter.ToInt32(EncoderData, 0);
                 }
             }
             catch (Exception E)
