@@ -2021,20 +2021,20 @@ namespace ObroLin
                         throw ExceptionsFactory.GenerateFromStatus(deviceHeader.Value_Status);
                     }
 
-                    byte[] EncoderData = new byte[expectedNumberBytes];
+                    byte[] ReferenceData = new byte[expectedNumberBytes];
 
                     // Exactly 4 bytes are copied from the position after the header, whatever data
                     // length the header announced.
-                    Buffer.BlockCopy(ReceivedData, 7, EncoderData, 0, expectedNumberBytes);
+                    Buffer.BlockCopy(ReceivedData, 7, ReferenceData, 0, expectedNumberBytes);
                     // Most significant byte first, as the other fields in this class.
                     if (BitConverter.IsLittleEndian)
-                        Array.Reverse(EncoderData);
+                        Array.Reverse(ReferenceData);
 
                     if (IsLogging)
                     {
-                        Log_Command(String.Format("{0}: {1} ({2})", "ReferencePosition", BitConverter.ToInt32(EncoderData, 0), BitConverter.ToInt32(EncoderData, 0).ToString("X")), LoggingOperationTypes.NanoMic);
+                        Log_Command(String.Format("{0}: {1} ({2})", "ReferencePosition", BitConverter.ToInt32(ReferenceData, 0), BitConverter.ToInt32(ReferenceData, 0).ToString("X")), LoggingOperationTypes.NanoMic);
                     }
-                    return BitConverter.ToInt32(EncoderData, 0);
+                    return BitConverter.ToInt32(ReferenceData, 0);
                 }
             }
             catch (Exception E)
