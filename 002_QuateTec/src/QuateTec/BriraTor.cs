@@ -661,11 +661,11 @@ namespace QuateTec
             // such as 3.91, reach the debug box and return 0, and that 0 then flows into the
             // resolution formulas.
             if (firmwareVersion < 3.9)
-                return 8192;
+                return Constants.EA_Resolution__12;
             if (3.9 == firmwareVersion)
                 return _EA_Resolution__Binary;
             if (firmwareVersion >= 4)
-                return 32768;
+                return Constants.EA_Resolution__14;
             MessageBox.Show("ERROR:\nWrong FW version " + firmwareVersion.ToString() + " passed to BriraTor.EA_Resolution()", "DEBUG TRAP");
             return 0;
         }//func EA_Resolution
@@ -835,18 +835,18 @@ namespace QuateTec
         /// <returns>Время в мс</returns>
         internal static int Delay_After_Power_ON(double? FW_Version = null)
         {
-            // With no version given, the 700 ms default (the buffer-length constant) is used.
+            // With no version given, the 700 ms default is used.
             // Majors 6 and 9 use it too, major 8 needs 5000 ms, and all other versions wait 250
             // ms.
             if (null == FW_Version)
-                return _buffer_Length; //Подобрано, универсально
+                return 700; //Подобрано, универсально
             if (6 == (int)FW_Version.Value)//QSSI
-                return _buffer_Length;
+                return 700;
             if (8 == (int)FW_Version.Value) //FW 8
                 return 5000;
             if(9 == (int)FW_Version.Value)//QR
-                return _buffer_Length;
-            return 250;
+                return Constants.Minimal_Delay_After_Power_ON__FW_9;
+            return Constants.Minimal_Delay_After_Power_ON;
         }//func delay_After_Power_ON
 
 

@@ -21,7 +21,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 21;
+			TransmitBuffer[2] = (byte)Parameter.CFEL;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
@@ -62,7 +62,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 24;
+			TransmitBuffer[2] = (byte)Parameter.dF_minmax;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
@@ -97,7 +97,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 26;
+			TransmitBuffer[2] = (byte)Parameter.dF1F2;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
@@ -132,7 +132,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 48;
+			TransmitBuffer[2] = (byte)Parameter.SwitchDelta;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
@@ -167,7 +167,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 28;
+			TransmitBuffer[2] = (byte)Parameter.MinZoneLimit;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
@@ -202,7 +202,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 29;
+			TransmitBuffer[2] = (byte)Parameter.MaxZoneLimit;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
@@ -237,7 +237,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 27;
+			TransmitBuffer[2] = (byte)Parameter.NM_Trials;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
@@ -272,7 +272,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 74;
+			TransmitBuffer[2] = (byte)Parameter.APMode;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
@@ -309,7 +309,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 75;
+			TransmitBuffer[2] = (byte)Parameter.APModeShift;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
@@ -345,7 +345,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 15;
+			TransmitBuffer[2] = (byte)Parameter.ReverseRotation;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
@@ -389,7 +389,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 7;
+			TransmitBuffer[2] = (byte)Parameter.UZP;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
@@ -592,7 +592,7 @@ namespace QuateTec
 				_protocol = 0;
 				return;
 			}
-			byte parameterID = 64;
+			byte parameterID = (byte)Parameter.Protocol;
 			int ParameterValue = 0;
 			ReadParameterValue(parameterID, ref ParameterValue);
 			_protocol = ParameterValue;
@@ -613,7 +613,7 @@ namespace QuateTec
 				string text = "New 3.8.5 function was called for old FW";
 				throw new Exception(text);
 			}
-			byte parameterID = 65;
+			byte parameterID = (byte)Parameter.SpecialflagsForValera;
 			int ParameterValue = 0;
 			ReadParameterValue(parameterID, ref ParameterValue);
 			_specialFlagsForOblenix = ParameterValue;
@@ -645,7 +645,7 @@ namespace QuateTec
 				string text = "New 3.8.5 function was called for old FW";
 				throw new Exception(text);
 			}
-			byte parameterID = 66;
+			byte parameterID = (byte)Parameter.PotentiometerValues;
 			int ParameterValue = 0;
 			ReadParameterValue(parameterID, ref ParameterValue);
 			_potentiometerValues = ParameterValue;
@@ -675,7 +675,7 @@ namespace QuateTec
 				string text = $"New FW 3.9 function was called for FW {firmwareVersion:N1}.{firmwareRevision}";
 				throw new Exception(text);
 			}
-			byte parameterID = 33;
+			byte parameterID = (byte)Parameter.ADC_bits;
 			int ParameterValue = 0;
 			ReadParameterValue(parameterID, ref ParameterValue);
 			_ADC_bits = ParameterValue;
@@ -688,7 +688,7 @@ namespace QuateTec
 				string text = $"Amplitude treshold does not supported by FW {firmwareVersion}.{firmwareRevision}";
 				throw new Exception(text);
 			}
-			byte parameterID = 34;
+			byte parameterID = (byte)Parameter.AmplitudeTreshold;
 			int ParameterValue = 0;
 			ReadParameterValue(parameterID, ref ParameterValue);
 			_amplitude_treshold = ParameterValue;
@@ -703,7 +703,7 @@ namespace QuateTec
 				string text = $"Error: GetVddLowLimit() called for FW {firmwareVersion}.{firmwareRevision}";
 				throw new Exception(text);
 			}
-			byte parameterID = 76;
+			byte parameterID = (byte)Parameter.VddLowLimit;
 			int ParameterValue = 0;
 			ReadParameterValue(parameterID, ref ParameterValue);
 			// A raw value of -1 (FF FF FF FF) is treated as unset. vddLowLimit becomes 0 before
@@ -729,7 +729,7 @@ namespace QuateTec
 				string text = $"Function GetAqB_enable() called for FW {firmwareVersion}.{firmwareRevision}";
 				throw new Exception(text);
 			}
-			byte parameterID = 79;
+			byte parameterID = (byte)Parameter.AqB_enabled;
 			int ParameterValue = 0;
 			ReadParameterValue(parameterID, ref ParameterValue);
 			// Only 0 and 1 are accepted. Any other value leaves aqB_enabled false and throws.
@@ -750,7 +750,7 @@ namespace QuateTec
 
 		private void GetUUTrevision()
 		{
-			byte parameterID = 23;
+			byte parameterID = (byte)Parameter.UUTrevision;
 			int ParameterValue = 0;
 			ReadParameterValue(parameterID, ref ParameterValue);
 			uUTrevision = ParameterValue;
@@ -825,7 +825,7 @@ namespace QuateTec
 			encoderBridge.DiscardInBuffer();
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
-			TransmitBuffer[1] = 18;
+			TransmitBuffer[1] = (byte)Commands.ReadVersion;
 			TransmitBuffer[2] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1]);
 			int num = 0;
 			try
@@ -877,7 +877,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 69;
+			TransmitBuffer[2] = (byte)Parameter.FWRevision;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			int num = 0;
 			try
@@ -927,7 +927,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 12;
+			TransmitBuffer[2] = (byte)Parameter.SerialNumber;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			int num = 0;
 			try
@@ -969,7 +969,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 67;
+			TransmitBuffer[2] = (byte)Parameter.RunTimeBITSticky;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			int num = 0;
 			try
@@ -1014,7 +1014,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 13;
+			TransmitBuffer[2] = (byte)Parameter.Identifier;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
@@ -1050,7 +1050,7 @@ namespace QuateTec
 			encoderBridge.DiscardOutBuffer();
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = 11;
-			TransmitBuffer[2] = 80;
+			TransmitBuffer[2] = (byte)Parameter.Catalog_Num_Postfix__1;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{

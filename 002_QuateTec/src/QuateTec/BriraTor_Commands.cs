@@ -264,7 +264,7 @@ namespace QuateTec
             encoderBridge.DiscardOutBuffer();
 
             TransmitBuffer[0] = (byte)0xb0;
-            TransmitBuffer[1] = (byte)0x10;
+            TransmitBuffer[1] = (byte)Commands.GeneralCommand;
             TransmitBuffer[2] = (byte)Value;
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 
@@ -329,7 +329,7 @@ namespace QuateTec
             encoderBridge.DiscardOutBuffer();
 
             TransmitBuffer[0] = (byte)0xb0;
-            TransmitBuffer[1] = 17;							// cmd
+            TransmitBuffer[1] = (byte)Commands.SetPermissionLevel;							// cmd
             TransmitBuffer[2] = 25;
             TransmitBuffer[3] = 9;
             TransmitBuffer[4] = 4;
@@ -892,7 +892,7 @@ namespace QuateTec
             Clear_ReceiveBuffer();
 
             TransmitBuffer[0] = 0xb0;
-			TransmitBuffer[1] = 0x27;
+			TransmitBuffer[1] = (byte)Commands.QR__EEE_Read;
 			TransmitBuffer[2] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1]);
 
             try

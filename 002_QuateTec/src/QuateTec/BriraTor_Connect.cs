@@ -249,7 +249,7 @@ namespace QuateTec
 
                 Send_quantity = 7;
                 TransmitBuffer[0] = 0xB0;  // Command
-                TransmitBuffer[1] = 0x11;  // Property
+                TransmitBuffer[1] = (byte)Commands.SetPermissionLevel;  // Property
                 TransmitBuffer[2] = 0x19;  // Data
                 TransmitBuffer[3] = 0x09;  // Data
                 TransmitBuffer[4] = 0x04;  // Data
@@ -299,8 +299,8 @@ namespace QuateTec
                 Send_quantity = 4;
 
                 TransmitBuffer[0] = 0xB0;  // Command    
-                TransmitBuffer[1] = 0x10;  // Property   
-                TransmitBuffer[2] = 0x83;  // Data            
+                TransmitBuffer[1] = (byte)Commands.GeneralCommand;  // Property   
+                TransmitBuffer[2] = (byte)ServiceModeOptions.BITErrorMaskEnable;  // Data            
 
                 // Builds checksum in the last element 
                 TransmitBuffer[Send_quantity - 1] = Buffer_Checksum(TransmitBuffer, Send_quantity - 1);
@@ -342,7 +342,7 @@ namespace QuateTec
                 Send_quantity = 3;
 
                 TransmitBuffer[0] = 0xB0;  // Command    
-                TransmitBuffer[1] = 0x0F;  // Property                
+                TransmitBuffer[1] = (byte)Commands.ResetError;  // Property                
                 TransmitBuffer[Send_quantity - 1] = Buffer_Checksum(TransmitBuffer, Send_quantity - 1);
 
                 Send_timeout = 500;
@@ -873,9 +873,9 @@ namespace QuateTec
                         //==============
                         var ww_bit_error_bitmask = NCP_protocol.ErrorBitMask(firmwareVersion);
                         {
-                            if (ww_bit_error_bitmask.ContainsValue("NM algorithm failure"))
+                            if (ww_bit_error_bitmask.ContainsValue(Constants.Error_bit__NM_algorithm_failure))
                             {
-                                uint bit_num_of_nm_algororithm_failure = ww_bit_error_bitmask.First(x => x.Value == "NM algorithm failure").Key;
+                                uint bit_num_of_nm_algororithm_failure = ww_bit_error_bitmask.First(x => x.Value == Constants.Error_bit__NM_algorithm_failure).Key;
 
                                 if ((bit_num_of_nm_algororithm_failure & errorFlags) == bit_num_of_nm_algororithm_failure)
                                 {

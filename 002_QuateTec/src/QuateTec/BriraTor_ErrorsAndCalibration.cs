@@ -27,7 +27,7 @@ namespace QuateTec
 
             TransmitBuffer[0] = 0xB0;
             TransmitBuffer[1] = 0x0B;
-            TransmitBuffer[2] = 0x51;
+            TransmitBuffer[2] = (byte)Parameter.Catalog_Num_Postfix__2;
             // The last byte is the XOR of every byte before it. Responses are checked the same
             // way.
             TransmitBuffer[3] = (byte)((TransmitBuffer[0]) ^ (TransmitBuffer[1]) ^ (TransmitBuffer[2]));
@@ -90,7 +90,7 @@ namespace QuateTec
             encoderBridge.DiscardInBuffer();
 
             TransmitBuffer[0] = 0xB0;
-            TransmitBuffer[1] = 0x0E;
+            TransmitBuffer[1] = (byte)Commands.ReadError;
             TransmitBuffer[2] = (byte)((TransmitBuffer[0]) ^ (TransmitBuffer[1]));
 
             int ActualReceiveBytes = 0;
@@ -132,7 +132,7 @@ namespace QuateTec
             encoderBridge.DiscardOutBuffer();
 
             TransmitBuffer[0] = 0xB0;
-            TransmitBuffer[1] = 0x0F;
+            TransmitBuffer[1] = (byte)Commands.ResetError;
             TransmitBuffer[2] = (byte)((TransmitBuffer[0]) ^ (TransmitBuffer[1]));
 
             const int InterCharTimeout = 500;
@@ -141,7 +141,7 @@ namespace QuateTec
             // In send-only mode no reply is read, so the result only reflects the send.
             if (OnlySendRequest)
             {
-                return SendWithoutResponse(3, 500);
+                return SendWithoutResponse(3, InterCharTimeout);
             }
 
             try
@@ -1051,7 +1051,7 @@ namespace QuateTec
 
             TransmitBuffer[0] = 0xB0;
             TransmitBuffer[1] = 0x0B;
-            TransmitBuffer[2] = 0x10;
+            TransmitBuffer[2] = (byte)Parameter.Bitmap;
             TransmitBuffer[3] = (byte)((TransmitBuffer[0]) ^ (TransmitBuffer[1]) ^ (TransmitBuffer[2]));
 
             try
@@ -1088,7 +1088,7 @@ namespace QuateTec
         /// </summary>
         private bool GetBITMap(byte ExpectedValue)
         {
-            byte paramLocation = 0x10;
+            byte paramLocation = (byte)Parameter.Bitmap;
             byte RegValue = 0xFF;
             ushort Value = 0xFF;
             if (ReadParameterValue_UINT16(paramLocation, ref Value) == false)
@@ -1144,7 +1144,7 @@ namespace QuateTec
 
             TransmitBuffer[0] = 0xB0;
             TransmitBuffer[1] = 0x0B;
-            TransmitBuffer[2] = 0x2D;
+            TransmitBuffer[2] = (byte)Parameter.BITMask;
             TransmitBuffer[3] = (byte)((TransmitBuffer[0]) ^ (TransmitBuffer[1]) ^ (TransmitBuffer[2]));
 
             try
@@ -1180,7 +1180,7 @@ namespace QuateTec
 
         private bool GetBITMask(ushort ExpectedValue)
         {
-            byte paramLocation = 0x2D;
+            byte paramLocation = (byte)Parameter.BITMask;
             ushort Value = 0xFFFF;
             if (ReadParameterValue_UINT16(paramLocation, ref Value) == false)
             {

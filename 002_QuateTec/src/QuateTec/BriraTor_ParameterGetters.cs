@@ -83,7 +83,7 @@ namespace QuateTec
             // every getter below differs only in that selector byte and in how it decodes the
             // reply.
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x0a; // Resolution mode
+            TransmitBuffer[2] = (byte)Parameter.Mode; // Resolution mode
             // With 0xb0, 0x0b and 0x0a the checksum is 0xbb ^ 0x0a = 0xb1. Changing the selector
             // changes the checksum, so this line must stay after it.
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
@@ -145,7 +145,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x0e;
+            TransmitBuffer[2] = (byte)Parameter.AZP;
             // With selector 0x0e the checksum is 0xbb ^ 0x0e = 0xb5.
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
@@ -196,7 +196,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x31; // 
+            TransmitBuffer[2] = (byte)Parameter.dM_minmax; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -251,7 +251,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x19; // 
+            TransmitBuffer[2] = (byte)Parameter.dC_minmax; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -293,7 +293,7 @@ namespace QuateTec
             // through.
             if ((3.7 == firmwareVersion) && (firmwareRevision < 27))
                 throw new Exception(String.Format("Function GetCoreClock_and_Ssi_Gap() called for FW {0}.{1}", firmwareVersion, firmwareRevision));
-            byte address = 0x4e; // Offset_Ssi_GAP2
+            byte address = (byte)Parameter.CoreClock_and_SsiGap; // Offset_Ssi_GAP2
             int data = 0;
             // The value arrives through ReadParameterValue by reference. If that call leaves data
             // unchanged, the zero set above is stored.
@@ -319,7 +319,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x16; // 
+            TransmitBuffer[2] = (byte)Parameter.CFME; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -460,7 +460,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x32; // 
+            TransmitBuffer[2] = (byte)Parameter.CoarseGain; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -506,7 +506,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x33; // 
+            TransmitBuffer[2] = (byte)Parameter.MediumGain; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -548,7 +548,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x34; // 
+            TransmitBuffer[2] = (byte)Parameter.FineGain; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -590,7 +590,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x35; // 
+            TransmitBuffer[2] = (byte)Parameter.CoarseK3; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -632,7 +632,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x36; // 
+            TransmitBuffer[2] = (byte)Parameter.CoarseSineTheta; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -679,7 +679,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x37; // 
+            TransmitBuffer[2] = (byte)Parameter.CoarseCosineTheta; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -722,7 +722,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x38; // 
+            TransmitBuffer[2] = (byte)Parameter.MediumK3; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -764,7 +764,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x39; // 
+            TransmitBuffer[2] = (byte)Parameter.MediumSineTheta; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -807,7 +807,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x3a; // 
+            TransmitBuffer[2] = (byte)Parameter.MediumCosineTheta; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -850,7 +850,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x3b; // 
+            TransmitBuffer[2] = (byte)Parameter.FineK3; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -894,7 +894,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x3c; // 
+            TransmitBuffer[2] = (byte)Parameter.FineSineTheta; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -940,7 +940,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x3d; // 
+            TransmitBuffer[2] = (byte)Parameter.FineCosineTheta; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -983,7 +983,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x3e; // 
+            TransmitBuffer[2] = (byte)Parameter.UseVref; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -1038,7 +1038,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x48; // 
+            TransmitBuffer[2] = (byte)Parameter.Oversampling; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try
@@ -1090,7 +1090,7 @@ namespace QuateTec
             //
             TransmitBuffer[0] = 0xb0; //[header]
             TransmitBuffer[1] = 0x0b;//[function]
-            TransmitBuffer[2] = (byte)0x49; // 
+            TransmitBuffer[2] = (byte)Parameter.OversamplingDegree; // 
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]); //[checksum8]
 
             try

@@ -75,7 +75,7 @@ namespace QuateTec
             Clear_ReceiveBuffer();
 
             TransmitBuffer[0] = 0xb0;
-            TransmitBuffer[1] = 13;
+            TransmitBuffer[1] = (byte)Commands.QuadRaw_ReadParameterS;
             TransmitBuffer[2] = (byte)((Pld_Par_Length & 0xff00) >> 8);  //expected length
             TransmitBuffer[3] = (byte)(Pld_Par_Length & 0xff);  //expected length
             TransmitBuffer[4] = 0;
@@ -134,7 +134,7 @@ namespace QuateTec
 
             hysteresisInRegisterTerms = QR__Get_Parameter__UINT(8);
             resolutionInRegisterTerms = QR__Get_Parameter__UINT(9);
-            _QR__ADC_type = QR__Get_Parameter__UINT(10);
+            _QR__ADC_type = QR__Get_Parameter__UINT((byte)QR_Parameters.ADC_type);
 
             uint sn = QR__Get_Parameter__UINT(12);
             serialNumber = sn.ToString("000000000");
@@ -174,7 +174,7 @@ namespace QuateTec
             //--------------------
             if (QR__AutoCalibration__Supported)
             {
-                QR__AutoCalibration_Flags = QR__Get_Parameter__UINT(22);               
+                QR__AutoCalibration_Flags = QR__Get_Parameter__UINT((byte)QR_Parameters.AUTO_CALIBRATION_FLAGS);               
             }
 
             uUTrevision = QR__Get_Parameter__INT(23);
@@ -182,7 +182,7 @@ namespace QuateTec
             dF_minmax = QR__Get_Parameter__UINT(24);
             if (QR__AUTO_CALIBRATION_FLAGS__02__Supported)
             {
-                QR__AutoCalibration_Flags__02 = QR__Get_Parameter__UINT(25); //2nd index
+                QR__AutoCalibration_Flags__02 = QR__Get_Parameter__UINT((byte)QR_Parameters.AUTO_CALIBRATION_FLAGS__02); //2nd index
             }
 
             dF1F2 = QR__Get_Parameter__UINT(26);
@@ -248,21 +248,21 @@ namespace QuateTec
             // (jitter counts, radii, offsets, interchannel errors).
             if (QR__AutoCalibrationCfg__Supported)
             {
-                QR__AutoCalibration_FINE_JITTER_TEST_MAX_COUNTS = QR__Get_Parameter__UINT(49);
-                QR__AutoCalibration_MEDIUM_JITTER_TEST_MAX_COUNTS = QR__Get_Parameter__UINT(50);
-                QR__AutoCalibration_COARSE_JITTER_TEST_MAX_COUNTS = QR__Get_Parameter__UINT(51);
-                QR__AutoCalibration_FINE_MAX_RADIUS = QR__Get_Parameter__UINT(52);
-                QR__AutoCalibration_FINE_MIN_RADIUS = QR__Get_Parameter__UINT(53);
-                QR__AutoCalibration_MEDIUM_MAX_RADIUS = QR__Get_Parameter__UINT(54);
-                QR__AutoCalibration_MEDIUM_MIN_RADIUS = QR__Get_Parameter__UINT(55);
-                QR__AutoCalibration_COARSE_MAX_RADIUS = QR__Get_Parameter__UINT(56);
-                QR__AutoCalibration_COARSE_MIN_RADIUS = QR__Get_Parameter__UINT(57);
-                QR__AutoCalibration_FINE_MAX_OFFSET = QR__Get_Parameter__UINT(58);
-                QR__AutoCalibration_MEDIUM_MAX_OFFSET = QR__Get_Parameter__UINT(59);
-                QR__AutoCalibration_COARSE_MAX_OFFSET = QR__Get_Parameter__UINT(60);
+                QR__AutoCalibration_FINE_JITTER_TEST_MAX_COUNTS = QR__Get_Parameter__UINT((byte)QR_Parameters.CALIBRATION_FINE_JITTER_TEST_MAX_COUNTS);
+                QR__AutoCalibration_MEDIUM_JITTER_TEST_MAX_COUNTS = QR__Get_Parameter__UINT((byte)QR_Parameters.CALIBRATION_MEDIUM_JITTER_TEST_MAX_COUNTS);
+                QR__AutoCalibration_COARSE_JITTER_TEST_MAX_COUNTS = QR__Get_Parameter__UINT((byte)QR_Parameters.CALIBRATION_COARSE_JITTER_TEST_MAX_COUNTS);
+                QR__AutoCalibration_FINE_MAX_RADIUS = QR__Get_Parameter__UINT((byte)QR_Parameters.CALIBRATION_FINE_MAX_RADIUS);
+                QR__AutoCalibration_FINE_MIN_RADIUS = QR__Get_Parameter__UINT((byte)QR_Parameters.CALIBRATION_FINE_MIN_RADIUS);
+                QR__AutoCalibration_MEDIUM_MAX_RADIUS = QR__Get_Parameter__UINT((byte)QR_Parameters.CALIBRATION_MEDIUM_MAX_RADIUS);
+                QR__AutoCalibration_MEDIUM_MIN_RADIUS = QR__Get_Parameter__UINT((byte)QR_Parameters.CALIBRATION_MEDIUM_MIN_RADIUS);
+                QR__AutoCalibration_COARSE_MAX_RADIUS = QR__Get_Parameter__UINT((byte)QR_Parameters.CALIBRATION_COARSE_MAX_RADIUS);
+                QR__AutoCalibration_COARSE_MIN_RADIUS = QR__Get_Parameter__UINT((byte)QR_Parameters.CALIBRATION_COARSE_MIN_RADIUS);
+                QR__AutoCalibration_FINE_MAX_OFFSET = QR__Get_Parameter__UINT((byte)QR_Parameters.CALIBRATION_FINE_MAX_OFFSET);
+                QR__AutoCalibration_MEDIUM_MAX_OFFSET = QR__Get_Parameter__UINT((byte)QR_Parameters.CALIBRATION_MEDIUM_MAX_OFFSET);
+                QR__AutoCalibration_COARSE_MAX_OFFSET = QR__Get_Parameter__UINT((byte)QR_Parameters.CALIBRATION_COARSE_MAX_OFFSET);
                 //---
-                QR__AutoCalibration_MAX_INTERCHANNEL_ERROR_1 = QR__Get_Parameter__UINT(61);
-                QR__AutoCalibration_MAX_INTERCHANNEL_ERROR_2 = QR__Get_Parameter__UINT(62);
+                QR__AutoCalibration_MAX_INTERCHANNEL_ERROR_1 = QR__Get_Parameter__UINT((byte)QR_Parameters.CALIBRATION_MAX_INTERCHANNEL_ERROR_1);
+                QR__AutoCalibration_MAX_INTERCHANNEL_ERROR_2 = QR__Get_Parameter__UINT((byte)QR_Parameters.CALIBRATION_MAX_INTERCHANNEL_ERROR_2);
             }
 
             _protocol  = QR__Get_Parameter__INT(64);

@@ -412,7 +412,7 @@ namespace QuateTec
         /// <param name="Validate">Determines whether add validation exception if returned value is illegal</param>
         private void GetTriSpeedMode(bool Validate)
         {
-            byte TriSpeedModeParameter = 0x2C;
+            byte TriSpeedModeParameter = (byte)Parameter.TriSpeedMode;
             int Result = 0;
             // ReadParameterValue fills Result through ref. If it leaves Result unchanged, Result
             // stays 0 and is treated as "off".
@@ -444,7 +444,7 @@ namespace QuateTec
         /// </summary>
         private void GetFineECR()
         {
-            byte FineECRParameter = 0x05;
+            byte FineECRParameter = (byte)Parameter.FineECR;
             int FineECRResult = 0;
             ReadParameterValue(FineECRParameter, ref FineECRResult);
             // A result of -1 is the failure marker. The field gets a fallback value of 32 before
@@ -464,7 +464,7 @@ namespace QuateTec
         /// </summary>
         private void GetCoarseECR()
         {
-            byte CoarseECRParameter = 0x02;
+            byte CoarseECRParameter = (byte)Parameter.CoarseECR;
             int CoarseECRResult = 0;
             ReadParameterValue(CoarseECRParameter, ref CoarseECRResult);
             // On -1, coarseECR falls back to 3 and the method then throws.
@@ -483,7 +483,7 @@ namespace QuateTec
         /// </summary>
         private void GetMediumECR()
         {
-            byte MediumECRParameter = 0x2B;
+            byte MediumECRParameter = (byte)Parameter.MediumECR;
             int MediumECRResult = 0;
             ReadParameterValue(MediumECRParameter, ref MediumECRResult);
             // On -1, mediumECR falls back to 8 and the method then throws.
@@ -501,7 +501,7 @@ namespace QuateTec
         /// </summary>
         private void GetHysteresis()
         {
-            byte HysteresisParameter = 0x08;
+            byte HysteresisParameter = (byte)Parameter.HysteresisInRegisterTerms;
             int HysteresisResult = 0;
             ReadParameterValue(HysteresisParameter, ref HysteresisResult);
             if (HysteresisResult == -1)
@@ -518,7 +518,7 @@ namespace QuateTec
         /// </summary>
         private void GetResolution()
         {
-            byte ResolutionParameter = 0x09;
+            byte ResolutionParameter = (byte)Parameter.ResolutionInRegisterTerms;
             int ResolutionResult = 0;
             ReadParameterValue(ResolutionParameter, ref ResolutionResult);
             if (ResolutionResult == -1)
@@ -544,7 +544,7 @@ namespace QuateTec
             // three bytes. For parameter 0x4D this is B0 0B 4D and then B0^0B^4D.
             TransmitBuffer[0] = 0xB0;
             TransmitBuffer[1] = 0x0B;
-            TransmitBuffer[2] = 0x4D;
+            TransmitBuffer[2] = (byte)Parameter.HiSpeed_ReduceResolution_To_WholeBitResolution;
             TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 
             try
@@ -588,7 +588,7 @@ namespace QuateTec
             encoderBridge.DiscardOutBuffer();
             TransmitBuffer[0] = 0xB0;
             TransmitBuffer[1] = 0x0B;
-            TransmitBuffer[2] = 0x03;
+            TransmitBuffer[2] = (byte)Parameter.FineSineOffset;
             // This XOR of bytes is already a byte value, so the checked cast never throws.
             TransmitBuffer[3] = checked((byte )(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]));
 
@@ -648,7 +648,7 @@ namespace QuateTec
             TransmitBuffer[1]       = 0x0B;
             // Parameter 0x04 is decoded like the fine sine offset: a 4-byte reversal, then the low
             // 16 bits.
-            TransmitBuffer[2]       = 0x04;
+            TransmitBuffer[2]       = (byte)Parameter.FineCosineOffset;
             TransmitBuffer[3]       = checked((byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]));       
             try
             {
@@ -692,7 +692,7 @@ namespace QuateTec
             encoderBridge.DiscardOutBuffer();
             TransmitBuffer[0]       = 0xB0;
             TransmitBuffer[1]       = 0x0B;
-            TransmitBuffer[2]       = 0x28;
+            TransmitBuffer[2]       = (byte)Parameter.MediumSineOffset;
             TransmitBuffer[3]       = checked((byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]));       
             try
             {
@@ -732,7 +732,7 @@ namespace QuateTec
             TransmitBuffer[0]       = 0xB0;
             TransmitBuffer[1]       = 0x0B;
             // 41 is 0x29, the parameter number that follows 0x28 for medium sine.
-            TransmitBuffer[2]       = 41;      // MediumCosineOffsetParameter; EQU iMediumCosineOffset = 41
+            TransmitBuffer[2]       = (byte)Parameter.MediumCosineOffset;      // MediumCosineOffsetParameter; EQU iMediumCosineOffset = 41
             TransmitBuffer[3]       = checked((byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]));       
 
             try
@@ -773,7 +773,7 @@ namespace QuateTec
             TransmitBuffer[1] = 0x0B;
             // Parameter 0x00 has the same layout as the other offset reads. It uses the FW 6
             // timeouts when firmwareVersion is 6.x.
-            TransmitBuffer[2] = 0x00;
+            TransmitBuffer[2] = (byte)Parameter.CoarseSineOffset;
             TransmitBuffer[3] = checked((byte )(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]));       
 
             try
@@ -820,7 +820,7 @@ namespace QuateTec
             TransmitBuffer[1]       = 0x0B;
             // Parameter 0x01 is decoded the same way, with the low 16 bits of the reversed payload
             // taken as a signed value.
-            TransmitBuffer[2]       = 0x01;
+            TransmitBuffer[2]       = (byte)Parameter.CoarseCosineOffset;
             TransmitBuffer[3]       = checked((byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]));       
 
             try
@@ -868,7 +868,7 @@ namespace QuateTec
             TransmitBuffer[1]       = 0x0B;
             // Parameter 0x06 is also read as a signed 16-bit value from the low half of the
             // payload.
-            TransmitBuffer[2]       = 0x06;
+            TransmitBuffer[2]       = (byte)Parameter.LANLEBEX;
             TransmitBuffer[3]       = checked((byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]));       
 
             try
@@ -915,7 +915,7 @@ namespace QuateTec
             TransmitBuffer[0]       = 0xB0;
             TransmitBuffer[1]       = 0x0B;
             // 42 is 0x2A. This read uses fixed timeouts.
-            TransmitBuffer[2]       = 42;            // MAAParameter = &H2A       EQU iMAA = 42
+            TransmitBuffer[2]       = (byte)Parameter.MAA;            // MAAParameter = &H2A       EQU iMAA = 42
             TransmitBuffer[3]       = checked((byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]));       
 
             try
@@ -957,7 +957,7 @@ namespace QuateTec
             encoderBridge.DiscardOutBuffer();
             TransmitBuffer[0]       = 0xB0;
             TransmitBuffer[1]       = 0x0B;
-            TransmitBuffer[2]       = 0x11;                                                             // Fine high rejection limit
+            TransmitBuffer[2]       = (byte)Parameter.FHRL;                                                             // Fine high rejection limit
             TransmitBuffer[3]       = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);       
 
             try
@@ -993,7 +993,7 @@ namespace QuateTec
             encoderBridge.DiscardOutBuffer();
             TransmitBuffer[0]       = 0xB0;
             TransmitBuffer[1]       = 0x0B;
-            TransmitBuffer[2]       = 0x12;                         // Fine low rejection limit
+            TransmitBuffer[2]       = (byte)Parameter.FLRL;                         // Fine low rejection limit
             TransmitBuffer[3]       = (Byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);       
 
             try
@@ -1030,7 +1030,7 @@ namespace QuateTec
             encoderBridge.DiscardOutBuffer();
             TransmitBuffer[0]       = 0xB0;
             TransmitBuffer[1]       = 0x0B;
-            TransmitBuffer[2]       = 0x2E;
+            TransmitBuffer[2]       = (byte)Parameter.MHRL;
             TransmitBuffer[3]       = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);       
 
             try
@@ -1066,7 +1066,7 @@ namespace QuateTec
             encoderBridge.DiscardOutBuffer();
             TransmitBuffer[0]       = 0xB0;
             TransmitBuffer[1]       = 0x0B;
-            TransmitBuffer[2]       = 0x2F;
+            TransmitBuffer[2]       = (byte)Parameter.MLRL;
             TransmitBuffer[3]       = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);       
 
             try
@@ -1101,7 +1101,7 @@ namespace QuateTec
             encoderBridge.DiscardOutBuffer();
             TransmitBuffer[0]       = 0xB0;
             TransmitBuffer[1]       = 0x0B;
-            TransmitBuffer[2]       = 0x13;
+            TransmitBuffer[2]       = (byte)Parameter.CHRL;
             TransmitBuffer[3]       = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);       
 
             try
@@ -1137,7 +1137,7 @@ namespace QuateTec
             encoderBridge.DiscardOutBuffer();
             TransmitBuffer[0]       = 0xB0;
             TransmitBuffer[1]       = 0x0B;
-            TransmitBuffer[2]       = 0x14;
+            TransmitBuffer[2]       = (byte)Parameter.CLRL;
             TransmitBuffer[3]       = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);       
 
             try

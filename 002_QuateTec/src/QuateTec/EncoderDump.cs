@@ -190,11 +190,11 @@ namespace QuateTec {
             {
                 // The MTAA row appears only when the multi-turn flags were read, and it is skipped
                 // on its own if MTAA comes back null.
-                uint? Multi_turn_flags = _Encoder.QR__Get_Parameter__UINT("Multiturn_Flags");   // Multiturn_Flags
+                uint? Multi_turn_flags = _Encoder.QR__Get_Parameter__UINT(Constants.NCP_Parameter__Multiturn_Flags);   // Multiturn_Flags
                 if (Multi_turn_flags != null) {
                     _DataList.Add(string.Format("Multi-turn flags\t0x{0:X}", Multi_turn_flags.Value));
 
-                    uint? MTAA = _Encoder.QR__Get_Parameter__UINT("Multiturn_MTAA");   // Multiturn_MTAA
+                    uint? MTAA = _Encoder.QR__Get_Parameter__UINT(Constants.NCP_Parameter__Multiturn_MTAA);   // Multiturn_MTAA
                     if (MTAA != null) {
                         _DataList.Add(string.Format("MTAA\t0x{0:X}", MTAA.Value));
                     }

@@ -79,9 +79,9 @@ namespace QuateTec
             if (bit_09__COARSE_OFFSETS_EN) { RetVal = checked(RetVal + 0x00000200); }
             if (bit_10__LANLEBEX_MAA_EN) { RetVal = checked(RetVal + 0x00000400); }
 
-            RetVal = checked(RetVal + (uint)(Amplitude_Samples << 11));
-            RetVal = checked(RetVal + (uint)(Offset_Samples << 18));
-            RetVal = checked(RetVal + ((uint)LANLEBEX_MAA_Samples << 25));
+            RetVal = checked(RetVal + (uint)(Amplitude_Samples << AMPLITUDE_SECTIONS_SHIFT));
+            RetVal = checked(RetVal + (uint)(Offset_Samples << OFFSETS_SECTIONS_SHIFT));
+            RetVal = checked(RetVal + ((uint)LANLEBEX_MAA_Samples << LANLEBEX_MAA_SECTIONS_SHIFT));
 
             AUTO_CALIBRATION_FLAGS__Value = RetVal;
             return RetVal;
@@ -149,8 +149,8 @@ namespace QuateTec
         }
 
         #region NCP_Parameters
-        private static readonly NCP_Parameter[] FW_4__NCP_Parameters = { new NCP_Parameter() { Name = "Auto_Calibration_Flags_2", Address = 0x19, Type = typeof(uint), Minimal_FW_version = 4.1 },
-                                                                         new NCP_Parameter() { Name = "Multiturn_Flags", Address = 0x26, Type = typeof(uint), Minimal_FW_version = 4.2 },
+        private static readonly NCP_Parameter[] FW_4__NCP_Parameters = { new NCP_Parameter() { Name = Constants.NCP_Parameter__Auto_Calibration_Flags_2, Address = 0x19, Type = typeof(uint), Minimal_FW_version = 4.1 },
+                                                                         new NCP_Parameter() { Name = Constants.NCP_Parameter__Multiturn_Flags, Address = 0x26, Type = typeof(uint), Minimal_FW_version = 4.2 },
                                                                        };
 
         /// <summary>
@@ -158,10 +158,10 @@ namespace QuateTec
         /// </summary>
         private static readonly NCP_Parameter[] FW_5__NCP_Parameters = { };
 
-        private static readonly NCP_Parameter[] FW_6__NCP_Parameters = { new NCP_Parameter() { Name = "Auto_Calibration_Flags_2", Address = 0x19, Type = typeof(uint), Minimal_FW_version = 6f } 
+        private static readonly NCP_Parameter[] FW_6__NCP_Parameters = { new NCP_Parameter() { Name = Constants.NCP_Parameter__Auto_Calibration_Flags_2, Address = 0x19, Type = typeof(uint), Minimal_FW_version = 6f } 
                                                                        };
         private static readonly NCP_Parameter[] FW_7__NCP_Parameters = { new NCP_Parameter() { Name = "Number_of_CRC_bits", Address = 0xA7, Type = typeof(uint), Minimal_FW_version = 7f } };
-        private static readonly NCP_Parameter[] FW_9__NCP_Parameters = { new NCP_Parameter() { Name = "Auto_Calibration_Flags_2", Address = 0x19, Type = typeof(uint), Minimal_FW_version = 9f } };
+        private static readonly NCP_Parameter[] FW_9__NCP_Parameters = { new NCP_Parameter() { Name = Constants.NCP_Parameter__Auto_Calibration_Flags_2, Address = 0x19, Type = typeof(uint), Minimal_FW_version = 9f } };
         #endregion
     } // end of class QR__ParametersProcessor
 
@@ -183,7 +183,7 @@ namespace QuateTec
                 {    0x1000                                      , new System.Collections.Generic.List<string>{"Rotation On Startup", "Overspeed on start up."}},
                 
                 /* Runtime Errors */  
-               {     0x180000                                    , new System.Collections.Generic.List<string>{"Runtime", "Amplitude out of range."}},
+               {     Constants.RUNTIME_ERRORS__Mask              , new System.Collections.Generic.List<string>{"Runtime", "Amplitude out of range."}},
 
                {    5U << 21                                    ,  new System.Collections.Generic.List<string>{"Internal Error", "Contact Dallerel Precision Motion Sensors LTD. Support."} }
             };
@@ -197,7 +197,7 @@ namespace QuateTec
             {
                 return new System.Collections.Generic.Dictionary<uint, string>()
                 {
-                    { 0x4000, "NM algorithm failure" },     // rev 3.8 and below only
+                    { 0x4000, Constants.Error_bit__NM_algorithm_failure },     // rev 3.8 and below only
                 };
             }
 
