@@ -27,12 +27,12 @@ namespace QuateTec
 			{
 				// Sends 4 bytes and expects 7. The length check below still matters, because
 				// ParseResponse passing does not by itself prove a full reply arrived.
-				int num = SendWithResponse(4, 7, 100, 80);
-				if (!ParseResponse(num))
+				int bytesReceived = SendWithResponse(4, 7, 100, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -66,12 +66,12 @@ namespace QuateTec
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
-				int num = SendWithResponse(4, 7, 100, 80);
-				if (!ParseResponse(num))
+				int bytesReceived = SendWithResponse(4, 7, 100, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -101,12 +101,12 @@ namespace QuateTec
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
-				int num = SendWithResponse(4, 7, 100, 80);
-				if (!ParseResponse(num))
+				int bytesReceived = SendWithResponse(4, 7, 100, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -136,12 +136,12 @@ namespace QuateTec
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
-				int num = SendWithResponse(4, 7, 100, 80);
-				if (!ParseResponse(num))
+				int bytesReceived = SendWithResponse(4, 7, 100, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -171,12 +171,12 @@ namespace QuateTec
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
-				int num = SendWithResponse(4, 7, 100, 80);
-				if (!ParseResponse(num))
+				int bytesReceived = SendWithResponse(4, 7, 100, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -206,12 +206,12 @@ namespace QuateTec
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
-				int num = SendWithResponse(4, 7, 100, 80);
-				if (!ParseResponse(num))
+				int bytesReceived = SendWithResponse(4, 7, 100, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -241,12 +241,12 @@ namespace QuateTec
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
-				int num = SendWithResponse(4, 7, 100, 80);
-				if (!ParseResponse(num))
+				int bytesReceived = SendWithResponse(4, 7, 100, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -276,12 +276,12 @@ namespace QuateTec
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
-				int num = SendWithResponse(4, 7, 100, 80);
-				if (!ParseResponse(num))
+				int bytesReceived = SendWithResponse(4, 7, 100, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -313,12 +313,12 @@ namespace QuateTec
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
-				int num = SendWithResponse(4, 7, 100, 80);
-				if (!ParseResponse(num))
+				int bytesReceived = SendWithResponse(4, 7, 100, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -349,12 +349,12 @@ namespace QuateTec
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
-				int num = SendWithResponse(4, 7, 100, 80);
-				if (!ParseResponse(num))
+				int bytesReceived = SendWithResponse(4, 7, 100, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -395,12 +395,12 @@ namespace QuateTec
 			{
 				// Same query as the other getters, but the last argument is 500 instead of 80, so
 				// this read gets more time than the others.
-				int num = SendWithResponse(4, 7, 100, 500);
-				if (!ParseResponse(num))
+				int bytesReceived = SendWithResponse(4, 7, 100, 500);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -435,21 +435,21 @@ namespace QuateTec
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
-				int num = 100;
-				int num2 = 80;
+				int sendTimeout = 100;
+				int receiveTimeout = 80;
 				// Firmware version 6 uses its own send and receive timeouts. Every other version
 				// uses 100 and 80.
 				if ((int)firmwareVersion == 6)
 				{
-					num = _FW_6_Send_timeout;
-					num2 = _FW_6_Receive_timeout;
+					sendTimeout = _FW_6_Send_timeout;
+					receiveTimeout = _FW_6_Receive_timeout;
 				}
-				int num3 = SendWithResponse(4, 7, num, num2);
-				if (!ParseResponse(num3))
+				int bytesReceived = SendWithResponse(4, 7, sendTimeout, receiveTimeout);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num3 == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -498,18 +498,18 @@ namespace QuateTec
 			TransmitBuffer[1] = 11;
 			TransmitBuffer[2] = ParameterID;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
-			int num;
+			int bytesReceived;
 			try
 			{
-				int num2 = 100;
-				int num3 = 80;
+				int sendTimeout = 100;
+				int receiveTimeout = 80;
 				if ((int)firmwareVersion == 6)
 				{
-					num2 = _FW_6_Send_timeout;
-					num3 = _FW_6_Receive_timeout;
+					sendTimeout = _FW_6_Send_timeout;
+					receiveTimeout = _FW_6_Receive_timeout;
 				}
-				num = SendWithResponse(4, 7, num2, num3);
-				if (!ParseResponse(num))
+				bytesReceived = SendWithResponse(4, 7, sendTimeout, receiveTimeout);
+				if (!ParseResponse(bytesReceived))
 				{
 					string text = $"Parsing Error for SendWithResponse() of parameter 0x{ParameterID:X} from the FW";
 					throw new Exception(text);
@@ -520,17 +520,17 @@ namespace QuateTec
 				string text = $"SendWithResponse() of parameter 0x{ParameterID:X} from the FW";
 				throw new Exception(text, ex);
 			}
-			if (num != 7 || ReceiveBuffer[6] != (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
+			if (bytesReceived != 7 || ReceiveBuffer[6] != (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 			{
 				string text = $"Bad checksum in the read response for value of parameter 0x{ParameterID:X} from the FW";
 				throw new Exception(text);
 			}
 			// The value is built big-endian by hand, with no reversal. Because the result is an
 			// int, a payload with the top bit set comes out negative: FF FF FF FF gives -1.
-			byte b = ReceiveBuffer[5];
-			byte b2 = ReceiveBuffer[4];
-			byte b3 = ReceiveBuffer[3];
-			int num5 = (ReceiveBuffer[2] << 24) | (b3 << 16) | (b2 << 8) | b;
+			byte byte3 = ReceiveBuffer[5];
+			byte byte2 = ReceiveBuffer[4];
+			byte byte1 = ReceiveBuffer[3];
+			int num5 = (ReceiveBuffer[2] << 24) | (byte1 << 16) | (byte2 << 8) | byte3;
 			ParameterValue = num5;
 		}
 
@@ -556,12 +556,12 @@ namespace QuateTec
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
-				int num = SendWithResponse(4, 7, 100, 80);
-				if (!ParseResponse(num))
+				int bytesReceived = SendWithResponse(4, 7, 100, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -827,11 +827,11 @@ namespace QuateTec
 			TransmitBuffer[0] = 176;
 			TransmitBuffer[1] = (byte)Commands.ReadVersion;
 			TransmitBuffer[2] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1]);
-			int num = 0;
+			int bytesReceived = 0;
 			try
 			{
-				num = SendWithResponse(3, 7, 40, 50);
-				if (!ParseResponse(num))
+				bytesReceived = SendWithResponse(3, 7, 40, 50);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
@@ -840,7 +840,7 @@ namespace QuateTec
 			{
 				return false;
 			}
-			if (num != 7)
+			if (bytesReceived != 7)
 			{
 				return false;
 			}
@@ -879,11 +879,11 @@ namespace QuateTec
 			TransmitBuffer[1] = 11;
 			TransmitBuffer[2] = (byte)Parameter.FWRevision;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
-			int num = 0;
+			int bytesReceived = 0;
 			try
 			{
-				num = SendWithResponse(4, 7, 40, 80);
-				if (!ParseResponse(num))
+				bytesReceived = SendWithResponse(4, 7, 40, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
@@ -892,7 +892,7 @@ namespace QuateTec
 			{
 				return false;
 			}
-			if (num != 7)
+			if (bytesReceived != 7)
 			{
 				return false;
 			}
@@ -929,11 +929,11 @@ namespace QuateTec
 			TransmitBuffer[1] = 11;
 			TransmitBuffer[2] = (byte)Parameter.SerialNumber;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
-			int num = 0;
+			int bytesReceived = 0;
 			try
 			{
-				num = SendWithResponse(4, 7, 40, 50);
-				if (!ParseResponse(num))
+				bytesReceived = SendWithResponse(4, 7, 40, 50);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
@@ -942,7 +942,7 @@ namespace QuateTec
 			{
 				return false;
 			}
-			if (num == 7)
+			if (bytesReceived == 7)
 			{
 				byte[] receiveBuffer = ReceiveBuffer;
 				if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -971,11 +971,11 @@ namespace QuateTec
 			TransmitBuffer[1] = 11;
 			TransmitBuffer[2] = (byte)Parameter.RunTimeBITSticky;
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
-			int num = 0;
+			int bytesReceived = 0;
 			try
 			{
-				num = SendWithResponse(4, 7, 40, 80);
-				if (!ParseResponse(num))
+				bytesReceived = SendWithResponse(4, 7, 40, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
@@ -984,7 +984,7 @@ namespace QuateTec
 			{
 				return false;
 			}
-			if (num == 7)
+			if (bytesReceived == 7)
 			{
 				byte[] receiveBuffer = ReceiveBuffer;
 				if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -1018,12 +1018,12 @@ namespace QuateTec
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
-				int num = SendWithResponse(4, 7, 100, 80);
-				if (!ParseResponse(num))
+				int bytesReceived = SendWithResponse(4, 7, 100, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
@@ -1054,12 +1054,12 @@ namespace QuateTec
 			TransmitBuffer[3] = (byte)(TransmitBuffer[0] ^ TransmitBuffer[1] ^ TransmitBuffer[2]);
 			try
 			{
-				int num = SendWithResponse(4, 7, 100, 80);
-				if (!ParseResponse(num))
+				int bytesReceived = SendWithResponse(4, 7, 100, 80);
+				if (!ParseResponse(bytesReceived))
 				{
 					return false;
 				}
-				if (num == 7)
+				if (bytesReceived == 7)
 				{
 					byte[] receiveBuffer = ReceiveBuffer;
 					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))

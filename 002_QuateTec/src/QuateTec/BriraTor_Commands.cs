@@ -178,13 +178,13 @@ namespace QuateTec
             TransmitBuffer[bytesToSend - 1] = Functions.Buffer_Checksum(TransmitBuffer, bytesToSend - 1);
 
             uint bytesToReceive = 3;
-            int RxTime_out = 50;
+            int txTimeout = 50;
 
             int rxTimeout = 90;
 
 			try
 			{
-                bytesReceived = encoderBridge.SendWithResponse(TransmitBuffer, (int)bytesToSend, ReceiveBuffer, RxTime_out, rxTimeout, (int)bytesToReceive);
+                bytesReceived = encoderBridge.SendWithResponse(TransmitBuffer, (int)bytesToSend, ReceiveBuffer, txTimeout, rxTimeout, (int)bytesToReceive);
             }
             catch (USBDisconnectedException ex)
 			{
@@ -881,7 +881,7 @@ namespace QuateTec
             encoderBridge.DiscardOutBuffer();
 
 
-            string e = null;
+            string errorMessage = null;
             bool failed = false;
             
             uint bytesToSend = 3;
@@ -908,7 +908,7 @@ namespace QuateTec
 				}
                 else if (!Validate_Response(bytesToReceive))
 				{
-                    e = "QR__EEE_Read:\nWrong response.";
+                    errorMessage = "QR__EEE_Read:\nWrong response.";
                     failed = true;
 				}
                 else
@@ -940,13 +940,13 @@ namespace QuateTec
 			}
 			catch (Exception ex)
 			{
-                e = "QR__EEE_Read failed:\n" + ex.Message;
+                errorMessage = "QR__EEE_Read failed:\n" + ex.Message;
                 failed = true;
             }
 
             if (failed)
             {
-                throw new Exception(e);
+                throw new Exception(errorMessage);
             }
 
         }
@@ -1005,7 +1005,7 @@ namespace QuateTec
             encoderBridge.DiscardInBuffer();
             encoderBridge.DiscardOutBuffer();
 
-            string e = null;
+            string errorMessage = null;
             bool failed = false;
             uint bytesToSend = 9;
             uint bytesToReceive = 3;
@@ -1048,7 +1048,7 @@ namespace QuateTec
 				}
                 else if (!Validate_Response(bytesToReceive))
 				{
-                    e = String.Format("QR__Burn_Parameter(0x{0:X}):\nWrong response.", Parameter);
+                    errorMessage = String.Format("QR__Burn_Parameter(0x{0:X}):\nWrong response.", Parameter);
                     failed = true;
 				}
                 else
@@ -1063,13 +1063,13 @@ namespace QuateTec
             }
 			catch (Exception ex)
 			{
-                e = String.Format("QR__Burn_Parameter(0x{0:X}) failed:\n{1}", Parameter, ex.Message);
+                errorMessage = String.Format("QR__Burn_Parameter(0x{0:X}) failed:\n{1}", Parameter, ex.Message);
                 failed = true;
             }
 
             if (failed)
             {
-                throw new Exception(e);
+                throw new Exception(errorMessage);
             }
 
 

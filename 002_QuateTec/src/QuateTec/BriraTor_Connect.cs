@@ -464,10 +464,10 @@ namespace QuateTec
             var NCP_Customer_Errors_Dic = NCP_protocol.CustomerErrors(firmwareVersion);
             foreach (var err in NCP_Customer_Errors_Dic)
             {
-                uint bit_num = err.Key;
+                uint error_mask = err.Key;
                 // Only flags gathered in errorFlags__Occured_LastTime are reported. They are OR-ed
                 // in and never cleared in this method.
-                if ((errorFlags__Occured_LastTime & bit_num) != 0)
+                if ((errorFlags__Occured_LastTime & error_mask) != 0)
                 {
                     has_warning = true;
                     List<string> err_list = err.Value;
@@ -780,11 +780,11 @@ namespace QuateTec
                 encoderBridge.SendWithOutResponse(this.TransmitBuffer, (Int32)SendQuantity, SendTimeout);
                 return true;
             }
-            catch (System.TimeoutException ex_1)
+            catch (System.TimeoutException)
             {
                 return true;
             }
-            catch (System.Exception ex_2)
+            catch (System.Exception)
             {
                 return false;
             }
@@ -844,26 +844,26 @@ namespace QuateTec
                             return false;
                         }
 
-                        byte[] error_a = new byte[6];
+                        byte[] error_frame = new byte[6];
 
-                        error_a[0] = ReceiveBuffer[0];
-                        error_a[1] = ReceiveBuffer[1];
-                        error_a[2] = ReceiveBuffer[2];
-                        error_a[3] = ReceiveBuffer[3];
-                        error_a[4] = ReceiveBuffer[4];
-                        error_a[5] = ReceiveBuffer[5];
+                        error_frame[0] = ReceiveBuffer[0];
+                        error_frame[1] = ReceiveBuffer[1];
+                        error_frame[2] = ReceiveBuffer[2];
+                        error_frame[3] = ReceiveBuffer[3];
+                        error_frame[4] = ReceiveBuffer[4];
+                        error_frame[5] = ReceiveBuffer[5];
 
                         // The three flag bytes arrive with the most significant first. Reversing
                         // them lets BitConverter (little-endian on Windows) read them as a number.
                         // Clearing byte 5, which held the checksum, limits the 32-bit read to 24
                         // flag bits. Example: EE 00 10 00 becomes 00 10 00 00, which is 0x001000.
-                        Array.Reverse(error_a, 2, 3);
+                        Array.Reverse(error_frame, 2, 3);
 
-                        error_a[5] = 0;
+                        error_frame[5] = 0;
 
                         // After the reverse, bytes 2..4 hold the flags least significant first,
                         // and byte 5 is zero, so the value never exceeds 0xFFFFFF.
-                        errorFlags = BitConverter.ToUInt32(error_a, 2);
+                        errorFlags = BitConverter.ToUInt32(error_frame, 2);
 
                         errorFlags__Occured_FromBegin |= errorFlags;
                         errorFlags__Occured_LastTime |= errorFlags;
@@ -871,13 +871,13 @@ namespace QuateTec
                         ResetError(false);
 
                         //==============
-                        var ww_bit_error_bitmask = NCP_protocol.ErrorBitMask(firmwareVersion);
+                        var error_bit_masks = NCP_protocol.ErrorBitMask(firmwareVersion);
                         {
-                            if (ww_bit_error_bitmask.ContainsValue(Constants.Error_bit__NM_algorithm_failure))
+                            if (error_bit_masks.ContainsValue(Constants.Error_bit__NM_algorithm_failure))
                             {
-                                uint bit_num_of_nm_algororithm_failure = ww_bit_error_bitmask.First(x => x.Value == Constants.Error_bit__NM_algorithm_failure).Key;
+                                uint nm_algorithm_failure_mask = error_bit_masks.First(x => x.Value == Constants.Error_bit__NM_algorithm_failure).Key;
 
-                                if ((bit_num_of_nm_algororithm_failure & errorFlags) == bit_num_of_nm_algororithm_failure)
+                                if ((nm_algorithm_failure_mask & errorFlags) == nm_algorithm_failure_mask)
                                 {
                                     if (shouldIRaiseNotBITWarning)
                                         MessageBox.Show(@"Bit #14 was raised: NM Algorithm Error.", "Error!!!");
@@ -885,7 +885,7 @@ namespace QuateTec
                                     // The NM failure is treated as a success only when it is the
                                     // only flag set. Any other flag raised with it makes the read
                                     // fail.
-                                    if (bit_num_of_nm_algororithm_failure == errorFlags)
+                                    if (nm_algorithm_failure_mask == errorFlags)
                                         return true;
                                 }
 
@@ -928,8 +928,8 @@ namespace QuateTec
                 if (ReceiveBuffer[1] == 238)// getting 0xEE
                 {
                     ReadErrorAndUpdateTheErrorFlagsProperty();
-                    var twoo_four_bit = ((errorFlags >> 14) & 1);
-                    if (twoo_four_bit == 1)
+                    var nm_failure_bit = ((errorFlags >> 14) & 1);
+                    if (nm_failure_bit == 1)
                     {
                         if (shouldIRaiseNotBITWarning)
                             MessageBox.Show(@"Bit #14 was raised: NM Algorithm Error.", "Error!!!");
@@ -1008,7 +1008,7 @@ namespace QuateTec
             {
                 throw ex;
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
                 return false;
             }
@@ -1049,7 +1049,7 @@ namespace QuateTec
             {
                 throw ex;
             }
-            catch (System.Exception ex_a)
+            catch (System.Exception)
             {
                 return false;
             }
@@ -1094,7 +1094,7 @@ namespace QuateTec
             {
                 throw ex;
             }
-            catch (System.Exception ex_a)
+            catch (System.Exception)
             {
                 return false;
             }

@@ -389,9 +389,9 @@ namespace QuateTec
             uint CoarseIndexPlaceHolder;
             // This is the medium mechanical angle in degrees. For example, index 3, a medium
             // electrical angle of 180° and MediumECR 8 give (3 + 0.5) × 360 / 8 = 157.5°.
-            var CoarseMA = (MediumIndex + MediumEA / 360) * 360 / MediumECR;
+            var MediumMA = (MediumIndex + MediumEA / 360) * 360 / MediumECR;
             // The coarse index from this call is not used. With ECR 1 it can only be 0.
-            IndexCalc(FineECR, 1, FineEA, CoarseMA, out FineIndex, out CoarseIndexPlaceHolder);
+            IndexCalc(FineECR, 1, FineEA, MediumMA, out FineIndex, out CoarseIndexPlaceHolder);
         }
 
         /// <summary>
@@ -822,9 +822,9 @@ namespace QuateTec
             // 2) move const offset from the coarse angles and calculate correct coarse 
             // 3) Calcualting overflow again and offsetting according.
 
-            double[] FineEAValueInCounts = new double[FineEAValue.Length];
-            double[] MediumEAValueInCounts = new double[MediumEAValue.Length];
-            double[] CoarseEAValueInCounts = new double[CoarseEAValue.Length];
+            double[] FineEAValueInDegrees = new double[FineEAValue.Length];
+            double[] MediumEAValueInDegrees = new double[MediumEAValue.Length];
+            double[] CoarseEAValueInDegrees = new double[CoarseEAValue.Length];
             double[] CoarseEAValueAdjustedForOverFlow;
             bool WasOverFlowDetectedLANLEBEXTempVar;
             double LANLEBEXTempVar;
@@ -837,16 +837,16 @@ namespace QuateTec
             {
                 for (int i = 0; i < FineEAValue.Length; i++)
                 {
-                    FineEAValueInCounts[i] = FineEAValue[i] / FineResolution * 360;
-                    MediumEAValueInCounts[i] = MediumEAValue[i] / MediumResolution * 360;
-                    CoarseEAValueInCounts[i] = CoarseEAValue[i] / CoarseResolution * 360;
+                    FineEAValueInDegrees[i] = FineEAValue[i] / FineResolution * 360;
+                    MediumEAValueInDegrees[i] = MediumEAValue[i] / MediumResolution * 360;
+                    CoarseEAValueInDegrees[i] = CoarseEAValue[i] / CoarseResolution * 360;
                 }
             }
             else
             {
-                Array.Copy(FineEAValue, FineEAValueInCounts, FineEAValue.Length);
-                Array.Copy(MediumEAValue, MediumEAValueInCounts, MediumEAValue.Length);
-                Array.Copy(CoarseEAValue, CoarseEAValueInCounts, CoarseEAValue.Length);
+                Array.Copy(FineEAValue, FineEAValueInDegrees, FineEAValue.Length);
+                Array.Copy(MediumEAValue, MediumEAValueInDegrees, MediumEAValue.Length);
+                Array.Copy(CoarseEAValue, CoarseEAValueInDegrees, CoarseEAValue.Length);
             }
 
             WasOverFlowDetectedLANLEBEX = false;
@@ -862,19 +862,19 @@ namespace QuateTec
             MediumIndexOut = new uint[MediumEAValue.Length];
             CoarseIndexOut = new uint[CoarseEAValue.Length];
 
-            FineMAOut = new double[FineEAValueInCounts.Length];
-            MediumMAOut = new double[MediumEAValueInCounts.Length];
-            CoarseMAOut = new double[CoarseEAValueInCounts.Length];
+            FineMAOut = new double[FineEAValueInDegrees.Length];
+            MediumMAOut = new double[MediumEAValueInDegrees.Length];
+            CoarseMAOut = new double[CoarseEAValueInDegrees.Length];
 
-            CoarseToMediumErrorArrayBeforeFix = new double[FineEAValueInCounts.Length];
-            CoarseToMediumErrorArrayAfterFix = new double[FineEAValueInCounts.Length];
+            CoarseToMediumErrorArrayBeforeFix = new double[FineEAValueInDegrees.Length];
+            CoarseToMediumErrorArrayAfterFix = new double[FineEAValueInDegrees.Length];
 
-            MediumToFineErrorArrayBeforeFix = new double[FineEAValueInCounts.Length];
-            MediumToFineErrorArrayAfterFix = new double[FineEAValueInCounts.Length];
+            MediumToFineErrorArrayBeforeFix = new double[FineEAValueInDegrees.Length];
+            MediumToFineErrorArrayAfterFix = new double[FineEAValueInDegrees.Length];
 
 
             // The copies in degrees are passed, with IsEAInCounts false.
-            CalculateLANLEBEXUsingNM(false, MediumEAValueInCounts, CoarseEAValueInCounts, out MediumMAOut, out CoarseMAOut,
+            CalculateLANLEBEXUsingNM(false, MediumEAValueInDegrees, CoarseEAValueInDegrees, out MediumMAOut, out CoarseMAOut,
                 out CoarseToMediumErrorArrayBeforeFix, out CoarseToMediumErrorArrayAfterFix,
                 out WasOverFlowDetectedLANLEBEX, out LANLEBEX, out MediumIndexOut, out CoarseIndexOut, MediumECR, CoarseECR,
                 MediumResolution, CoarseResolution, out NumberOfIterationsLANLEBEX);
@@ -885,28 +885,28 @@ namespace QuateTec
             {
                 // Removes LANLEBEX, in degrees.
                 CoarseEAValueAdjustedForOverFlow[i] =
-                    ((CoarseEAValueInCounts[i] - LANLEBEX + 360) % 360);
+                    ((CoarseEAValueInDegrees[i] - LANLEBEX + 360) % 360);
             }
 
-            CalculateLANLEBEXUsingNM(false, MediumEAValueInCounts, CoarseEAValueAdjustedForOverFlow, out MediumMAOut, out CoarseMAOut,
+            CalculateLANLEBEXUsingNM(false, MediumEAValueInDegrees, CoarseEAValueAdjustedForOverFlow, out MediumMAOut, out CoarseMAOut,
                 out CoarseToMediumErrorTempVar, out CoarseToMediumErrorArrayAfterFix,
                 out WasOverFlowDetectedLANLEBEXTempVar, out LANLEBEXTempVar,
                 out MediumIndexOut, out CoarseIndexOut, MediumECR, CoarseECR, MediumResolution, CoarseResolution,
                 out NumberOfIterationsLANLEBEXTempVar);
 
-            FineIndexOutMAATemp = new uint[FineEAValueInCounts.Length];
-            FineMATemp = new double[FineEAValueInCounts.Length];
-            FineMAForMAACalc = new double[FineEAValueInCounts.Length];
+            FineIndexOutMAATemp = new uint[FineEAValueInDegrees.Length];
+            FineMATemp = new double[FineEAValueInDegrees.Length];
+            FineMAForMAACalc = new double[FineEAValueInDegrees.Length];
 
-            for (int i = 0; i < FineEAValueInCounts.Length; i++)
+            for (int i = 0; i < FineEAValueInDegrees.Length; i++)
             {
-                FineMATemp[i] = (MediumEAValueInCounts[i] / 360 + MediumIndexOut[i]) * (360.0 / MediumECR);
+                FineMATemp[i] = (MediumEAValueInDegrees[i] / 360 + MediumIndexOut[i]) * (360.0 / MediumECR);
                 FineMAForMAACalc[i] = FineMATemp[i];
             }
 
             // ECR 1 is passed for the "coarse" side because the medium mechanical angle spans one
             // cycle per turn.
-            CalculateLANLEBEXUsingNM(false, FineEAValueInCounts, FineMAForMAACalc, out FineMAOut, out MediumMAOut,
+            CalculateLANLEBEXUsingNM(false, FineEAValueInDegrees, FineMAForMAACalc, out FineMAOut, out MediumMAOut,
                 out MediumToFineErrorArrayBeforeFix, out MediumToFineErrorArrayAfterFix,
                 out WasOverFlowDetectedMAA, out MAA, out FineIndexOut, out FineIndexOutMAATemp, FineECR, 1,
                 FineResolution, MediumResolution, out NumberOfIterationsMAA);
@@ -918,17 +918,17 @@ namespace QuateTec
             LANLEBEX += MAA / MediumECR * CoarseECR;
 
             // Phase etracting:
-            for (int i = 0; i < FineEAValueInCounts.Length; i++)
+            for (int i = 0; i < FineEAValueInDegrees.Length; i++)
             {
                 // Both offsets are removed and wrapped into 0..360 before each sample's indices
                 // are resolved.
-                double MediumMA = (MediumEAValueInCounts[i] - MAA + 360) % 360;
-                double CoarseMA = (CoarseEAValueInCounts[i] - LANLEBEX + 360) % 360;
+                double MediumMA = (MediumEAValueInDegrees[i] - MAA + 360) % 360;
+                double CoarseMA = (CoarseEAValueInDegrees[i] - LANLEBEX + 360) % 360;
 
-                NMO("Blue", false, FineECR, MediumECR, CoarseECR, FineEAValueInCounts[i], MediumMA, CoarseMA,
+                NMO("Blue", false, FineECR, MediumECR, CoarseECR, FineEAValueInDegrees[i], MediumMA, CoarseMA,
                     FineResolution, MediumResolution, CoarseResolution, out FineIndexOut[i], out MediumIndexOut[i],
                     out CoarseIndexOut[i]);
-                FineMAOut[i] = (FineEAValueInCounts[i] / 360 + FineIndexOut[i]) * (360.0 / FineECR);
+                FineMAOut[i] = (FineEAValueInDegrees[i] / 360 + FineIndexOut[i]) * (360.0 / FineECR);
                 MediumMAOut[i] = (MediumMA / 360 + MediumIndexOut[i]) * (360.0 / MediumECR);
                 CoarseMAOut[i] = (CoarseMA / 360 + CoarseIndexOut[i]) * (360.0 / CoarseECR);
 

@@ -25,12 +25,12 @@ namespace QuateTec
                 int length = SendWithResponse(4, 8, 50, 60);
                 if (8 != length || !ParseResponse(length))
                     return false;
-                byte num1 = ReceiveBuffer[6];
-                byte num2 = ReceiveBuffer[5];
-                byte num3 = ReceiveBuffer[4];
-                byte num4 = ReceiveBuffer[3];
+                byte lsB0 = ReceiveBuffer[6];
+                byte msB0 = ReceiveBuffer[5];
+                byte lsB1 = ReceiveBuffer[4];
+                byte msB1 = ReceiveBuffer[3];
                 // Reply bytes 3 to 6 form a big-endian value, so 00 00 01 02 gives 258.
-                MultiturnPosition = (uint)((int)num4 << 24 | (int)num3 << 16 | (int)num2 << 8) | num1;				
+                MultiturnPosition = (uint)((int)msB1 << 24 | (int)lsB1 << 16 | (int)msB0 << 8) | lsB0;				
                 return true;
             }
             catch (USBDisconnectedException ex)
@@ -58,11 +58,11 @@ namespace QuateTec
             Clear_ReceiveBuffer();
             encoderBridge.DiscardInBuffer();
             encoderBridge.DiscardOutBuffer();
-            byte num = 0;
+            byte checksum = 0;
             // XOR of every frame byte; the result is appended as the final byte.
             for (int index = 0; index < TxBuffer.Length; ++index)
-                num ^= TxBuffer[index];
-            TxBuffer = TxBuffer.Concat(new byte[1] { num }).ToArray();
+                checksum ^= TxBuffer[index];
+            TxBuffer = TxBuffer.Concat(new byte[1] { checksum }).ToArray();
             byte[] buffer = new byte[bytesToRead];
             try
             {
@@ -90,21 +90,21 @@ namespace QuateTec
             {
                 // The send and receive time-outs are 150 ms, the device-side time-out of 50 plus
                 // 100 for the USB round trip.
-                byte[] numArray = MTSendCommandGetResponse(TxBuffer, bytesToRead, (int)timeout + 100, (int)timeout + 100);
-                if (numArray == null)
+                byte[] response = MTSendCommandGetResponse(TxBuffer, bytesToRead, (int)timeout + 100, (int)timeout + 100);
+                if (response == null)
                     return false;
-                if (numArray.Length == bytesToRead)
+                if (response.Length == bytesToRead)
                 {
-                    byte num1 = numArray[7];
-                    byte num2 = numArray[6];
-                    byte num3 = numArray[5];
-                    byte num4 = numArray[4];
+                    byte lsB0 = response[7];
+                    byte msB0 = response[6];
+                    byte lsB1 = response[5];
+                    byte msB1 = response[4];
                     // A status byte of 1 at index 3 marks a device time-out, so the data bytes are
                     // not used.
-                    if (numArray[3] == (byte)1)
+                    if (response[3] == (byte)1)
                         return false;
                     // Bytes 4 to 7 are big-endian, so bytes 00 00 01 02 give a counter of 258.
-                    MultiturnCounter = (int)num4 << 24 | (int)num3 << 16 | (int)num2 << 8 | (int)num1;
+                    MultiturnCounter = (int)msB1 << 24 | (int)lsB1 << 16 | (int)msB0 << 8 | (int)lsB0;
                     return true;
                 }
             }
@@ -118,29 +118,29 @@ namespace QuateTec
             byte timeout = 50;
             int length = checked((int)numberOfReceiveBytes + 5);
             byte[] TxBuffer = GenerateQuadrawCommandSendToMultiturn(multiturnCommand, numberOfReceiveBytes, timeout);
-            byte[] numArray = MTSendCommandGetResponse(TxBuffer, length, (int)timeout + 100, (int)timeout + 100);
-            if (numArray == null)
+            byte[] response = MTSendCommandGetResponse(TxBuffer, length, (int)timeout + 100, (int)timeout + 100);
+            if (response == null)
             {
                 MessageBox.Show("MtGetFWversion() failed:\nnull response", "Multi-turn");
                 return false;
             }
-            if (numArray[checked(length - 1)] != Functions.Buffer_Checksum(numArray))
+            if (response[checked(length - 1)] != Functions.Buffer_Checksum(response))
             {
                 MessageBox.Show("MtGetFWversion() failed:\nWrong check-sum", "Multi-turn");
                 return false;
             }
-            if (numArray.Length != length)
+            if (response.Length != length)
             {
                 MessageBox.Show("MtGetFWversion() failed:\nWrong response length", "Multi-turn");
                 return false;
             }
-            if (numArray[3] == (byte)1)
+            if (response[3] == (byte)1)
             {
                 MessageBox.Show("MtGetFWversion() failed:\nTime-out", "Multi-turn");
                 return false;
             }
             // A successful reset echoes the command byte 4 at index 4.
-            return numArray[4] == (byte)4;
+            return response[4] == (byte)4;
         }
     }
 }

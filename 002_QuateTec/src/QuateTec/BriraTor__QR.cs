@@ -65,11 +65,11 @@ namespace QuateTec
             int Pld_Par_Length = Get_QR_Parameters_Length();
             // This variable holds the 7-byte request length: header, command, two count bytes, two
             // zero bytes and a checksum. It is passed as the first size to SendWithResponse.
-            uint Rx_length = 7; //even in case of errors.
+            uint Tx_length = 7; //even in case of errors.
             // This is the expected reply size: 2 header bytes, 4 bytes per parameter and 1
             // checksum. With 82 parameters that is 2 + 328 + 1 = 331 bytes, and with 165 it is
             // 663.
-            uint Tx_length = (uint)(2 + Pld_Par_Length * 4 + 1);
+            uint Rx_length = (uint)(2 + Pld_Par_Length * 4 + 1);
 
             Clear_TransmitBuffer();
             Clear_ReceiveBuffer();
@@ -81,7 +81,7 @@ namespace QuateTec
             TransmitBuffer[4] = 0;
             TransmitBuffer[5] = 0;
             // The checksum covers bytes 0 to 5 and goes in the last request byte, byte 6.
-            TransmitBuffer[Rx_length - 1] = Buffer_Checksum(TransmitBuffer, Rx_length - 1);
+            TransmitBuffer[Tx_length - 1] = Buffer_Checksum(TransmitBuffer, Tx_length - 1);
 
             try
             {
@@ -94,7 +94,7 @@ namespace QuateTec
                     Receive_timeout = _FW_6_Receive_timeout;
                 }
                 
-                int Rslt = SendWithResponse((int)Rx_length, (int)Tx_length, Send_timeout, Receive_timeout);
+                int Rslt = SendWithResponse((int)Tx_length, (int)Rx_length, Send_timeout, Receive_timeout);
 
                 // The raw reply is copied before it is parsed. The name-based
                 // QR__Get_Parameter__UINT reads this copy, so it still works after later commands
@@ -113,7 +113,7 @@ namespace QuateTec
             
             // The reply is checked against its full expected length, so the checksum is taken over
             // the whole parameter block.
-            if (!Validate_Response(Tx_length))
+            if (!Validate_Response(Rx_length))
             {
                 errStr = String.Format("Wrong response.");
                 goto End;
@@ -529,9 +529,9 @@ namespace QuateTec
         /// Builds the 72-byte write frame from the parameters and sends it. The 4-byte reply is not
         /// checked.
         /// </summary>
-        internal void Set_SubCommand_04_Parameters(SubCommand_04_Parameters SubCommand_04_Parameters)
+        internal void Set_SubCommand_04_Parameters(SubCommand_04_Parameters Parameters)
         {
-            Set_Subcommand_03_Parameters__To_TransmitBuffer(SubCommand_04_Parameters);
+            Set_Subcommand_03_Parameters__To_TransmitBuffer(Parameters);
 
             //Send payload to the QuadRaw device.
             Clear_ReceiveBuffer();
@@ -796,20 +796,20 @@ namespace QuateTec
         internal byte[] SubCommand_04_Parameters__2__Byte_array(SubCommand_04_Parameters Parameters)
         {
             int size = Marshal.SizeOf(typeof(SubCommand_04_Parameters));
-            byte[] arr12_intermediate = new byte[size];
+            byte[] nativeBytes = new byte[size];
             IntPtr ptr = Marshal.AllocHGlobal(size);
             Marshal.StructureToPtr(Parameters, ptr, true);
-            Marshal.Copy(ptr, arr12_intermediate, 0, size);
+            Marshal.Copy(ptr, nativeBytes, 0, size);
             Marshal.FreeHGlobal(ptr);
 
             //Little to Big endian
             byte[] arrBigEndian = new byte[64];
             for (int i = 0; i < 64; i += 4)
             {
-                arrBigEndian[i + 0] = arr12_intermediate[i + 3];
-                arrBigEndian[i + 1] = arr12_intermediate[i + 2];
-                arrBigEndian[i + 2] = arr12_intermediate[i + 1];
-                arrBigEndian[i + 3] = arr12_intermediate[i + 0];
+                arrBigEndian[i + 0] = nativeBytes[i + 3];
+                arrBigEndian[i + 1] = nativeBytes[i + 2];
+                arrBigEndian[i + 2] = nativeBytes[i + 1];
+                arrBigEndian[i + 3] = nativeBytes[i + 0];
             }
 
             return arrBigEndian;

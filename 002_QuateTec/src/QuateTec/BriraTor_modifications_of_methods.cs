@@ -30,13 +30,13 @@ namespace QuateTec
             TransmitBuffer[1] = 0x0A;
             TransmitBuffer[2] = (byte)Parameter;
             // BitConverter uses the machine's byte order, which is little-endian on the Windows
-            // targets of .NET Framework. So e[3] is the most significant byte, and the frame
+            // targets of .NET Framework. So valueBytes[3] is the most significant byte, and the frame
             // carries the value big-endian. For example, Value 0x00001234 goes out as 00 00 12 34.
-            byte[] e = BitConverter.GetBytes(Value);
-            TransmitBuffer[3] = e[3];
-            TransmitBuffer[4] = e[2];
-            TransmitBuffer[5] = e[1];
-            TransmitBuffer[6] = e[0];
+            byte[] valueBytes = BitConverter.GetBytes(Value);
+            TransmitBuffer[3] = valueBytes[3];
+            TransmitBuffer[4] = valueBytes[2];
+            TransmitBuffer[5] = valueBytes[1];
+            TransmitBuffer[6] = valueBytes[0];
             // The command frame is 9 bytes. The opcode, 0x0A and the parameter byte come first,
             // then four value bytes, the constant 0x01, and the checksum.
             TransmitBuffer[7] = 0x01;
@@ -50,20 +50,20 @@ namespace QuateTec
                 // These are the default send and receive timeouts, in milliseconds, for a write. A
                 // write is given more time than a read (100/80), which fits the comment above the
                 // method saying the value also goes to flash.
-                int l_Receive_Send_timeout = 500;
-                int l_Receive_Read_timeout = 500;
+                int sendTimeout = 500;
+                int receiveTimeout = 500;
 
                 // Only the integer part of firmwareVersion is compared, so every 6.x version gets
                 // the FW 6 timeouts. checked makes a version too large for int throw here, and
                 // that exception is caught below and reported as a failed write.
                 if(checked( (int) firmwareVersion )== 6)
                 {
-                    l_Receive_Send_timeout = _FW_6_Send_timeout;
-                    l_Receive_Read_timeout = _FW_6_Receive_timeout;
+                    sendTimeout = _FW_6_Send_timeout;
+                    receiveTimeout = _FW_6_Receive_timeout;
                 }
 
                 // The call sends the 9-byte frame and expects a 3-byte acknowledgement.
-                int ResponseLength = SendWithResponse(9, 3, l_Receive_Send_timeout, l_Receive_Read_timeout);
+                int ResponseLength = SendWithResponse(9, 3, sendTimeout, receiveTimeout);
 
                 if (!ParseResponse(ResponseLength))
                 {

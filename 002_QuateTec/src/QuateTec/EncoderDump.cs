@@ -54,10 +54,10 @@ namespace QuateTec {
                 return;
 
             // open folder and select generated file
-            string Arguments = FolderWithGeneratedFile + '\\' + FileName;
+            string FullFilePath = FolderWithGeneratedFile + '\\' + FileName;
             // The path is quoted so that explorer selects the file even when the folder contains
             // spaces or commas.
-            ProcessStartInfo ProcessInfo = new ProcessStartInfo { FileName = "explorer", Arguments = "/select, \"" + Arguments + "\"", WindowStyle = ProcessWindowStyle.Normal };
+            ProcessStartInfo ProcessInfo = new ProcessStartInfo { FileName = "explorer", Arguments = "/select, \"" + FullFilePath + "\"", WindowStyle = ProcessWindowStyle.Normal };
 
             Process Prc = new Process { StartInfo = ProcessInfo };
             Prc.Start();
