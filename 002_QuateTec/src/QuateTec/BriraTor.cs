@@ -802,7 +802,7 @@ namespace QuateTec
                     // The error flags are packed from the tail as HL in bits 16..23, HH in bits
                     // 8..15 and LL in bits 0..7. For example, HL=0x01, HH=0x02, LL=0x04 give
                     // 0x010204.
-                    ErrorFlags = (UInt32)((UInt32)LL | ((UInt32)HH << 8) | ((UInt32)HL << 16));
+                    ErrorFlags = (UInt32)LL | ((UInt32)HH << 8) | ((UInt32)HL << 16);
                     ResponseErrorState = true;
                     Response = Candidate__Response;
                     return;
@@ -810,7 +810,7 @@ namespace QuateTec
                 // The five-byte form "B0-EE-YY-ZZ-CS" carries the two low flag bytes only.
                 if (ln == 0xB0 && HL == 0xEE && ((byte)(ln ^ HL ^ HH ^ LL)) == cs)
                 {
-                    ErrorFlags = (UInt32)((UInt32)LL | ((UInt32)HH << 8));
+                    ErrorFlags = (UInt32)LL | ((UInt32)HH << 8);
                     ResponseErrorState = true;
                     Response = Candidate__Response;
                     return;

@@ -34,8 +34,7 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						// The payload arrives big-endian and BitConverter reads little-endian on
 						// this platform. Reversing bytes 2 to 5 in place turns 00 00 01 2C into a
@@ -73,8 +72,7 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						Array.Reverse(ReceiveBuffer, 2, 4);
 						dF_minmax = BitConverter.ToUInt32(ReceiveBuffer, 2);
@@ -108,8 +106,7 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						Array.Reverse(ReceiveBuffer, 2, 4);
 						dF1F2 = BitConverter.ToUInt32(ReceiveBuffer, 2);
@@ -143,8 +140,7 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						Array.Reverse(ReceiveBuffer, 2, 4);
 						switchDelta = BitConverter.ToUInt32(ReceiveBuffer, 2);
@@ -178,8 +174,7 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						Array.Reverse(ReceiveBuffer, 2, 4);
 						minZoneLimit_cnt = BitConverter.ToUInt32(ReceiveBuffer, 2);
@@ -213,8 +208,7 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						Array.Reverse(ReceiveBuffer, 2, 4);
 						maxZoneLimit_cnt = BitConverter.ToUInt32(ReceiveBuffer, 2);
@@ -248,8 +242,7 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						Array.Reverse(ReceiveBuffer, 2, 4);
 						nM_Trials = BitConverter.ToUInt32(ReceiveBuffer, 2);
@@ -283,8 +276,7 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						// Only bytes 4 and 5, the low 16 bits of the payload, are used. Bytes 2
 						// and 3 are ignored.
@@ -320,8 +312,7 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						Array.Reverse(ReceiveBuffer, 4, 2);
 						// Read as signed, so payload bytes FF FE give -2.
@@ -356,8 +347,7 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						Array.Reverse(ReceiveBuffer, 2, 4);
 						// Only a payload of exactly 1 enables reverse rotation. Any other value,
@@ -402,8 +392,7 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						Array.Reverse(ReceiveBuffer, 2, 4);
 						UZP = BitConverter.ToUInt32(ReceiveBuffer, 2);
@@ -451,14 +440,12 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						return true;
 					}
 				}
-				string text = $"Failed to read value of parameter 0x{ParameterID:X} from the FW";
-				MessageBox.Show(text, "BriraTor DEBUG");
+				MessageBox.Show($"Failed to read value of parameter 0x{ParameterID:X} from the FW", "BriraTor DEBUG");
 				return false;
 			}
 			catch (Exception)
@@ -511,27 +498,23 @@ namespace QuateTec
 				bytesReceived = SendWithResponse(4, 7, sendTimeout, receiveTimeout);
 				if (!ParseResponse(bytesReceived))
 				{
-					string text = $"Parsing Error for SendWithResponse() of parameter 0x{ParameterID:X} from the FW";
-					throw new Exception(text);
+					throw new Exception($"Parsing Error for SendWithResponse() of parameter 0x{ParameterID:X} from the FW");
 				}
 			}
 			catch (Exception ex)
 			{
-				string text = $"SendWithResponse() of parameter 0x{ParameterID:X} from the FW";
-				throw new Exception(text, ex);
+				throw new Exception($"SendWithResponse() of parameter 0x{ParameterID:X} from the FW", ex);
 			}
 			if (bytesReceived != 7 || ReceiveBuffer[6] != (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 			{
-				string text = $"Bad checksum in the read response for value of parameter 0x{ParameterID:X} from the FW";
-				throw new Exception(text);
+				throw new Exception($"Bad checksum in the read response for value of parameter 0x{ParameterID:X} from the FW");
 			}
 			// The value is built big-endian by hand, with no reversal. Because the result is an
 			// int, a payload with the top bit set comes out negative: FF FF FF FF gives -1.
 			byte byte3 = ReceiveBuffer[5];
 			byte byte2 = ReceiveBuffer[4];
 			byte byte1 = ReceiveBuffer[3];
-			int num5 = (ReceiveBuffer[2] << 24) | (byte1 << 16) | (byte2 << 8) | byte3;
-			ParameterValue = num5;
+			ParameterValue = (ReceiveBuffer[2] << 24) | (byte1 << 16) | (byte2 << 8) | byte3;
 		}
 
 		/// <summary>
@@ -563,8 +546,7 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						Answer = new byte[4];
 						Answer[0] = ReceiveBuffer[5];
@@ -610,8 +592,7 @@ namespace QuateTec
 		{
 			if (!_FW_3_8_5_Functionality__Supported)
 			{
-				string text = "New 3.8.5 function was called for old FW";
-				throw new Exception(text);
+				throw new Exception("New 3.8.5 function was called for old FW");
 			}
 			byte parameterID = (byte)Parameter.SpecialflagsForValera;
 			int ParameterValue = 0;
@@ -642,8 +623,7 @@ namespace QuateTec
 		{
 			if (!_FW_3_8_5_Functionality__Supported)
 			{
-				string text = "New 3.8.5 function was called for old FW";
-				throw new Exception(text);
+				throw new Exception("New 3.8.5 function was called for old FW");
 			}
 			byte parameterID = (byte)Parameter.PotentiometerValues;
 			int ParameterValue = 0;
@@ -672,8 +652,7 @@ namespace QuateTec
 			// string comparison.
 			if (firmwareVersion < 3.9)
 			{
-				string text = $"New FW 3.9 function was called for FW {firmwareVersion:N1}.{firmwareRevision}";
-				throw new Exception(text);
+				throw new Exception($"New FW 3.9 function was called for FW {firmwareVersion:N1}.{firmwareRevision}");
 			}
 			byte parameterID = (byte)Parameter.ADC_bits;
 			int ParameterValue = 0;
@@ -685,8 +664,7 @@ namespace QuateTec
 		{
 			if (!is__Amplitude_treshold__Supported())
 			{
-				string text = $"Amplitude treshold does not supported by FW {firmwareVersion}.{firmwareRevision}";
-				throw new Exception(text);
+				throw new Exception($"Amplitude treshold does not supported by FW {firmwareVersion}.{firmwareRevision}");
 			}
 			byte parameterID = (byte)Parameter.AmplitudeTreshold;
 			int ParameterValue = 0;
@@ -700,8 +678,7 @@ namespace QuateTec
 			// through.
 			if (3.7 == firmwareVersion && firmwareRevision < 20u)
 			{
-				string text = $"Error: GetVddLowLimit() called for FW {firmwareVersion}.{firmwareRevision}";
-				throw new Exception(text);
+				throw new Exception($"Error: GetVddLowLimit() called for FW {firmwareVersion}.{firmwareRevision}");
 			}
 			byte parameterID = (byte)Parameter.VddLowLimit;
 			int ParameterValue = 0;
@@ -711,8 +688,7 @@ namespace QuateTec
 			if (-1 == ParameterValue)
 			{
 				vddLowLimit = 0u;
-				string text = $"Read illegal value 0x{ParameterValue:X} for parameter 0x{parameterID:X}. vddLowLimit was set to {vddLowLimit}";
-				throw new Exception(text);
+				throw new Exception($"Read illegal value 0x{ParameterValue:X} for parameter 0x{parameterID:X}. vddLowLimit was set to {vddLowLimit}");
 			}
 			// Any other negative value makes this checked cast throw OverflowException.
 			checked
@@ -726,8 +702,7 @@ namespace QuateTec
 			// Only 3.7 firmware below revision 27 is rejected.
 			if (3.7 == firmwareVersion && firmwareRevision < 27u)
 			{
-				string text = $"Function GetAqB_enable() called for FW {firmwareVersion}.{firmwareRevision}";
-				throw new Exception(text);
+				throw new Exception($"Function GetAqB_enable() called for FW {firmwareVersion}.{firmwareRevision}");
 			}
 			byte parameterID = (byte)Parameter.AqB_enabled;
 			int ParameterValue = 0;
@@ -744,8 +719,7 @@ namespace QuateTec
 				return;
 			}
 			aqB_enabled = false;
-			string text2 = $"Read illegal value 0x{ParameterValue:X} for parameter 0x{parameterID:X}. AqB_enabled set to {aqB_enabled}";
-			throw new Exception(text2);
+			throw new Exception($"Read illegal value 0x{ParameterValue:X} for parameter 0x{parameterID:X}. AqB_enabled set to {aqB_enabled}");
 		}
 
 		private void GetUUTrevision()
@@ -844,8 +818,7 @@ namespace QuateTec
 			{
 				return false;
 			}
-			byte[] receiveBuffer = ReceiveBuffer;
-			if (receiveBuffer[6] != (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+			if (ReceiveBuffer[6] != (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 			{
 				return false;
 			}
@@ -896,8 +869,7 @@ namespace QuateTec
 			{
 				return false;
 			}
-			byte[] receiveBuffer = ReceiveBuffer;
-			if (receiveBuffer[6] != (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+			if (ReceiveBuffer[6] != (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 			{
 				return false;
 			}
@@ -944,16 +916,14 @@ namespace QuateTec
 			}
 			if (bytesReceived == 7)
 			{
-				byte[] receiveBuffer = ReceiveBuffer;
-				if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+				if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 				{
 					checked
 					{
 						Array.Reverse(ReceiveBuffer, 2, 4);
-						uint num3 = BitConverter.ToUInt32(ReceiveBuffer, 2);
 						// The serial number is zero-padded to 9 digits, so 1234 becomes
 						// "000001234". Values of 10 digits or more keep all their digits.
-						serialNumber = num3.ToString("000000000");
+						serialNumber = BitConverter.ToUInt32(ReceiveBuffer, 2).ToString("000000000");
 						return true;
 					}
 				}
@@ -986,8 +956,7 @@ namespace QuateTec
 			}
 			if (bytesReceived == 7)
 			{
-				byte[] receiveBuffer = ReceiveBuffer;
-				if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+				if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 				{
 					Array.Reverse(ReceiveBuffer, 2, 4);
 					// After the reversal, buffer index 2 holds the least significant payload byte.
@@ -1025,8 +994,7 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						Array.Reverse(ReceiveBuffer, 2, 4);
 						// This round trip through a string gives back the same uint.
@@ -1061,8 +1029,7 @@ namespace QuateTec
 				}
 				if (bytesReceived == 7)
 				{
-					byte[] receiveBuffer = ReceiveBuffer;
-					if (receiveBuffer[6] == (byte)(receiveBuffer[0] ^ receiveBuffer[1] ^ receiveBuffer[2] ^ receiveBuffer[3] ^ receiveBuffer[4] ^ receiveBuffer[5]))
+					if (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5]))
 					{
 						Array.Reverse(ReceiveBuffer, 2, 4);
 						catalog_Num_Postfix__1 = BitConverter.ToUInt32(ReceiveBuffer, 2);

@@ -610,7 +610,7 @@ namespace QuateTec
             // On firmware exactly 3.7 the command is sent twice, and the second send also runs if
             // the first throws; a failure of the first is ignored, only the second reply is
             // checked, and ParseResponse is not called on this path.
-            if (FirmwareVersion == (double)3.7)
+            if (FirmwareVersion == 3.7)
 			{
 				try
 				{
@@ -1089,7 +1089,6 @@ namespace QuateTec
 			{
                 return;
             }
-            Type T_type = Value.GetType();
             byte[] value_4_bytes_LSB_order;
             if (Value.GetType().Equals(typeof(bool)))
             {

@@ -379,7 +379,7 @@ namespace QuateTec
 
             // Whether error replies carry a description decides which branch ParseResponse takes.
             // It must therefore be set before any property read below.
-            _is_ErrorResponse_Contains_ErrorDescription = Functions.FW_A__More_Or_Equal__FW_B((double)firmwareVersion, (double)3.8);
+            _is_ErrorResponse_Contains_ErrorDescription = Functions.FW_A__More_Or_Equal__FW_B(firmwareVersion, 3.8);
 
             Thread.Sleep(100);
             //------ Find out Encoder's Revision ------ 
@@ -686,8 +686,8 @@ namespace QuateTec
 
             if (Functions.FW_A__More_Or_Equal__FW_B(firmwareVersion, 3.8))
             {
-                if (!Get__Catalog_Num_Postfix_1()) { ErrorMsg += $"\nGet__Catalog_num_Postfix_1() failed"; }
-                if (!Get__Catalog_Num_Postfix_2()) { ErrorMsg += $"\nGet__Catalog_num_Postfix_2() failed"; }
+                if (!Get__Catalog_Num_Postfix_1()) { ErrorMsg += "\nGet__Catalog_num_Postfix_1() failed"; }
+                if (!Get__Catalog_Num_Postfix_2()) { ErrorMsg += "\nGet__Catalog_num_Postfix_2() failed"; }
 
             }
 
@@ -770,14 +770,14 @@ namespace QuateTec
 
             // The arguments are passed in a different order than in Connect's direct call: here
             // the send timeout sits where Connect passes the receive quantity.
-            return encoderBridge.SendWithResponse(this.TransmitBuffer, (Int32)SendQuantity, this.ReceiveBuffer, SendTimeout, ReceiveTimeout, ExpectedReadQuantity);
+            return encoderBridge.SendWithResponse(this.TransmitBuffer, SendQuantity, this.ReceiveBuffer, SendTimeout, ReceiveTimeout, ExpectedReadQuantity);
         }
 
         private Boolean SendWithoutResponse(int SendQuantity, int SendTimeout)
         {
             try
             {
-                encoderBridge.SendWithOutResponse(this.TransmitBuffer, (Int32)SendQuantity, SendTimeout);
+                encoderBridge.SendWithOutResponse(this.TransmitBuffer, SendQuantity, SendTimeout);
                 return true;
             }
             catch (System.TimeoutException)
@@ -1039,7 +1039,7 @@ namespace QuateTec
                         {
                             // The angle is a signed 16-bit big-endian value, sign-extended to
                             // Int32. Example: FF FE gives -2.
-                            ElectricAngle = IPAddress.NetworkToHostOrder((Int16)BitConverter.ToInt16(ReceiveBuffer, 2));
+                            ElectricAngle = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(ReceiveBuffer, 2));
                             return true;
                         }
                     }
@@ -1083,8 +1083,8 @@ namespace QuateTec
                         {
                             // Sine sits in bytes 2..3 and cosine in bytes 4..5. Both are signed
                             // 16-bit big-endian values.
-                            Sine = IPAddress.NetworkToHostOrder((Int16)BitConverter.ToInt16(ReceiveBuffer, 2));
-                            Cosine = IPAddress.NetworkToHostOrder((Int16)BitConverter.ToInt16(ReceiveBuffer, 4));
+                            Sine = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(ReceiveBuffer, 2));
+                            Cosine = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(ReceiveBuffer, 4));
                             return true;
                         }
                     }

@@ -432,7 +432,6 @@ namespace QuateTec
 
             double radius = orginalRadius;
             double min1 = 0;
-            double min2 = 0;
             double center1_s = 0;
             double center1_2s = 0;
             double center2_s = 0;
@@ -450,7 +449,6 @@ namespace QuateTec
                 // The scores are rebuilt from zero every pass because the samples, radius or step
                 // may have changed since the last one.
                 min1 = 0;
-                min2 = 0;
                 center1_s = 0;
                 center1_2s = 0;
                 center2_s = 0;

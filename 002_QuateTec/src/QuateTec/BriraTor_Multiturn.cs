@@ -30,7 +30,7 @@ namespace QuateTec
                 byte lsB1 = ReceiveBuffer[4];
                 byte msB1 = ReceiveBuffer[3];
                 // Reply bytes 3 to 6 form a big-endian value, so 00 00 01 02 gives 258.
-                MultiturnPosition = (uint)((int)msB1 << 24 | (int)lsB1 << 16 | (int)msB0 << 8) | lsB0;				
+                MultiturnPosition = (uint)(msB1 << 24 | lsB1 << 16 | msB0 << 8) | lsB0;				
                 return true;
             }
             catch (USBDisconnectedException ex)
@@ -85,12 +85,12 @@ namespace QuateTec
             byte[] TxBuffer = GenerateQuadrawCommandSendToMultiturn(multiturnCommand, numberOfReceiveBytes, timeout);
             // The reply carries five bytes around the requested data: 4 data bytes give a 9-byte
             // reply, with the data at indexes 4 to 7.
-            int bytesToRead = (int)numberOfReceiveBytes + 5;
+            int bytesToRead = numberOfReceiveBytes + 5;
             checked
             {
                 // The send and receive time-outs are 150 ms, the device-side time-out of 50 plus
                 // 100 for the USB round trip.
-                byte[] response = MTSendCommandGetResponse(TxBuffer, bytesToRead, (int)timeout + 100, (int)timeout + 100);
+                byte[] response = MTSendCommandGetResponse(TxBuffer, bytesToRead, timeout + 100, timeout + 100);
                 if (response == null)
                     return false;
                 if (response.Length == bytesToRead)
@@ -101,10 +101,10 @@ namespace QuateTec
                     byte msB1 = response[4];
                     // A status byte of 1 at index 3 marks a device time-out, so the data bytes are
                     // not used.
-                    if (response[3] == (byte)1)
+                    if (response[3] == 1)
                         return false;
                     // Bytes 4 to 7 are big-endian, so bytes 00 00 01 02 give a counter of 258.
-                    MultiturnCounter = (int)msB1 << 24 | (int)lsB1 << 16 | (int)msB0 << 8 | (int)lsB0;
+                    MultiturnCounter = msB1 << 24 | lsB1 << 16 | msB0 << 8 | lsB0;
                     return true;
                 }
             }
@@ -116,9 +116,9 @@ namespace QuateTec
             byte[] multiturnCommand = new byte[2] { 4, 4 };
             byte numberOfReceiveBytes = 1;
             byte timeout = 50;
-            int length = checked((int)numberOfReceiveBytes + 5);
+            int length = checked(numberOfReceiveBytes + 5);
             byte[] TxBuffer = GenerateQuadrawCommandSendToMultiturn(multiturnCommand, numberOfReceiveBytes, timeout);
-            byte[] response = MTSendCommandGetResponse(TxBuffer, length, (int)timeout + 100, (int)timeout + 100);
+            byte[] response = MTSendCommandGetResponse(TxBuffer, length, timeout + 100, timeout + 100);
             if (response == null)
             {
                 MessageBox.Show("MtGetFWversion() failed:\nnull response", "Multi-turn");
@@ -134,13 +134,13 @@ namespace QuateTec
                 MessageBox.Show("MtGetFWversion() failed:\nWrong response length", "Multi-turn");
                 return false;
             }
-            if (response[3] == (byte)1)
+            if (response[3] == 1)
             {
                 MessageBox.Show("MtGetFWversion() failed:\nTime-out", "Multi-turn");
                 return false;
             }
             // A successful reset echoes the command byte 4 at index 4.
-            return response[4] == (byte)4;
+            return response[4] == 4;
         }
     }
 }

@@ -381,9 +381,9 @@ namespace QuateTec
                 else if ((responseLength == 7) && (ReceiveBuffer[6] == (byte)(ReceiveBuffer[0] ^ ReceiveBuffer[1] ^ ReceiveBuffer[2] ^ ReceiveBuffer[3] ^ ReceiveBuffer[4] ^ ReceiveBuffer[5])))
                 {
                     Array.Reverse(ReceiveBuffer, 2, 4);
-                    // The low 16 bits of the payload are read as signed and widened to int. For
+                    // The low 16 bits of the payload are read as signed and widened to double. For
                     // example, payload 00 00 FF 9C gives -100.
-                    sineTagOffset = (int)BitConverter.ToInt16(ReceiveBuffer, 2);
+                    sineTagOffset = BitConverter.ToInt16(ReceiveBuffer, 2);
                     return true;
                 }
                 return false;
@@ -430,7 +430,7 @@ namespace QuateTec
                     Array.Reverse(ReceiveBuffer, 2, 4);
                     // Same signed decoding as the sine offset. The upper two payload bytes do not
                     // affect the result.
-                    cosineTagOffset = (int)BitConverter.ToInt16(ReceiveBuffer, 2);
+                    cosineTagOffset = BitConverter.ToInt16(ReceiveBuffer, 2);
                     return true;
                 }
                 return false;

@@ -115,7 +115,7 @@ namespace QuateTec
             // the whole parameter block.
             if (!Validate_Response(Rx_length))
             {
-                errStr = String.Format("Wrong response.");
+                errStr = "Wrong response.";
                 goto End;
             }
 
@@ -288,7 +288,7 @@ namespace QuateTec
                 uint param = QR__Get_Parameter__UINT(74);
                 // The enum values come back sorted by unsigned size, so Last() is the largest
                 // defined APMode. Anything larger falls back to APMode.O with no warning.
-                if (param > (uint)Enumerable.Cast<APMode>(Enum.GetValues(typeof(APMode))).Last())
+                if (param > (uint)Enum.GetValues(typeof(APMode)).Cast<APMode>().Last())
                 {
                     param = (uint)APMode.O;
                 }

@@ -186,7 +186,7 @@ namespace QuateTec
         /// Example: 90 degrees at resolution 4096 gives 1024.0 counts. The multiplication is done
         /// in double after Resolution is widened.
         /// </summary>
-        public static double degrees_2_doublecounts(double Degrees, uint Resolution) { return (double)(Resolution * Degrees) / 360.0; }
+        public static double degrees_2_doublecounts(double Degrees, uint Resolution) { return (Resolution * Degrees) / 360.0; }
         public static double counts_2_degrees(uint Counts, uint Resolution)
         {
             // Counts must be within 0 to Resolution-1. A full turn equal to the resolution is
@@ -209,8 +209,8 @@ namespace QuateTec
         /// Multiplies by K and then by 1000. K is taken as volts per count, so the result is in
         /// millivolts.
         /// </summary>
-        public static double cnt_2_mV(int Counts, double K) { return ((double)(Counts * K * 1000.0)); }  // Value is supposed to be float in Voltage units
-        public static double cnt_2_mV(double Counts, double K) { return ((double)(Counts * K * 1000.0)); }
+        public static double cnt_2_mV(int Counts, double K) { return Counts * K * 1000.0; }  // Value is supposed to be float in Voltage units
+        public static double cnt_2_mV(double Counts, double K) { return Counts * K * 1000.0; }
 
         /// <summary>
         /// Convert degrees to text
